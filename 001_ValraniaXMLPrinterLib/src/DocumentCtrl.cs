@@ -438,7 +438,7 @@ namespace Valrania.XMLPrinter.Lib {
 
 			if(elem.Angle != 0) {
 				Drawing2D.GraphicsState state = gr.Save();
-				gr.TranslateTransform(elem.Left + elem.OffsetX, elem.Top + elem.OffsetY);
+				gr.TranslateTransform(elem.Left + (float)elem.OffsetX, elem.Top + (float)elem.OffsetY);
 				// RotateTransform turns clockwise for positive angles, so the angle is negated to
 				// rotate counter-clockwise.
 				gr.RotateTransform(-elem.Angle);
@@ -857,7 +857,7 @@ namespace Valrania.XMLPrinter.Lib {
 							format);
 					} else {
 						System.Drawing.Drawing2D.GraphicsState state = g.Save();
-						g.TranslateTransform(txt.Left + txt.OffsetX, txt.Top + txt.OffsetY);
+						g.TranslateTransform(txt.Left + (float)txt.OffsetX, txt.Top + (float)txt.OffsetY);
 						g.RotateTransform(-txt.Angle);
 						g.DrawString(text, 
 							new Font(txt.Family, (float) (txt.FontSize * document.DPI / 72), 

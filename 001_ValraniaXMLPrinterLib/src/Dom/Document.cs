@@ -61,10 +61,10 @@ namespace Valrania.XMLPrinter.Lib.Dom {
 			if(xmlDocument.DocumentElement == null || xmlDocument.DocumentElement.Name != "printjob")
 				throw new FormatException("Document doesn't contain printjob element");
 
-			// baseDir keeps a trailing backslash and is only set when a file name is known.
+			// baseDir keeps a trailing directory separator and is only set when a file name is known.
 			// Otherwise it keeps its previous value.
 			if(filename != string.Empty)
-				baseDir = Path.GetDirectoryName(filename) + @"\";
+				baseDir = Path.GetDirectoryName(filename) + Path.DirectorySeparatorChar;
 
 			foreach(XmlElement pageElement in xmlDocument.DocumentElement.SelectNodes("page"))
 				pages.Add(new Page(pageElement, this));			

@@ -136,9 +136,15 @@ namespace Valrania.XMLPrinter.Lib.Utils
 		}
 
 		private void AddClientCertificate(HttpWebRequest http) {
+			if (certFile != null)
+				http.ClientCertificates.Add(new System.Security.Cryptography.X509Certificates.X509Certificate2(certFile, certPwd));
 		}
 
 		private void AddProxy(HttpWebRequest http) {
+			if (string.IsNullOrEmpty(proxyServer)) return;
+			WebProxy proxy = new WebProxy(proxyServer);
+			if (!string.IsNullOrEmpty(proxyUser)) proxy.Credentials = new NetworkCredential(proxyUser, proxyPwd);
+			http.Proxy = proxy;
 		}
 	}
 }
