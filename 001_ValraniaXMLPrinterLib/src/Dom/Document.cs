@@ -166,7 +166,7 @@ namespace Valrania.XMLPrinter.Lib.Dom {
 		/// and name "..\x.ttf" give "C:\x.ttf", so the result is null. A null or empty directory
 		/// means the current directory.
 		/// </summary>
-		private static string ResolvePathInDirectory(string directory, string name) {
+		internal static string ResolvePathInDirectory(string directory, string name) {
 			string root = Path.GetFullPath(string.IsNullOrEmpty(directory) ? "." : directory);
 			if(!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
 				root += Path.DirectorySeparatorChar;
