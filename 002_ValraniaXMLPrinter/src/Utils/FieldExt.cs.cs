@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Collections;
-using Valrania.XMLPrinter.Lib.Dom.Definition;
+using static Valrania.XMLPrinter.Lib.Dom.Definition;
 
 namespace Valrania.XMLPrinter.Utils {
 	class FieldExt {//LAYOUTCLOUD	
