@@ -24,8 +24,8 @@ namespace Valrania.XMLPrinter {
         /// one transaction. If a step throws, the whole upgrade is rolled back and the exception is
         /// swallowed, so the stored version stays where it was.
         /// </summary>
-        protected DB() : base(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) +
-            "\\XML Printer\\xmlprn.db", "Global\\xmlprn_db_mutex") {
+        protected DB() : base(Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),
+            "XML Printer", "xmlprn.db"), "Global\\xmlprn_db_mutex") {
             BeginTransaction();
             try {
                 // Version 0 means there is no readable "version" row yet, so this is a new

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Xml.XPath;
 using System.Xml;
 using System.IO;
-using Valrania.XMLPrinter.Variables;
 using System.Windows.Forms;
 using Valrania.XMLPrinter.Lib.Custom;
 using System.Text.RegularExpressions;
@@ -36,10 +35,8 @@ namespace Valrania.XMLPrinter {
 
       // Only files named like "de-DE.xml" count, and the root id attribute must match the file
       // name or the file is skipped.
-      Regex supportedPatter = new Regex("\\\\([a-z]{2}-[A-Z]{2})\\.xml$");
-      // Path is lower-cased before the replace, so the executable must be named xmlprn.exe in any
-      // case for the languages folder to be found.
-      string path = Application.ExecutablePath.ToLower().Replace("\\xmlprn.exe", "\\languages");
+      Regex supportedPatter = new Regex("[\\\\/]([a-z]{2}-[A-Z]{2})\\.xml$");
+      string path = Path.Combine(Application.StartupPath, "languages");
       foreach (string file in Directory.GetFiles(path, "*.*")) {
         Match found = supportedPatter.Match(file);
         if (found.Success) {
@@ -81,7 +78,7 @@ namespace Valrania.XMLPrinter {
           return;
 
         language = value;
-        string filename = Application.ExecutablePath.ToLower().Replace("\\xmlprn.exe", "\\languages\\" + value + ".xml");
+        string filename = Path.Combine(Application.StartupPath, "languages", value + ".xml");
 
         if (!File.Exists(filename)) {
           // Falls back to en-US once; the guard stops endless recursion when en-US itself is
@@ -93,7 +90,7 @@ namespace Valrania.XMLPrinter {
 
         LoadFile(filename);
         if (Plugin.Current.LanguageSuffix != string.Empty) {
-          LoadFile(Application.ExecutablePath.ToLower().Replace("\\xmlprn.exe", "\\languages\\" + value + Plugin.Current.LanguageSuffix + ".xml"));
+          LoadFile(Path.Combine(Application.StartupPath, "languages", value + Plugin.Current.LanguageSuffix + ".xml"));
         }
       }
     }

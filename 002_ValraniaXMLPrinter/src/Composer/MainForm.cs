@@ -17,7 +17,6 @@ using Valrania.XMLPrinter.Lib.Custom;
 using Valrania.XMLPrinter.Lib.Dom;
 using Valrania.XMLPrinter.Dom;
 using Valrania.XMLPrinter.Properties;
-using Valrania.XMLPrinter.Printing;
 
 #endregion
 

@@ -95,7 +95,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 				if (!httpServer.Start(57823))
 				{
-					DB.Singleton.Log(Severity.Warning, "dispatch", "Another instance already running");
+					DB.Singleton.Log(DB.LOG_WARNING, "dispatch", "Another instance already running");
 					throw new DispatcherAlreadyRunningException();
 				}
 
@@ -107,11 +107,11 @@ namespace Valrania.XMLPrinter.Dispatcher
 			}
 			catch (Exception ex)
 			{
-				DB.Singleton.Log(Severity.Error, "dispatch", ex.ToString());
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
 				throw new DispatcherException(ex);
 			}
 			
-			DB.Singleton.Log(Severity.Info, "dispatch", "Starting version " + Assembly.GetExecutingAssembly().GetName().Version.ToString());
+			DB.Singleton.Log(DB.LOG_INFO, "dispatch", "Starting version " + Assembly.GetExecutingAssembly().GetName().Version.ToString());
 		}
 
 		private void OnApplicationExit(object sender, EventArgs e)
@@ -143,7 +143,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 				if (reqResp["file"] == null || reqResp["name"] == null || reqResp["printer"] == null || reqResp["from"] == null)
 					return 400;
 
-				DB.Singleton.Log(Severity.Info, "dispatch", "Monitor finished writing into " + reqResp["file"]);
+				DB.Singleton.Log(DB.LOG_INFO, "dispatch", "Monitor finished writing into " + reqResp["file"]);
 
 				if (Util.Key == String.Empty)
 					Process.Start(Application.StartupPath + "\\xmlprn.exe", "/register").WaitForExit();
@@ -151,7 +151,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 				if (Util.Key == String.Empty)
 				{
 					File.Delete(reqResp["file"]);
-					DB.Singleton.Log(Severity.Warning, "dispatch", "XML Printer not registered");
+					DB.Singleton.Log(DB.LOG_WARNING, "dispatch", "XML Printer not registered");
 					return 200;
 				}
 
@@ -172,7 +172,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 					}
 					catch (Exception ex)
 					{
-						DB.Singleton.Log(Severity.Error, "convert", ex.ToString());
+						DB.Singleton.Log(DB.LOG_ERROR, "convert", ex.ToString());
 					}
 				}
 				else // xps
@@ -201,7 +201,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			}
 			catch (Exception ex)
 			{
-				DB.Singleton.Log(Severity.Error, "dispatch", ex.ToString());
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
 			}
 
 			return 200;
@@ -216,11 +216,11 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 				if (! File.Exists(reqResp["file"]))
 				{
-					DB.Singleton.Log(Severity.Error, "dispatch", "File " + reqResp["file"] + " for conversion does not exists");
+					DB.Singleton.Log(DB.LOG_ERROR, "dispatch", "File " + reqResp["file"] + " for conversion does not exists");
 					return 404;
 				}
 
-				DB.Singleton.Log(Severity.Info, "dispatch", "Converting file " + reqResp["file"]);
+				DB.Singleton.Log(DB.LOG_INFO, "dispatch", "Converting file " + reqResp["file"]);
 
 				Settings settings = DB.Singleton.GetSettings();
 				string ver = Assembly.GetExecutingAssembly().GetName().Version.ToString();
@@ -232,7 +232,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			}
 			catch (Exception ex)
 			{
-				DB.Singleton.Log(Severity.Error, "dispatch", ex.ToString());
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
 			}
 
 			return 200;
@@ -247,7 +247,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 				if (! File.Exists(reqResp["file"]))
 				{
-					DB.Singleton.Log(Severity.Error, "dispatch", "File " + reqResp["file"] + " for printing does not exists");
+					DB.Singleton.Log(DB.LOG_ERROR, "dispatch", "File " + reqResp["file"] + " for printing does not exists");
 					return 404;
 				}
 
@@ -260,7 +260,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			}
 			catch (Exception ex)
 			{
-				DB.Singleton.Log(Severity.Error, "dispatch", ex.ToString());
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
 			}
 			
 			return 200;
@@ -268,7 +268,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 		private int OnSetup(HttpReqResp reqResp)
 		{
-			DB.Singleton.Log(Severity.Info, "dispatch", "Configure");
+			DB.Singleton.Log(DB.LOG_INFO, "dispatch", "Configure");
 			Process.Start("http://127.0.0.1:57823/settings");
 
 			return 200;
@@ -276,7 +276,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 		private int OnDie(HttpReqResp reqResp)
 		{
-			DB.Singleton.Log(Severity.Info, "dispatch", "Termination request");
+			DB.Singleton.Log(DB.LOG_INFO, "dispatch", "Termination request");
 			Application.Exit();
 
 			return 200;
@@ -304,7 +304,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 				return 200;
 			}
 
-			DB.Singleton.Log(Severity.Info, "dispatch", "Importing file " + file);
+			DB.Singleton.Log(DB.LOG_INFO, "dispatch", "Importing file " + file);
 
 			if (file == null || file == String.Empty)
 			{
@@ -341,7 +341,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 			OnSettings(reqResp);
 
-			DB.Singleton.Log(Severity.Info, "dispatch", "Exporting file " + file);
+			DB.Singleton.Log(DB.LOG_INFO, "dispatch", "Exporting file " + file);
 
 			if (file == null || file == String.Empty)
 			{
@@ -374,7 +374,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			}
 			catch (Exception ex)
 			{
-				DB.Singleton.Log(Severity.Error, "dispatch", ex.ToString());
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
 			}
 
 			return 200;
@@ -468,7 +468,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			}
 			catch (Exception ex)
 			{
-				DB.Singleton.Log(Severity.Error, "dispatch", ex.ToString());
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
 			}
 
 			return 200;
@@ -511,7 +511,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			}
 			catch (Exception ex)
 			{
-				DB.Singleton.Log(Severity.Error, "dispatch", ex.ToString());
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
 			}
 
 			reqResp.SetHeader("Location", "settings");
@@ -539,7 +539,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			}
 			catch (Exception ex)
 			{
-				DB.Singleton.Log(Severity.Error, "dispatch", ex.ToString());
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
 			}
 			
 			reqResp.SetHeader("Location", "settings");
@@ -598,7 +598,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 					if (Util.Key == String.Empty)
 					{
 						File.Delete(imageFile);
-						DB.Singleton.Log(Severity.Warning, "dispatch", "XML Printer not registered");
+						DB.Singleton.Log(DB.LOG_WARNING, "dispatch", "XML Printer not registered");
 						return;
 					}
 
@@ -611,7 +611,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			catch (Exception ex)
 			{
 				w.Write("<div>" + ex.Message + "</div>");
-				DB.Singleton.Log(Severity.Error, "dispatch", ex.ToString());
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
 			}
 
 			return 200;
@@ -684,7 +684,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			}
 			catch (Exception ex)
 			{
-				DB.Singleton.Log(Severity.Error, "dispatch", ex.ToString());
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
 			}
 
 			return 200;
@@ -718,7 +718,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			}
 			catch (Exception ex)
 			{
-				DB.Singleton.Log(Severity.Error, "dispatch", ex.ToString());
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
 			}
 
 			return 200;
@@ -745,7 +745,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			}
 			catch (Exception ex)
 			{
-				DB.Singleton.Log(Severity.Error, "dispatch", ex.ToString());
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
 			}
 
 			return 200;
@@ -768,7 +768,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 					}
 					catch (Exception ex)
 					{
-						DB.Singleton.Log(Severity.Error, "dispatch", ex.ToString());
+						DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
 						continue;
 					}
 
@@ -777,14 +777,14 @@ namespace Valrania.XMLPrinter.Dispatcher
 					else if (step == Step.Reprint)
 					{
 						if ((string) r["command"] == printerName)
-							DB.Singleton.Log(Severity.Warning, "dispatch", "Post process - Reprint:\r\nPrinter equal with post process printer.");
+							DB.Singleton.Log(DB.LOG_WARNING, "dispatch", "Post process - Reprint:\r\nPrinter equal with post process printer.");
 						else
 							Process.Start(Path.Combine(Application.StartupPath, "xmlprn.exe"), "/reprint \"" + (origFile.EndsWith("xps") ? origFile : xmlFile) + "\" \"" + (string) r["command"] + "\"").WaitForExit();
 					}
 					else if (step == Step.Parse)
 					{
 						if (settings.OutputFlags[5] == '1')
-							DB.Singleton.Log(Severity.Warning, "parse", "Parsing skipped for XPS output");
+							DB.Singleton.Log(DB.LOG_WARNING, "parse", "Parsing skipped for XPS output");
 						else
 							Process.Start(Path.Combine(Application.StartupPath, "xmlprn.exe"), "/parse \"" + xmlFile + "\" \"" + (string) r["command"] + "\"").WaitForExit();
 					}
@@ -835,7 +835,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 				else
 					execute = command;
 
-				DB.Singleton.Log(Severity.Info, "dispatch", "Executing " + execute + " with parameters " + arguments);
+				DB.Singleton.Log(DB.LOG_INFO, "dispatch", "Executing " + execute + " with parameters " + arguments);
 
 				Process pr = new Process();
 				pr.StartInfo.FileName = execute;
@@ -845,7 +845,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			}
 			catch (Exception ex)
 			{
-				DB.Singleton.Log(Severity.Error, "dispatch", ex.Message);
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.Message);
 			}
 		}
 
@@ -880,12 +880,12 @@ namespace Valrania.XMLPrinter.Dispatcher
 			if (language == "none")
 				return;
 
-			string affFilename = Application.ExecutablePath.ToLower().Replace("\\xmlprn.exe", "\\languages\\" + language + ".aff");
-			string dicFilename = Application.ExecutablePath.ToLower().Replace("\\xmlprn.exe", "\\languages\\" + language + ".dic");
+			string affFilename = Path.Combine(Application.StartupPath, "languages", language + ".aff");
+			string dicFilename = Path.Combine(Application.StartupPath, "languages", language + ".dic");
 
 			if (!File.Exists(affFilename) || !File.Exists(dicFilename))
 			{
-				DB.Singleton.Log(Severity.Info, "dispatch", "Cannot find spelling files for language " + language);
+				DB.Singleton.Log(DB.LOG_INFO, "dispatch", "Cannot find spelling files for language " + language);
 				return;
 			}
 

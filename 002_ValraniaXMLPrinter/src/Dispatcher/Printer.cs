@@ -129,7 +129,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			{
 			System.Drawing.Drawing2D.GraphicsState gs=gr.Save();
 			// Rotated text is drawn around its own origin, with the transform restored afterwards.
-			gr.TranslateTransform(elem.Left+elem.OffsetX, elem.Top+elem.OffsetY);
+			gr.TranslateTransform(elem.Left+(float)elem.OffsetX, elem.Top+(float)elem.OffsetY);
 			gr.RotateTransform(-elem.Angle);
 			gr.DrawString(text, font, brush, PointF.Empty, sf);
 			gr.Restore(gs);

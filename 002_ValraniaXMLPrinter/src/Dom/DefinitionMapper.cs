@@ -4,9 +4,6 @@ using System.Xml;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using Valrania.Core;
-using Valrania.XMLPrinter.Lib.Processing;
-using Valrania.XMLPrinter.Lib.Data.Attributes;
 using Valrania.XMLPrinter.Lib.Dom;
 using Valrania.XMLPrinter.Utils;
 

@@ -1,5 +1,4 @@
 using Valrania.XMLPrinter.Lib;
-using Valrania.XMLPrinter.Variables;
 
 namespace Valrania.XMLPrinter.OCR {
   /// <summary>

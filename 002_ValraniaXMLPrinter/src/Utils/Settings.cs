@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using Valrania.XMLPrinter.Variables;
 using Valrania.XMLPrinter.Lib;
 namespace Valrania.XMLPrinter.Utils {
   class Settings {

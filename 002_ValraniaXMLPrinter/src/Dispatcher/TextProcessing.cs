@@ -6,7 +6,6 @@ using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using System.Text;
 using Valrania.XMLPrinter.Lib;
-using Valrania.XMLPrinter.Lib.Dom.Rules;
 using Valrania.XMLPrinter.Lib.Utils;
 using Valrania.XMLPrinter.Utils;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Collections;
-using static Valrania.XMLPrinter.Lib.Dom.Definition;
+using Field = Valrania.XMLPrinter.Lib.Dom.Definition.Field;
 
 namespace Valrania.XMLPrinter.Utils {
 	class FieldExt {//LAYOUTCLOUD	
