@@ -64,9 +64,7 @@ namespace Valrania.XMLPrinter
 		{
 			try
 				{
-				// The path is lower-cased so the replace matches regardless of the executable
-				// name's casing.
-				Assembly a=Assembly.LoadFile(Application.ExecutablePath.ToLower().Replace("xmlprn.exe", "plugin.dll"));
+				Assembly a=Assembly.LoadFile(Path.Combine(Application.StartupPath, "plugin.dll"));
 				Type t=a.GetType("Valrania.XMLPrinter.Plugin.Plugin");
 				ConstructorInfo c=t.GetConstructor(new Type[] { typeof(IDict), typeof(IDB) });
 				Plugin.Current=(Plugin)c.Invoke(new object[] { Dict.Singleton, DB.Singleton });
@@ -512,7 +510,7 @@ namespace Valrania.XMLPrinter
 					|| (option=="proxyuser")
 					|| (option=="proxypwd"))
 					{
-					DB.Singleton.SetSettings(option, val);
+					DB.Singleton.SetSettings(option, (option=="proxypwd") ? Util.Encrypt(val) : val);
 					}
 				else if ((option=="language") && (Dict.Singleton.SupportedLanguages.ContainsKey(val)))
 					DB.Singleton.SetSettings(option, val);

@@ -146,7 +146,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 				DB.Singleton.Log(DB.LOG_INFO, "dispatch", "Monitor finished writing into " + reqResp["file"]);
 
 				if (Util.Key == String.Empty)
-					Process.Start(Application.StartupPath + "\\xmlprn.exe", "/register").WaitForExit();
+					Process.Start(Path.Combine(Application.StartupPath, "xmlprn.exe"), "/register").WaitForExit();
 
 				if (Util.Key == String.Empty)
 				{
@@ -308,7 +308,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 			if (file == null || file == String.Empty)
 			{
-				importProcessId = Process.Start(Application.StartupPath + "\\xmlprn.exe", "/importfile").Id;
+				importProcessId = Process.Start(Path.Combine(Application.StartupPath, "xmlprn.exe"), "/importfile").Id;
 				OnImport(reqResp);
 
 				return 200;
@@ -345,7 +345,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 			if (file == null || file == String.Empty)
 			{
-				Process.Start(Application.StartupPath + "\\xmlprn.exe", "/exportfile");
+				Process.Start(Path.Combine(Application.StartupPath, "xmlprn.exe"), "/exportfile");
 				return 200;
 			}
 
@@ -593,7 +593,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 				new Thread(delegate() {
 
 					if (Util.Key == String.Empty)
-						Process.Start(Application.StartupPath + "\\xmlprn.exe", "/register").WaitForExit();
+						Process.Start(Path.Combine(Application.StartupPath, "xmlprn.exe"), "/register").WaitForExit();
 
 					if (Util.Key == String.Empty)
 					{
@@ -656,7 +656,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 		{
 			try
 			{
-				Process.Start(Application.StartupPath + "\\xmlprn.exe", "/composer");
+				Process.Start(Path.Combine(Application.StartupPath, "xmlprn.exe"), "/composer");
 			}
 			catch {}
 

@@ -44,10 +44,8 @@ namespace Valrania.XMLPrinter.OCR
             {
                 Process gOcr = new Process();
 
-                // The engine executable is expected in the same folder as this program. The path
-                // is lower-cased so the name match succeeds whatever the casing of the running
-                // executable.
-                gOcr.StartInfo.FileName = Application.ExecutablePath.ToLower().Replace("xmlprn.exe", "gocr047.exe");
+                // The engine executable is expected in the same folder as this program.
+                gOcr.StartInfo.FileName = System.IO.Path.Combine(Application.StartupPath, "gocr047.exe");
                 gOcr.StartInfo.Arguments = "-i \"" + tempFilePgm + "\" -o \"" + tempFileXml + "\" -f XML";
                 gOcr.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 gOcr.Start();
@@ -87,7 +85,7 @@ namespace Valrania.XMLPrinter.OCR
             {
                 Process gOcr = new Process();
 
-                gOcr.StartInfo.FileName = Application.ExecutablePath.ToLower().Replace("xmlprn.exe", "gocr047.exe");
+                gOcr.StartInfo.FileName = System.IO.Path.Combine(Application.StartupPath, "gocr047.exe");
                 gOcr.StartInfo.Arguments = "-i \"" + tempFilePgm + "\" -o \"" + tempFileXml + "\" -f XML";
                 gOcr.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 gOcr.Start();
