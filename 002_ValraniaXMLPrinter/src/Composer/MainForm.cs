@@ -1354,6 +1354,7 @@ namespace Valrania.XMLPrinter.Composer
         private void InitializeComponent()
         {
             this.components = new Container();
+            ComponentResourceManager resources = new ComponentResourceManager(typeof(MainForm));
             this.BottomToolStripPanel = new ToolStripPanel();
             this.TopToolStripPanel = new ToolStripPanel();
             this.menuStrip1 = new MenuStrip();
@@ -2128,7 +2129,7 @@ namespace Valrania.XMLPrinter.Composer
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(930, 677);
             this.Controls.Add(this.toolStripContainer1);
-            this.Icon = Resources.xmlprn;
+            this.Icon = (Icon)resources.GetObject("$this.Icon");
             this.MainMenuStrip = this.menuStrip1;
             this.MinimumSize = new Size(300, 300);
             this.Name = "MainForm";
