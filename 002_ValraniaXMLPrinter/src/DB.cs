@@ -100,7 +100,7 @@ namespace Valrania.XMLPrinter {
         /// </summary>
         public void Log(int severity, string module, string message) {
             try {
-                System.Net.WebRequest.Create("http://127.0.0.1:57823/log?level=" + severity + "&module=" + HttpUtility.UrlEncode(module) + "&msg=" + HttpUtility.UrlEncode(message)).GetResponse();
+                System.Net.WebRequest.Create("http://127.0.0.1:57823/log?level=" + severity + "&module=" + HttpUtility.UrlEncode(module) + "&msg=" + HttpUtility.UrlEncode(message)).GetResponse().Close();
             } catch {
                 try {
                     string errLogFile = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\XML Printer\\xmlprn.err";

@@ -107,7 +107,7 @@ namespace Valrania.XMLPrinter
 		    {
 		    // The response is ignored and errors swallowed, so asking a dispatcher that is not
 		    // running to stop is not an error.
-		    try { WebRequest.Create("http://localhost:57823/die").GetResponse(); }
+		    try { WebRequest.Create("http://localhost:57823/die").GetResponse().Close(); }
 		    catch {}
 		    return true;
 		    }
@@ -442,13 +442,13 @@ namespace Valrania.XMLPrinter
 			{
 			// The file path is escaped into the query string of the local dispatcher request;
 			// failures are ignored.
-			try { WebRequest.Create("http://localhost:57823/import?file="+Uri.EscapeUriString(args[1])).GetResponse(); }
+			try { WebRequest.Create("http://localhost:57823/import?file="+Uri.EscapeUriString(args[1])).GetResponse().Close(); }
 			catch {}
 			return true;
 			}
 		else if (mode == "export" && args.Length==2)
 			{
-			try { WebRequest.Create("http://localhost:57823/export?file="+Uri.EscapeUriString(args[1])).GetResponse(); }
+			try { WebRequest.Create("http://localhost:57823/export?file="+Uri.EscapeUriString(args[1])).GetResponse().Close(); }
 			catch {}
 			return true;
 			}
