@@ -186,8 +186,8 @@ namespace Valrania.XMLPrinter.Lib {
 			get { 
 				List<double> ret = new List<double>();
 				ret.AddRange(DocumentCtrl.defaultZoomSteps);
-				ret.Add(ZoomFitWidth);
-				ret.Add(ZoomFitPage);
+				// Without a document (Ctrl+wheel on an empty view) there is no page to fit.
+				if(document != null) { ret.Add(ZoomFitWidth); ret.Add(ZoomFitPage); }
 				ret.Sort();
 				return ret;
 			}
@@ -519,8 +519,9 @@ namespace Valrania.XMLPrinter.Lib {
 			Dictionary<RectangleF, string> rects = new Dictionary<RectangleF, string>();
 			g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
 			g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-			// From here on, every coordinate is in page units and scaled to screen pixels by zoom.
-			g.PageScale = (float) zoom;
+			// From here on, every coordinate is in page units and scaled to screen pixels by zoom
+			// (a transform: Mono's libgdiplus ignores PageScale in pixel units).
+			g.ScaleTransform((float) zoom, (float) zoom);
 			// create Zoom and scroll transformations
 			g.TranslateTransform((Margin - HScroll) / (float) zoom, (Margin - VScroll) / (float) zoom);
 
@@ -826,8 +827,12 @@ namespace Valrania.XMLPrinter.Lib {
 			}
 			Graphics g = e.Graphics;
 			Document.Page page = document[printingPage];
-			// Document units are 1/300 inch, so page coordinates are treated as 300 DPI on paper.
-			g.PageUnit    = System.Drawing.GraphicsUnit.Document;
+			// Page coordinates are treated as 300 DPI on paper: points scaled to 1/300 inch, and fonts
+			// in points, which the scale shrinks alike (Mono's libgdiplus places printed text in points
+			// whatever the page unit, so GraphicsUnit.Document put it off the page). Mono hands every
+			// page the same Graphics, so the scale is set, not added.
+			g.PageUnit    = System.Drawing.GraphicsUnit.Point;
+			g.Transform   = new System.Drawing.Drawing2D.Matrix(72f / 300, 0, 0, 72f / 300, 0, 0);
 			g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.AssumeLinear;
 			g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
 
@@ -851,7 +856,7 @@ namespace Valrania.XMLPrinter.Lib {
 					if(txt.Angle == 0) {
 						g.DrawString(text, 
 							new Font(txt.Family, (float) (txt.FontSize * document.DPI / 72), 
-							txt.Style, System.Drawing.GraphicsUnit.Pixel), 
+							txt.Style, System.Drawing.GraphicsUnit.Point), 
 							new SolidBrush(Color.FromArgb(c1, c2, c3, c4)),
 							area,
 							format);
@@ -861,7 +866,7 @@ namespace Valrania.XMLPrinter.Lib {
 						g.RotateTransform(-txt.Angle);
 						g.DrawString(text, 
 							new Font(txt.Family, (float) (txt.FontSize * document.DPI / 72), 
-							txt.Style, System.Drawing.GraphicsUnit.Pixel), 
+							txt.Style, System.Drawing.GraphicsUnit.Point), 
 							new SolidBrush(Color.FromArgb(c1, c2, c3, c4)),
 							new RectangleF(PointF.Empty, area.Size),
 							format);

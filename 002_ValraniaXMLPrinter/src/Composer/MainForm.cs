@@ -120,6 +120,11 @@ namespace Valrania.XMLPrinter.Composer
         internal MainForm()
         {
             InitializeComponent();
+            // Mono gives an auto-sized ToolStripPanel the height of one row, so the tool bar would
+            // hide under the content; the panel's own layout still sizes it to its rows.
+            toolStripContainer1.TopToolStripPanel.AutoSize = false;
+            // Mono lays a ToolStripTextBox out at its text box's width, which drops to 0 in a tool bar.
+            toolStripTextBoxPages.TextBox.MinimumSize = new Size(30, 0);
 
             baseName = "Composer";
             printerSettings = printDialog.PrinterSettings;
