@@ -20,6 +20,7 @@ namespace Tests
 			ProcessStartInfo si = new ProcessStartInfo("mono", "xmlprn.exe " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")));
 			si.WorkingDirectory = Dir;
 			si.UseShellExecute = false;
+			si.EnvironmentVariables["XMLPRINTER_SCANNER_PAGE"] = Path.Combine(Dir, "scanner-page.png");
 			return Process.Start(si);
 		}
 
