@@ -17,7 +17,7 @@ namespace Valrania.XMLPrinter.Lib.Dom {
 		/// </summary>
 		public enum FieldType {
 			Root, Element, Structure, Function, StructureSequence,
-			ROOT = Root, All = Root, ElementSequence = Root,
+			ROOT = Root, All = Root,
 			FIELD = Element, Single = Element,
 			STRUCTURE = Structure, Multiple = Structure,
 			FUNCTION = Function, Delete = Function

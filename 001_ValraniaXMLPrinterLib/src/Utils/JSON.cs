@@ -66,6 +66,8 @@ namespace Valrania.XMLPrinter.Lib.Utils
 			if(string.CompareOrdinal(s, i, "true", 0, 4) == 0) { i += 4; return true; }
 			if(string.CompareOrdinal(s, i, "false", 0, 5) == 0) { i += 5; return false; }
 			if(string.CompareOrdinal(s, i, "null", 0, 4) == 0) { i += 4; return null; }
+			// NaN is what Encode writes for a mean over no values (a learned offset with no sample).
+			if(string.CompareOrdinal(s, i, "NaN", 0, 3) == 0) { i += 3; return double.NaN; }
 			int start = i;
 			while(i < s.Length && "+-0123456789.eE".IndexOf(s[i]) >= 0) i++;
 			return double.Parse(s.Substring(start, i - start), NumberStyles.Float, CultureInfo.InvariantCulture);

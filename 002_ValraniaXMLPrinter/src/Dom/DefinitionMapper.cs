@@ -154,9 +154,10 @@ namespace Valrania.XMLPrinter.Dom
 			Document.Element refElement;
 			foreach(Document.Page page in document)
 			{
-				// A parent of type Structure occurs once, so at most one match per page is taken,
-				// placed relative to the last reference element on that page.
-				if(field.Parent.Type == Definition.FieldType.Structure)//only one instance of structure in document
+				// A Single structure occurs once, so at most one match per page is taken, placed
+				// relative to the last reference element on that page. The root and other
+				// structures repeat, their instances told apart by group.
+				if(field.Parent.Single)//only one instance of structure in document
 				{
 					//this is single instance of structure - get reference element on current page and find best match for it
 					refElement = refField != null ? GetLastRefElementOnPage(document, page.Number, refField) : null;
@@ -463,15 +464,15 @@ namespace Valrania.XMLPrinter.Dom
 						if(fieldExt.RelativeTo != String.Empty)//relative reference field
 							refField = field.Owner.GetField(fieldExt.RelativeTo);
 
-						// Structure parents and tables whose reference shares the parent learn
+						// Single structures and tables whose reference shares the parent learn
 						// from every tagged element. Sequences learn the first element per page
 						// and, separately, the gaps between siblings.
-						if(field.Parent.Type == Definition.FieldType.Structure || (refField != null && refField.Parent == field.Parent))
+						if(field.Parent.Single || (refField != null && refField.Parent == field.Parent))
 						{
 							//structures or tables/arrays
 							CalculateWeightsAll(field);
 						}
-						else if(field.Parent.Type == Definition.FieldType.ElementSequence && (refField == null || refField.Parent != field.Parent))
+						else if(!field.Parent.Single && (refField == null || refField.Parent != field.Parent))
 						{
 							//sequential structures
 							CalculateWeightsFirst(field);
@@ -590,7 +591,7 @@ namespace Valrania.XMLPrinter.Dom
 			{
 				// Within a sequence whose reference shares the parent, the reference is looked up
 				// in the same group as the element.
-				List<Document.TextElement> refElements = document.GetElements(-1, refField.LocalName, field.Parent.Type == Definition.FieldType.ElementSequence && field.Parent == refField.Parent ? element.Group : null);
+				List<Document.TextElement> refElements = document.GetElements(-1, refField.LocalName, !field.Parent.Single && field.Parent == refField.Parent ? element.Group : null);
 				if(refElements.Count > 0)
 					refElement = refElements[refElements.Count-1];
 			}
