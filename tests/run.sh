@@ -3,6 +3,11 @@
 set -u
 cd "$(dirname "$0")/.."
 bash build.sh || { echo "0 passed, 1 failed"; exit 1; }
+# Printing goes through CUPS: cupsd and its cups-pdf queue XMLPDF (PDFs land in $HOME/PDF) are started when missing.
+running() { lpstat -r 2>/dev/null | grep -q "scheduler is running"; }
+running || /usr/sbin/cupsd
+for i in $(seq 50); do running && break; sleep 0.2; done
+lpstat -p XMLPDF >/dev/null 2>&1 || lpadmin -p XMLPDF -E -v cups-pdf:/ -P /usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd
 out=tests/bin/Release/net48
 # The runner is started from the test output, so code that looks beside the executable finds its files there.
 cp -r "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/." "$out/"

@@ -85,22 +85,22 @@ namespace Valrania.XMLPrinter
 			return true;
 		else if (mode == "stats")
 		    {
-		    System.Diagnostics.Process.Start("http://localhost:57823/stats");
+		    Util.OpenUrl("http://localhost:57823/stats");
 		    return true;
 		    }
 		else if (mode == "setup")
 		    {
-		    System.Diagnostics.Process.Start("http://localhost:57823/settings");
+		    Util.OpenUrl("http://localhost:57823/settings");
 		    return true;
 		    }
 		else if (mode == "scanner")
 		    {
-		    System.Diagnostics.Process.Start("http://localhost:57823/xmlscanner");
+		    Util.OpenUrl("http://localhost:57823/xmlscanner");
 		    return true;
 		    }
 		else if (mode == "logs")
 		    {
-		    System.Diagnostics.Process.Start("http://localhost:57823/logs");
+		    Util.OpenUrl("http://localhost:57823/logs");
 		    return true;
 		    }
 		else if (mode == "die")

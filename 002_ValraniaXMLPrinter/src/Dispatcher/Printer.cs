@@ -70,6 +70,9 @@ namespace Valrania.XMLPrinter.Dispatcher
 			Dictionary<RectangleF, string> triggers = new Dictionary<RectangleF, string>();
 
 			gr.PageScale=1;
+			// Mono's CUPS page ignores PageUnit and PageScale and draws in points: 1/300 inch is scaled to points there.
+			if (System.Type.GetType("Mono.Runtime")!=null)
+				gr.ScaleTransform(72f/300f, 72f/300f);
 			// Landscape pages swap width and height.
 			int width=(page.Orientation=="portrait") ? page.Width : page.Height;
 			int height=(page.Orientation=="portrait") ? page.Height : page.Width;

@@ -89,6 +89,18 @@ namespace Valrania.XMLPrinter.Utils
 			DB.Singleton.RecordPrint(pages);
 		}
 
+		/// <summary>
+		/// Asks the browser for a page. Mono 6.8 gives up on a URL before it tries xdg-open, so off
+		/// Windows xdg-open is started directly.
+		/// </summary>
+		internal static void OpenUrl(string url)
+		{
+			if (Environment.OSVersion.Platform == PlatformID.Unix)
+				System.Diagnostics.Process.Start("xdg-open", url);
+			else
+				System.Diagnostics.Process.Start(url);
+		}
+
 		internal static void RemoveBOM(string file)
 		{
 			byte[] data = File.ReadAllBytes(file);
