@@ -17,6 +17,7 @@ using Valrania.XMLPrinter.Lib.Custom;
 using Valrania.XMLPrinter.Lib.Dom;
 using Valrania.XMLPrinter.Dom;
 using Valrania.XMLPrinter.Properties;
+using Valrania.XMLPrinter.Utils;
 
 #endregion
 
@@ -590,10 +591,13 @@ namespace Valrania.XMLPrinter.Composer
             }
             else if (df.Result == Valrania.XMLPrinter.Composer.DefinitionFormResult.DeleteDefinition)
             {
-                // The open document is closed only when the removed type is the one in use, so its
-                // sample is saved before it is lost.
+                // The open document is closed only when the removed type is the one in use; its samples
+                // went with the type, so the sample is not saved back (a later type would inherit it).
                 if (definition != null && df.RemovedDefinitionName == definition.Name)
+                {
+                    definition = null;
                     CloseDocument();
+                }
             }
             else if (df.Result == Valrania.XMLPrinter.Composer.DefinitionFormResult.TestDefinition)
             {
@@ -621,7 +625,7 @@ namespace Valrania.XMLPrinter.Composer
 
         private void menuItemFileSettings_Click(object sender, EventArgs e)
         {
-            Process.Start("http://127.0.0.1:57823/settings");
+            Util.OpenUrl("http://127.0.0.1:57823/settings");
         }
 
         private void menuItemFileExit_Click(object sender, EventArgs e)
@@ -1028,6 +1032,13 @@ namespace Valrania.XMLPrinter.Composer
             }
 
             fieldContextMenuStrip.Show(Control.MousePosition);
+        }
+
+        private void treeView1_BeforeSelect(object sender, TreeViewCancelEventArgs e)
+        {
+            // Mono's tree view moves the selection on Ctrl+Up/Down before KeyDown below moves the
+            // selected field; as on Windows, the selection stays.
+            e.Cancel = e.Action == TreeViewAction.ByKeyboard && Control.ModifierKeys == Keys.Control;
         }
 
         private void treeView1_KeyDown(object sender, KeyEventArgs e)
@@ -1705,6 +1716,7 @@ namespace Valrania.XMLPrinter.Composer
             this.treeView1.TabIndex = 3;
             this.treeView1.DoubleClick += new EventHandler(this.menuItemDefinitionProperties_Click);
             this.treeView1.KeyDown += new KeyEventHandler(this.treeView1_KeyDown);
+            this.treeView1.BeforeSelect += new TreeViewCancelEventHandler(this.treeView1_BeforeSelect);
             this.treeView1.MouseClick += new MouseEventHandler(this.treeView1_MouseClick);
             // 
             // labelDescription
