@@ -109,9 +109,9 @@ namespace Valrania.XMLPrinter.Lib.Custom
 			// The fragment is removed before the URL is used.
 			if (url.IndexOf('#')!=-1)
 				url = url.Substring(0,url.IndexOf('#'));
-			// fileName must include a backslash directory and an extension. C:\out\inv.pdf uploads
+			// fileName must include a directory ('\' or '/') and an extension. C:\out\inv.pdf uploads
 			// every file matching C:\out\inv*.*, such as inv.xml or invoice.txt.
-			int i = fileName.LastIndexOf('\\');
+			int i = fileName.LastIndexOfAny(new char[] { '\\', '/' });
 			string path = fileName.Substring(0, i+1);
 			DirectoryInfo dir = new DirectoryInfo(path);
 			FileInfo[] files = dir.GetFiles(fileName.Substring(i+1, fileName.LastIndexOf('.')-i-1) + "*.*");

@@ -52,7 +52,7 @@ namespace Valrania.XMLPrinter.Lib.Utils
 				FileStream fileReader = new FileStream(filename, FileMode.Open, FileAccess.Read);	
 				Append("--" + m_boundary + "\r\n");
 				Append("Content-Disposition: form-data; name=\"" + filenameInHeader + "\"; filename=\"" 
-					+ filename.Substring(filename.LastIndexOf('\\')+1) + "\"\r\n");
+					+ filename.Substring(filename.LastIndexOfAny(new char[] { '\\', '/' })+1) + "\"\r\n");
 				Append("Content-Type: " + GetContentType(filename.Substring(filename.LastIndexOf('.'))) + "\r\n");
 				Append("Content-Transfer-Encoding: binary\r\n\r\n");
 				byte[] bytes = new byte[4096];

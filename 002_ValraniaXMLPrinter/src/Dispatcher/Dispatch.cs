@@ -131,7 +131,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 		private int OnStartDoc(HttpReqResp reqResp)
 		{
-			reqResp.Write(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\XML Printer\\" + Guid.NewGuid().ToString() + ".xps");
+			reqResp.Write(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "XML Printer", Guid.NewGuid().ToString() + ".xps"));
 			
 			return 200;
 		}
@@ -269,7 +269,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 		private int OnSetup(HttpReqResp reqResp)
 		{
 			DB.Singleton.Log(DB.LOG_INFO, "dispatch", "Configure");
-			Process.Start("http://127.0.0.1:57823/settings");
+			Process.Start("xdg-open", "http://127.0.0.1:57823/settings");
 
 			return 200;
 		}
@@ -291,7 +291,8 @@ namespace Valrania.XMLPrinter.Dispatcher
 			{
 				try 
 				{
-					Process.GetProcessById(importProcessId);
+					if (Process.GetProcessById(importProcessId).HasExited) // Mono finds its ended children
+						throw new ArgumentException();
 					reqResp.Write("<script type=\"text/javascript\"> setTimeout(\"new Ajax.Updater('content', 'import?status=importing', {evalScripts:true})\", 1000); </script>");
 					OnSettings(reqResp);
 				} 
@@ -427,7 +428,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 				langOptions += "</select>";
 
 				string strImporting = "true";
-				try { Process.GetProcessById(importProcessId); }
+				try { if (Process.GetProcessById(importProcessId).HasExited) strImporting = "false"; }
 				catch {	strImporting = "false"; }
 
 				string parseOptions = String.Empty;
@@ -853,7 +854,8 @@ namespace Valrania.XMLPrinter.Dispatcher
 		{
 			if (! output.StartsWith(@"\\"))
 			{
-				for (int pos = output.IndexOf('\\', output.IndexOf('\\') + 1); pos != -1; pos = output.IndexOf('\\', pos + 1))
+				char[] separators = { '\\', '/' };
+				for (int pos = output.IndexOfAny(separators, output.IndexOfAny(separators) + 1); pos != -1; pos = output.IndexOfAny(separators, pos + 1))
 				{
 					if (! Directory.Exists(output.Substring(0, pos)))
 						Directory.CreateDirectory(output.Substring(0, pos));
