@@ -61,12 +61,12 @@ namespace Tests
 			return Get(path, out status);
 		}
 
-		/// <summary>Starts `xmlprn /dispatch` unless one answers already.</summary>
-		public static void EnsureDispatcher()
+		/// <summary>Starts `xmlprn /dispatch` unless one answers already; returns the one it started.</summary>
+		public static Process EnsureDispatcher()
 		{
 			for (int i = 0; i < 300; i++)
 			{
-				try { Get("logs"); return; }
+				try { Get("logs"); return dispatcher; }
 				catch (WebException) { }
 				if (i == 0 && (dispatcher == null || dispatcher.HasExited)) dispatcher = Start("/dispatch");
 				Thread.Sleep(100);
