@@ -12,6 +12,8 @@ out=tests/bin/Release/net48
 # The runner is started from the test output, so code that looks beside the executable finds its files there.
 cp -r "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/." "$out/"
 export MONO_IOMAP=all
+# Mono's file dialogs remember their last folder here and fail to open when it is gone.
+rm -f "$HOME/.mono/mwf_config"
 cd "$out"
 xvfb-run -a -s "-screen 0 1280x1024x24" mono xunit.console.exe Tests.dll -noshadow -parallel none 2>&1 | tee /tmp/xmlprn-tests.log
 line=$(grep -E "^=== TEST EXECUTION SUMMARY|Total: [0-9]+" /tmp/xmlprn-tests.log | tail -1)

@@ -61,8 +61,9 @@ namespace Valrania.XMLPrinter.Dispatcher
 		private void PrintXmlPage(object sender, PrintPageEventArgs e)
 			{
 			Graphics gr = e.Graphics;
-			// Document units are 1/300 inch, so positions are scaled by 300/DPI.
-			gr.PageUnit=GraphicsUnit.Document;
+			// Positions are in 1/300 inch, scaled by 300/DPI: points scaled to 1/300 inch, fonts in points
+			// (Mono's libgdiplus places printed text in points whatever the page unit), as DocumentCtrl prints.
+			gr.PageUnit=GraphicsUnit.Point;
 
 			Document doc = Plugin.Current.OpenDocument(fileName);
 			Document.Page page=doc[0];
@@ -70,9 +71,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			Dictionary<RectangleF, string> triggers = new Dictionary<RectangleF, string>();
 
 			gr.PageScale=1;
-			// Mono's CUPS page ignores PageUnit and PageScale and draws in points: 1/300 inch is scaled to points there.
-			if (System.Type.GetType("Mono.Runtime")!=null)
-				gr.ScaleTransform(72f/300f, 72f/300f);
+			gr.Transform=new System.Drawing.Drawing2D.Matrix(72f/300f, 0, 0, 72f/300f, 0, 0);
 			// Landscape pages swap width and height.
 			int width=(page.Orientation=="portrait") ? page.Width : page.Height;
 			int height=(page.Orientation=="portrait") ? page.Height : page.Width;
@@ -92,7 +91,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 					RectangleF destRectf=new RectangleF(textElement.Left * (300f / doc.DPI), textElement.Top * (300f / doc.DPI), textElement.Width * (300f / doc.DPI), textElement.Height * (300f / doc.DPI));
 					// Points to pixels at document DPI, then to 1/300 inch: 12 pt at 96 DPI is 16
 					// px, or 50 units.
-					DrawText(gr, textElement, new Font(textElement.Family, (float)(textElement.FontSize * doc.DPI / 72.0) * (300f / doc.DPI), textElement.Style, System.Drawing.GraphicsUnit.Pixel), new SolidBrush(Color.FromArgb(a, r, g, b)), destRectf);
+					DrawText(gr, textElement, new Font(textElement.Family, (float)(textElement.FontSize * doc.DPI / 72.0) * (300f / doc.DPI), textElement.Style, System.Drawing.GraphicsUnit.Point), new SolidBrush(Color.FromArgb(a, r, g, b)), destRectf);
 					}
 				else if (elem is Document.ImageElement)
 					{
