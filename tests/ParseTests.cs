@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Data;
 using System.IO;
+using System.Threading;
 using System.Xml;
 using Valrania.XMLPrinter;
 using Valrania.XMLPrinter.Dom;
@@ -97,6 +98,71 @@ namespace Tests
 			DefinitionManager.Singleton.ImportDefinition(Util.LoadJsonDataFile(file));
 			DefinitionManager.Reload();
 			Assert.Equal(exported, Canon(DefinitionManager.Singleton.ExportDefinition(DefinitionManager.Singleton["Invoice"])));
+		}
+
+		[Fact]
+		public void FailedImportOverADefinitionKeepsTheOldOne()
+		{
+			string before = Canon(DefinitionManager.Singleton.ExportDefinition(Import()));
+			Hashtable data = (Hashtable)JSON.JsonDecode(File.ReadAllText(Path.Combine(Data, "invoice.json")));
+			((ArrayList)data["documents"])[1] = "<printjob";
+			Assert.ThrowsAny<XmlException>(() => DefinitionManager.Singleton.ImportDefinition(data));
+			Assert.Equal(before, Canon(DefinitionManager.Singleton.ExportDefinition(DefinitionManager.Singleton["Invoice"])));
+			DefinitionManager.Reload();
+			Assert.Equal(before, Canon(DefinitionManager.Singleton.ExportDefinition(DefinitionManager.Singleton["Invoice"])));
+		}
+
+		[Fact]
+		public void LearnEndsWhenAReferenceIsNeverTaggedAndMapScoresZeroWhenNothingFits()
+		{
+			Definition def = Import();
+			// date placed relative to note, which no sample binds.
+			new FieldExt(def.GetField("date")).RelativeTo = "note";
+			DefinitionMapper mapper = new DefinitionMapper(def);
+			Thread learn = new Thread(mapper.Learn) { IsBackground = true };
+			learn.Start();
+			Assert.True(learn.Join(10000));
+			Assert.Equal("", new FieldExt(def.GetField("date")).Alignment);
+			Assert.NotEqual("", new FieldExt(def.GetField("number")).Alignment);
+
+			Document other = new Document();
+			other.Load(Path.Combine(Data, "other.xml"));
+			Assert.Equal(0.0, mapper.MapDocument(other));
+		}
+
+		// number and date on each of two pages; the decoy has the date's size and column but lies lower.
+		static Document Pages(bool tagged, bool decoy)
+		{
+			string page = "<page number='{0}' width-px='2480' height-px='3508'>"
+				+ (decoy ? "<text left='400' top='{3}' width='250' height='40' font-face='DejaVu Sans'>decoy</text>" : "")
+				+ "<text left='400' top='{1}' width='120' height='40' font-face='DejaVu Sans'{4}>100{0}</text>"
+				+ "<text left='400' top='{2}' width='250' height='40' font-face='DejaVu Sans'{5}>date {0}</text></page>";
+			XmlDocument xml = new XmlDocument();
+			xml.LoadXml("<printjob dpi='300'>" + string.Format(page, 1, 100, 160, 700, tagged ? " id='number'" : "", tagged ? " id='date'" : "")
+				+ string.Format(page, 2, 1100, 1160, 1700, tagged ? " id='number'" : "", tagged ? " id='date'" : "") + "</printjob>");
+			Document doc = new Document();
+			doc.LoadFromXml(xml, string.Empty);
+			return doc;
+		}
+
+		[Fact]
+		public void LearnMeasuresFromTheReferenceOnTheSamePageAsMappingDoes()
+		{
+			Definition def = new Definition("Pages");
+			foreach (string name in new[] { "number", "date" })
+			{
+				Definition.Field field = new Definition.Field(def, def.RootField, name, Definition.FieldType.Element);
+				field.Order = def.RootField.ChildFields.Count;
+				def.RootField.ChildFields.Add(field);
+			}
+			new FieldExt(def.GetField("date")).RelativeTo = "number";
+			DefinitionMapper mapper = new DefinitionMapper(def);
+			mapper.Documents.Add(1, Pages(true, false));
+			mapper.Documents.Add(2, Pages(true, false));
+			mapper.Learn();
+			Document doc = Pages(false, true);
+			mapper.MapDocument(doc);
+			Assert.Equal(new[] { "date 1", "date 2" }, doc.GetElements(-1, "date", null).ConvertAll(t => t.Content));
 		}
 
 		[Theory]

@@ -234,18 +234,20 @@ namespace Valrania.XMLPrinter.Dom
       /// <param name="data">The definition data with its fields and documents</param>
       internal void ImportDefinition(Hashtable data)
       {
-         // remove the definition if it already exists
-         this.RemoveDefinition((string)data["name"]);
-
-         // create the new definition and save it to get an id
-         Definition def = this.AddDefinition((string)data["name"]);
-         // The first save gives the definition an ID before the documents and the mapper use it.
-         this.SaveDefinition(def);
-
-         // create all fields
+         // The removal, both saves and the documents are one transaction; on a failure the old
+         // definition is back in the database and in the cache.
+         Definition old = this[(string)data["name"]];
          DB.Singleton.BeginTransaction();
          try
          {
+            // remove the definition if it already exists
+            this.RemoveDefinition((string)data["name"]);
+
+            // create the new definition and save it to get an id
+            Definition def = this.AddDefinition((string)data["name"]);
+            // The first save gives the definition an ID before the documents and the mapper use it.
+            this.SaveDefinition(def);
+
             // create definition mapper
             DefinitionMapper mapper = new DefinitionMapper(def);
 
@@ -288,17 +290,18 @@ namespace Valrania.XMLPrinter.Dom
                if (cfield != null) parent.ChildFields.Add(cfield);
             }
             mapper.Learn();
+            // The second save stores the imported fields and any changes made by Learn.
+            this.SaveDefinition(def);
 
             DB.Singleton.EndTransaction(true);
          }
          catch
          {
             DB.Singleton.EndTransaction(false);
+            this.definitions.Remove((string)data["name"]);
+            if (old != null) this.definitions.Add(old.Name, old);
             throw;
          }
-         // The second save stores the imported fields and any changes made by Learn. It runs
-         // outside the transaction above.
-         this.SaveDefinition(def);
       }
 
       /// <summary>

@@ -135,7 +135,7 @@ namespace Valrania.XMLPrinter.Dom
 				percent += Convert.ToDouble(element.GetAttribute("score"), NumberFormatInfo.InvariantInfo);
 				element.RemoveAttribute("score");
 			}
-			return percent / nodeList.Count;
+			return nodeList.Count > 0 ? percent / nodeList.Count : 0.0d;
 		}
 		private static bool MapElements(Document document, Definition.Field field)
 		{
@@ -357,12 +357,15 @@ namespace Valrania.XMLPrinter.Dom
 				}
 			}
 
-			// Fields whose reference field has no alignment yet are skipped and the scan repeats.
-			// A field with no tagged elements in any sample keeps an empty alignment.
+			// Fields whose reference field has no alignment yet are skipped and the scan repeats
+			// while the last scan set an alignment. A field with no tagged elements in any sample
+			// keeps an empty alignment, and so do the fields placed relative to it.
 			bool notFinished = true;//used for situation when alignment is relative and relative field is not learned
-			while(notFinished)
+			bool aligned = true;//whether the last scan set an alignment
+			while(notFinished && aligned)
 			{
 				notFinished = false;
+				aligned = false;
 				field = this.definition.RootField;
 				while((field = field.GetNextField()) != null)
 				{
@@ -391,18 +394,17 @@ namespace Valrania.XMLPrinter.Dom
 							int maxRight = int.MinValue;
 							foreach(Document document in this.documents.Values)
 							{
-								Document.TextElement refElement = null;
-								if(refField != null)
-								{
-									// The last element of the reference field in the whole
-									// document is the anchor, matching how mapping picks the last
-									// one on a page.
-									List<Document.TextElement> referenceElements = document.GetElements(-1, refField.LocalName, null);
-									if(referenceElements.Count > 0)
-										refElement = referenceElements[referenceElements.Count-1];
-								}
 								foreach(Document.TextElement textElement in document.GetElements(-1, field.LocalName, null))
 								{
+									Document.TextElement refElement = null;
+									if(refField != null)
+									{
+										// The last element of the reference field on the element's page
+										// is the anchor, as mapping picks it.
+										List<Document.TextElement> referenceElements = document.GetElements(int.Parse(((XmlElement)textElement.XmlElement.ParentNode).GetAttribute("number")), refField.LocalName, null);
+										if(referenceElements.Count > 0)
+											refElement = referenceElements[referenceElements.Count-1];
+									}
 									int left = textElement.Left;
 									int right = textElement.Left + textElement.Width;
 									if(refElement != null)
@@ -434,6 +436,7 @@ namespace Valrania.XMLPrinter.Dom
 							}
 							if(minLeft != int.MaxValue)//element found
 							{
+								aligned = true;
 								// The edge whose position varies least across samples becomes the
 								// alignment, with ties going to right, then left. Example: lefts
 								// 100-104 (spread 4) and rights 150-180 (spread 30) give "left".
@@ -589,9 +592,10 @@ namespace Valrania.XMLPrinter.Dom
 			Document.TextElement refElement = null;
 			if(refField != null)
 			{
-				// Within a sequence whose reference shares the parent, the reference is looked up
-				// in the same group as the element.
-				List<Document.TextElement> refElements = document.GetElements(-1, refField.LocalName, !field.Parent.Single && field.Parent == refField.Parent ? element.Group : null);
+				// The reference is the last one on the element's page, as mapping takes it. Within a
+				// sequence whose reference shares the parent, it is looked up in the same group as
+				// the element.
+				List<Document.TextElement> refElements = document.GetElements(int.Parse(((XmlElement)element.XmlElement.ParentNode).GetAttribute("number")), refField.LocalName, !field.Parent.Single && field.Parent == refField.Parent ? element.Group : null);
 				if(refElements.Count > 0)
 					refElement = refElements[refElements.Count-1];
 			}
