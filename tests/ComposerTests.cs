@@ -103,5 +103,41 @@ namespace Tests
 			Assert.Equal("left", ((Hashtable)def.GetField("total").Tag)["align"]);
 			Assert.Equal("11.00", new DefinitionMapper(def).GetDocument(0).GetElements(-1, "total", null)[0].Content);
 		}
+
+		[Fact]
+		public void FieldFormLeavesTheFieldAsItWasWhenItsFormulaDoesNotParse()
+		{
+			Definition def = new Definition("FieldForm");
+			Definition.Field field = DefinitionManager.Singleton.AddField(def.RootField, "total", Definition.FieldType.Element);
+			field.DefaultValue = "0";
+			FieldForm form = new FieldForm(false) { CurrentDefinition = def, Field = field };
+			((TextBox)Get(form, "textBoxDefValue")).Text = "1";
+			((TextBox)Get(form, "textBoxFunction")).Text = "NUM({_self})+";
+			WithDialog(form, "buttonOk_Click", box => box.Close());
+			form.Dispose();
+			Assert.Equal("0", field.DefaultValue);
+			Assert.Null(field.Formula);
+		}
+
+		[Fact]
+		public void TrainFormShowsTheEndOfTraining()
+		{
+			if (Plugin.Current == null)
+				Plugin.Current = new Plugin(Dict.Singleton, DB.Singleton);
+			MainForm main = new MainForm();
+			main.Show();
+			TrainForm train = new TrainForm(new Definition("Train"));
+			train.Show();
+			Button button = (Button)Get(train, "buttonCancel");
+			for (int i = 0; i < 100 && button.Text != "Close"; i++)
+			{
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(20);
+			}
+			Assert.Equal("Close", button.Text);
+			Assert.Equal(100, ((ProgressBar)Get(train, "progressBarOverall")).Value);
+			train.Close();
+			main.Close();
+		}
 	}
 }

@@ -190,6 +190,14 @@ namespace Valrania.XMLPrinter.Composer
 				else {
 					if(field == null)
 						throw new Exception("Field isn't definied.");
+					// The formula is parsed before the field is updated, so an invalid formula
+					// leaves the field unchanged.
+					try {
+						new Lib.Utils.Formula(textBoxFunction.Text);
+					}
+					catch(Exception) {
+						throw new Exception("Entered function is not valid, please correct the function and try again.");
+					}
 					field.DefaultValue = textBoxDefValue.Text;
 					field.Optional = checkBoxOptional.Checked;
 					field.Temporary = checkBoxTemporary.Checked;
@@ -198,16 +206,6 @@ namespace Valrania.XMLPrinter.Composer
 					field.Formula = textBoxFunction.Text;
 					Utils.FieldExt fe = new Utils.FieldExt(field);
 					fe.RelativeTo = radioPosAbsolute.Checked ? String.Empty : (string)comboRelativeTo.SelectedItem;
-
-					// In edit mode the formula is parsed only after the field has been updated, so
-					// an invalid formula still leaves its new values on the field even though the
-					// dialog stays open.
-					try {
-						new Lib.Utils.Formula(textBoxFunction.Text);
-					}
-					catch(Exception) {
-						throw new Exception("Entered function is not valid, please correct the function and try again.");
-					}
 				}
 
 				// Closing is reached only when no check above threw; any failure shows its message

@@ -280,10 +280,9 @@ namespace Valrania.XMLPrinter.Composer
             this.toolStripButtonPrint.Enabled = document != null;
             this.toolStripTextBoxPages.Text = (view.CurrentPage + 1).ToString();
             this.toolStripLabelPages.Text = "/ " + view.PageCount.ToString();
-            // More than one page only enables both buttons; view_PageChanged later sets each one
-            // from the current page.
-            this.toolStripButtonPageDown.Enabled = view.PageCount > 1;
-            this.toolStripButtonPageUp.Enabled = view.PageCount > 1;
+            // Each button is set from the current page, as view_PageChanged does later.
+            this.toolStripButtonPageDown.Enabled = view.CurrentPage < (view.PageCount - 1);
+            this.toolStripButtonPageUp.Enabled = view.CurrentPage > 0;
             this.toolStripButtonZoomIn.Enabled = document != null;
             this.toolStripButtonZoomOut.Enabled = document != null;
         }
@@ -727,9 +726,8 @@ namespace Valrania.XMLPrinter.Composer
         {
             Regex regEx = new Regex("^[0-9]+");
 
-            // The scan goes downward in size to find the largest preset below the current zoom,
-            // skipping the last item.
-            for (int i = 0; i < toolStripComboBoxZoom.Items.Count - 1; i++)
+            // The scan goes downward in size to find the largest preset below the current zoom.
+            for (int i = 0; i < toolStripComboBoxZoom.Items.Count; i++)
             {
                 Match match = regEx.Match((string)toolStripComboBoxZoom.Items[i]);
 

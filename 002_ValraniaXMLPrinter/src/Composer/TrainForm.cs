@@ -38,7 +38,7 @@ namespace Valrania.XMLPrinter.Composer
          this.InitializeComponent();
          this.labelIntroText.Text = String.Format(this.labelIntroText.Text, definition.Name);
          this.startTick = Environment.TickCount;
-         this.animationImages = new ImageList();
+         this.animationImages = new ImageList(this.components);
          this.animationImages.ColorDepth = ColorDepth.Depth32Bit;
          this.animationImages.ImageSize = new Size(29, 41);
          this.animationImages.Images.AddStrip(Properties.Resources.thinking);
@@ -86,8 +86,8 @@ namespace Valrania.XMLPrinter.Composer
                this.progressBarField.Value = (field != this.lastField ? (int)(minorProgress * 100) : Math.Max(this.progressBarField.Value, (int)(minorProgress * 100)));
                this.labelTrainingField.Text = "Teaching pattern for field \"" + field.LocalName + "\":";
                // Remaining time is elapsed / majorProgress. For example, 30 s at 0.25 gives 120 s.
-               // A majorProgress of 0 divides by zero.
-               this.labelEstimate.Text = "Elapsed: " + FormatSeconds((Environment.TickCount - this.startTick) / 1000) + "\r\nEstimate: " + FormatSeconds((int)((Environment.TickCount - this.startTick) / 1000 / majorProgress));
+               // A majorProgress of 0 gives no estimate yet.
+               this.labelEstimate.Text = "Elapsed: " + FormatSeconds((Environment.TickCount - this.startTick) / 1000) + "\r\nEstimate: " + (majorProgress > 0 ? FormatSeconds((int)((Environment.TickCount - this.startTick) / 1000 / majorProgress)) : String.Empty);
 
                this.lastField = field;
                this.mainForm.Text = this.progressBarOverall.Value.ToString() + "% Teaching " + this.definition.Name + "...";
@@ -136,8 +136,9 @@ namespace Valrania.XMLPrinter.Composer
       private void TrainForm_Shown(object sender, EventArgs e)
       {
          // Learn runs once the form is visible, so the dialog appears before any progress is
-         // reported.
+         // reported. The mapper reports no progress of its own, so its end is reported here.
          this.mapper.Learn();
+         this.OnTrainingProgress(null, 1, 1);
       }
 
       protected override void Dispose(bool disposing)
