@@ -262,6 +262,70 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ImportFileAndExportFileTellWhyTheyFailed()
+		{
+			string dat = Path.Combine(TempDir(), "typeless.dat");
+			Util.SaveJsonDataFile(dat, new System.Collections.Hashtable { { "outputdir", "/tmp/typeless" } });
+			using (Process p = Xmlprn.Start("/importfile"))
+			{
+				FileDialog("Open", dat);
+				Assert.Contains("Unexpected format (missing type attribute)", ReadMessage());
+				Assert.Equal(0, Ended(p));
+			}
+			// No file can be made in /proc, even by root.
+			using (Process p = Xmlprn.Start("/exportfile"))
+			{
+				FileDialog("Save As", "/proc/settings.dat");
+				Assert.Contains("/proc/settings.dat", ReadMessage());
+				Assert.Equal(0, Ended(p));
+			}
+		}
+
+		static int BigEndian(byte[] b, int at, int size)
+		{
+			int v = 0;
+			for (int i = 0; i < size; i++) v = v << 8 | b[at + i];
+			return v;
+		}
+
+		static Dictionary<int, char> CharacterMap(byte[] font)
+		{
+			ObfuscatedFont of = new ObfuscatedFont(new MemoryStream(font), null);
+			Assert.True(of.Process());
+			return of.CharacterMap;
+		}
+
+		[Fact]
+		public void ConvertMapsTheGlyphsOfATrueTypeFontToItsCharacters()
+		{
+			byte[] font = File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf");
+			// 'A' lies in a format 4 segment mapped by idDelta, U+FB01 (fi) in one mapped through idRangeOffset.
+			Dictionary<int, char> map = CharacterMap(font);
+			Assert.Equal('A', map[36]);
+			Assert.Equal('\uFB01', map[5042]);
+			// The same font with its Windows Unicode subtable (3, 1) moved to the end of the file.
+			int cmap = 12;
+			while (Encoding.ASCII.GetString(font, cmap, 4) != "cmap") cmap += 16;
+			cmap = BigEndian(font, cmap + 8, 4);
+			int record = cmap + 4;
+			while (BigEndian(font, record, 4) != 0x30001) record += 8;
+			int sub = cmap + BigEndian(font, record + 4, 4);
+			byte[] moved = font.Concat(font.Skip(sub).Take(BigEndian(font, sub + 2, 2))).ToArray();
+			BitConverter.GetBytes(font.Length - cmap).Reverse().ToArray().CopyTo(moved, record + 4);
+			Assert.Equal('\uFB01', CharacterMap(moved)[5042]);
+		}
+
+		[Fact]
+		public void ConvertStartsEachSubpathAtItsMovePoint()
+		{
+			System.Xml.XmlDocument xml = new System.Xml.XmlDocument();
+			xml.LoadXml("<page/>");
+			new XmlElementWrapper(xml.DocumentElement).PrependPathChilds("path", "M 0,0 L 96,0 L 96,96 M 192,192 L 288,192", 96, Rectangle.Empty, null);
+			Assert.Equal("<page><path><line style=\"beginning\"><point x=\"0\" y=\"0\" /><point x=\"96\" y=\"0\" /><point x=\"96\" y=\"96\" /></line>"
+				+ "<line style=\"beginning\"><point x=\"192\" y=\"192\" /><point x=\"288\" y=\"192\" /></line></path></page>", xml.DocumentElement.OuterXml);
+		}
+
+		[Fact]
 		public void ConfigureStoresOptionsStepsAndOnlyInstalledLanguages()
 		{
 			Assert.Equal(0, Mode("/configure", "outputdir=/tmp/configured", "outputflags=101", "proxyserver=127.0.0.1:3128",

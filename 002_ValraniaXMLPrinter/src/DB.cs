@@ -201,7 +201,7 @@ namespace Valrania.XMLPrinter {
                 }
                 // The vertical grid spacing is a percentage per point: with 31 points, 100/30 ≈
                 // 3.33.
-                res += "&chco=FF0000,0000FF&chg=" + (100.0 / (docs.Count - 1)) + ",0";
+                res += "&chco=FF0000,0000FF&chg=" + (100.0 / (docs.Count - 1)).ToString(System.Globalization.NumberFormatInfo.InvariantInfo) + ",0";
                 return res;
             }
 

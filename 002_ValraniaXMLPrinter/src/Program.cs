@@ -268,7 +268,7 @@ namespace Valrania.XMLPrinter
 			{
 			// The extension picks the path: .xps goes to the spooler directly, everything else is
 			// rendered as XML pages.
-			if (args[1].EndsWith("xps"))
+			if (args[1].ToLower().EndsWith("xps"))
 				Printer.PrintXps(args[2], args[1]);
 			else
 				new Printer().PrintXml(args[2], args[1]);
@@ -472,7 +472,10 @@ namespace Valrania.XMLPrinter
 					else if ((string)data["type"]=="settings")
 						Settings.ImportSettings(data);
 					}
-				catch {}
+				catch (Exception e)
+					{
+					MessageBox.Show(e.Message, "XML Printer");
+					}
 				}
 			return true;
 			}
@@ -484,7 +487,7 @@ namespace Valrania.XMLPrinter
 			if(saveFileDialog.ShowDialog()==DialogResult.OK)
 				{
 				try { Settings.ExportSettings(saveFileDialog.FileName); }
-				catch {}
+				catch (Exception e) { MessageBox.Show(e.Message, "XML Printer"); }
 				}
 			return true;
 			}

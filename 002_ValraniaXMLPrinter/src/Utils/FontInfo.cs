@@ -115,6 +115,9 @@ namespace Valrania.XMLPrinter.Utils
 		public void SetFamilyFromFile(string filename)
 		{
 		if (fontCollection==null) fontCollection=new PrivateFontCollection();
+		// The family replaced below is disposed unless it is a shared installed one.
+		if (!installedFont && fontFamily!=null) fontFamily.Dispose();
+		installedFont=false;
 		try
 			{
 			fontCollection.AddFontFile(filename);

@@ -169,10 +169,9 @@ namespace Valrania.XMLPrinter.Utils
                   ushort[] idDelta = this.ReadArray<ushort>(segCount);
                   ushort[] idRangeOffset = this.ReadArray<ushort>(segCount);
                   // Bytes left for the glyph ID array: length minus 16 header bytes minus four
-                  // arrays of segCount ushorts (8 * segCount bytes). Dividing by two gives a count
-                  // of ushorts, but this expression is used as-is. A negative result becomes an
-                  // empty array.
-                  int arrayLength = length - 4 * segCount - 16;
+                  // arrays of segCount ushorts (8 * segCount bytes), halved to a count of ushorts.
+                  // A negative result becomes an empty array.
+                  int arrayLength = (length - 8 * segCount - 16) / 2;
                   ushort[] array = this.ReadArray<ushort>(Math.Max(arrayLength, 0));
 
                   for (int j = 0; j < segCount; j++)
@@ -188,11 +187,13 @@ namespace Valrania.XMLPrinter.Utils
                         }
                         else
                         {
-                           // The index counts from the start of the trailing array, and
-                           // out-of-range indices are skipped.
-                           int index = idRangeOffset[j] + k - startCount[j];
+                           // idRangeOffset is a byte offset from its own entry, which lies
+                           // segCount - j ushorts before the trailing array; out-of-range indices
+                           // are skipped. A glyph other than 0 is moved by idDelta.
+                           int index = idRangeOffset[j] / 2 + k - startCount[j] - (segCount - j);
                            if (index < 0 || index >= array.Length) continue;
                            code = array[index];
+                           if (code != 0) code = (code + idDelta[j]) % 65536;
                         }
 
                         // The first character found for a glyph is kept when several characters
@@ -371,16 +372,22 @@ namespace Valrania.XMLPrinter.Utils
          reader.BaseStream.Seek(0, SeekOrigin.Begin);
          this.guidIndex = this.guid != null ? 0 : -1;
          FileStream fs = System.IO.File.Create(file);
-         do
+         try
          {
-            fs.WriteByte(this.ReadByte());
-         } while (this.guidIndex >= 0);
-         int len = (int)(reader.BaseStream.Length - reader.BaseStream.Position);
-         byte[] b = reader.ReadBytes(len);
-         fs.Write(b, 0, b.Length);
-         fs.Flush();
-         fs.Close();
-         fs.Dispose();
+            do
+            {
+               fs.WriteByte(this.ReadByte());
+            } while (this.guidIndex >= 0);
+            int len = (int)(reader.BaseStream.Length - reader.BaseStream.Position);
+            byte[] b = reader.ReadBytes(len);
+            fs.Write(b, 0, b.Length);
+            fs.Flush();
+         }
+         finally
+         {
+            fs.Close();
+            fs.Dispose();
+         }
       }
    }
 }

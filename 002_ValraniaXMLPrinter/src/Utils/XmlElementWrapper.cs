@@ -133,7 +133,7 @@ namespace Valrania.XMLPrinter.Utils {
         string instruct = parts[i];
 
         // The move point is kept aside and only attached to the first line or curve that follows,
-        // marked as the beginning.
+        // a new element marked as the beginning.
         if (instruct == "m") {
           string[] p = parts[++i].Split(',');
           firstPoint = new XmlElementWrapper(resultPath.xmlElem.OwnerDocument.CreateElement("point"));
@@ -143,6 +143,7 @@ namespace Valrania.XMLPrinter.Utils {
           firstPoint["@x"] = Conversion.XpsMetrics2XmlMetricsInt(x, dpi).ToString();
           firstPoint["@y"] = Conversion.XpsMetrics2XmlMetricsInt(y, dpi).ToString();
           first = false;
+          currentLine = null;
 
         } else if (instruct == "l" || instruct == "c") {
           string lineType = instruct == "l" ? "line" : "curve";
