@@ -9,6 +9,7 @@ using System.Runtime.Serialization;
 using System.Threading;
 using System.Xml;
 using Valrania.XMLPrinter.Dispatcher;
+using Valrania.XMLPrinter.OCR;
 using Xunit;
 
 namespace Tests
@@ -58,6 +59,48 @@ namespace Tests
 					catch (IOException) { }
 			Assert.NotNull(window);
 			window.Kill();
+		}
+
+		// GOcr writes a run per line of the page, as high and as wide as the line's ink; the page lies in a folder whose name has a dot.
+		[Fact]
+		public void GOcrWritesEachLineAsARunOfItsInk()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "xmlprn.ocr-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			string image = Path.Combine(dir, "page.png"), output = Path.Combine(dir, "page.xml");
+			int[][] ink = new int[2][];
+			using (Bitmap b = new Bitmap(700, 240))
+			{
+				using (Graphics g = Graphics.FromImage(b))
+				using (Font font = new Font("DejaVu Sans", 48, GraphicsUnit.Pixel))
+				{
+					g.Clear(Color.White);
+					g.DrawString("one line", font, Brushes.Black, 40, 20);
+					g.DrawString("another", font, Brushes.Black, 60, 130);
+				}
+				b.Save(image, ImageFormat.Png);
+				// left, top, width, height of the dark pixels of each half
+				for (int i = 0; i < 2; i++)
+				{
+					int left = int.MaxValue, top = int.MaxValue, right = -1, bottom = -1;
+					for (int y = i * 120; y < i * 120 + 120; y++)
+						for (int x = 0; x < b.Width; x++)
+							if (b.GetPixel(x, y).GetBrightness() < 0.5)
+							{
+								left = Math.Min(left, x); right = Math.Max(right, x);
+								top = Math.Min(top, y); bottom = Math.Max(bottom, y);
+							}
+					ink[i] = new[] { left, top, right - left + 1, bottom - top + 1 };
+				}
+				new GOcr().Process(image, output, 96, b.Width, b.Height);
+			}
+			XmlDocument d = new XmlDocument();
+			d.Load(output);
+			Directory.Delete(dir, true);
+			XmlElement[] runs = d.SelectNodes("printjob/page/text").Cast<XmlElement>().ToArray();
+			Assert.Equal(new[] { "one line", "another" }, runs.Select(t => t.InnerText));
+			for (int i = 0; i < 2; i++)
+				Assert.Equal(ink[i], new[] { "left", "top", "width", "height" }.Select(a => int.Parse(runs[i].GetAttribute(a))));
 		}
 
 		[Fact]

@@ -30,10 +30,10 @@ namespace Valrania.XMLPrinter.OCR
             }
 
             Image im = Image.FromFile(imageFile);
-            // Replacing every dot keeps the base name unique per input, so "scan.1.png" becomes
-            // "scan_1_png.pgm" and the XML path is "scan_1_png.xml".
-            string tempFilePgm = imageFile.Replace('.', '_') + ".pgm";
-            string tempFileXml = tempFilePgm.Replace(".pgm", ".xml");
+            // Replacing every dot of the file name keeps the base name unique per input, so
+            // "scan.1.png" becomes "scan_1_png.pgm" and the XML path is "scan_1_png.xml".
+            string tempFilePgm = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(imageFile), System.IO.Path.GetFileName(imageFile).Replace('.', '_')) + ".pgm";
+            string tempFileXml = System.IO.Path.ChangeExtension(tempFilePgm, ".xml");
 
             WriteImageData(tempFilePgm, im);
             // The image is disposed before OCR runs, so the source file is no longer locked by
@@ -52,9 +52,11 @@ namespace Valrania.XMLPrinter.OCR
                 // WaitForExit blocks the caller until OCR finishes, because the XML output must be
                 // complete before it is read.
                 gOcr.WaitForExit();
+                gOcr.Dispose();
             }
             catch
             {
+                System.IO.File.Delete(tempFilePgm);
                 return;
             }
 
@@ -75,8 +77,8 @@ namespace Valrania.XMLPrinter.OCR
             }
 
             Image im = Image.FromFile(imageFile);
-            string tempFilePgm = imageFile.Replace('.', '_') + ".pgm";
-            string tempFileXml = tempFilePgm.Replace(".pgm", ".xml");
+            string tempFilePgm = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(imageFile), System.IO.Path.GetFileName(imageFile).Replace('.', '_')) + ".pgm";
+            string tempFileXml = System.IO.Path.ChangeExtension(tempFilePgm, ".xml");
 
             WriteImageData(tempFilePgm, im);
             im.Dispose();
@@ -90,9 +92,11 @@ namespace Valrania.XMLPrinter.OCR
                 gOcr.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 gOcr.Start();
                 gOcr.WaitForExit();
+                gOcr.Dispose();
             }
             catch
             {
+                System.IO.File.Delete(tempFilePgm);
                 return null;
             }
 
@@ -159,6 +163,7 @@ namespace Valrania.XMLPrinter.OCR
                 {
                     XmlNode node = (XmlNode)iEnum.Current;
                     int dx = 0;
+                    moveNext = true;
                     foreach (XmlNode word in node.ChildNodes)
                     {
                         if (word.Name == "space")
@@ -321,6 +326,7 @@ namespace Valrania.XMLPrinter.OCR
                 {
                     XmlNode node = (XmlNode)iEnum.Current;
                     int dx = 0;
+                    moveNext = true;
                     
                     foreach (XmlNode word in node.ChildNodes)
                     {
@@ -367,13 +373,13 @@ namespace Valrania.XMLPrinter.OCR
                                     int yy = int.Parse(word.Attributes["y"].Value);
                                     int dyy = int.Parse(word.Attributes["dy"].Value);
 
-                                    // A character higher than the run's top moves the top up and
-                                    // grows the height by the same amount. dyy is rebased to the
-                                    // run's top so it can be compared with wordHeight.
+                                    // A character higher than the run's top moves the top up to
+                                    // its own and grows the height by the same amount. Below the
+                                    // top, dyy is rebased to the run's top so it can be compared
+                                    // with wordHeight.
                                     if (yy < wordTop)
                                     {
                                         wordHeight += (wordTop - yy);
-                                        dyy += (wordTop - yy);
                                         wordTop = yy;
                                         nodeText.Attributes["top"].Value = yy.ToString();
                                         nodeText.Attributes["height"].Value = wordHeight.ToString();
@@ -389,9 +395,9 @@ namespace Valrania.XMLPrinter.OCR
                                         nodeText.Attributes["height"].Value = dyy.ToString();
                                     }
                                 }
-                                // This runs for every appended element and overwrites any height
+                                // This runs for every appended element and writes the height
                                 // computed above.
-                                nodeText.Attributes["height"].Value = "47";
+                                nodeText.Attributes["height"].Value = wordHeight.ToString();
                                 dx = (dx < int.Parse(word.Attributes["dx"].Value)) ? int.Parse(word.Attributes["dx"].Value) : dx;
                             }
                         }
