@@ -85,9 +85,9 @@ namespace Valrania.XMLPrinter.OCR
 		/// <returns>da li je uspesno urdjeno OCR procesiranje</returns>
 		public bool Process(string imageFile, string fileName, int dpi, int width, int height, string language)
 		{
-			// Only a ".png" extension is changed; for any other extension tiffFile equals
-			// imageFile and the TIFF is written over the source path.
-			string tiffFile = imageFile.ToLower().Replace(".png", ".tif");
+			// The TIFF is written beside the source under its name plus ".tif", so neither the
+			// source path nor the user's image is overwritten or deleted, whatever its extension.
+			string tiffFile = imageFile + ".tif";
 			System.Drawing.Image img = System.Drawing.Image.FromFile(imageFile);
 			try
 			{
@@ -108,6 +108,7 @@ namespace Valrania.XMLPrinter.OCR
 			}
 			catch (System.Runtime.InteropServices.COMException ce)
 			{
+				File.Delete(tiffFile);
 				return false;
 			}
 
@@ -205,7 +206,7 @@ namespace Valrania.XMLPrinter.OCR
 					Thread.Sleep(1000);
 				}
 
-			})).Start();
+			})) { IsBackground = true }.Start();
 
 			return true;
 		}
@@ -217,10 +218,10 @@ namespace Valrania.XMLPrinter.OCR
 		/// <returns></returns>
 		private int GetCharWidth(string c, ModiOcrText text, int dpi)
 		{
-			System.Windows.Forms.Form frm = new Form();
-			Graphics graph = frm.CreateGraphics();
+			using System.Windows.Forms.Form frm = new Form();
+			using Graphics graph = frm.CreateGraphics();
 			graph.PageUnit = GraphicsUnit.Document;
-			System.Drawing.Font font = new Font(text.fontFamily, text.fontSize, (FontStyle)(text.fontStyle == string.Empty ? FontStyle.Regular : text.fontStyle == "bold" ? FontStyle.Bold : text.fontStyle == "italic" ? FontStyle.Italic : text.fontStyle == "bold,italic" ? FontStyle.Bold | FontStyle.Italic : FontStyle.Regular), GraphicsUnit.Point);
+			using System.Drawing.Font font = new Font(text.fontFamily, text.fontSize, (FontStyle)(text.fontStyle == string.Empty ? FontStyle.Regular : text.fontStyle == "bold" ? FontStyle.Bold : text.fontStyle == "italic" ? FontStyle.Italic : text.fontStyle == "bold,italic" ? FontStyle.Bold | FontStyle.Italic : FontStyle.Regular), GraphicsUnit.Point);
 
 			// In GraphicsUnit.Document one unit is 1/300 inch, so scaling by dpi / 300 converts
 			// the measured width to image pixels. Example: 25 units at 150 dpi give 12 px.
@@ -349,7 +350,7 @@ namespace Valrania.XMLPrinter.OCR
 				top = text.top;
 			if (text.bottom > bottom)
 				bottom = text.bottom;
-			Font font = new Font(text.fontFamily, text.fontSize, (FontStyle)(text.fontStyle == string.Empty ? FontStyle.Regular : text.fontStyle == "bold" ? FontStyle.Bold : text.fontStyle == "italic" ? FontStyle.Italic : text.fontStyle == "bold,italic" ? FontStyle.Bold | FontStyle.Italic : FontStyle.Regular), GraphicsUnit.Point);
+			using Font font = new Font(text.fontFamily, text.fontSize, (FontStyle)(text.fontStyle == string.Empty ? FontStyle.Regular : text.fontStyle == "bold" ? FontStyle.Bold : text.fontStyle == "italic" ? FontStyle.Italic : text.fontStyle == "bold,italic" ? FontStyle.Bold | FontStyle.Italic : FontStyle.Regular), GraphicsUnit.Point);
 			return this;
 		}
 
@@ -361,7 +362,8 @@ namespace Valrania.XMLPrinter.OCR
 			get
 			{
 				FontStyle style = (FontStyle)(fontStyle == string.Empty ? FontStyle.Regular : fontStyle == "bold" ? FontStyle.Bold : fontStyle == "italic" ? FontStyle.Italic : fontStyle == "bold,italic" ? FontStyle.Bold | FontStyle.Italic : FontStyle.Regular);
-				FontFamily family = new System.Drawing.Font(fontFamily, fontSize, style, GraphicsUnit.Point).FontFamily;
+				using System.Drawing.Font font = new System.Drawing.Font(fontFamily, fontSize, style, GraphicsUnit.Point);
+				FontFamily family = font.FontFamily;
 				// Converts points to pixels (size * dpi / 72), then divides by the em height in
 				// design units so that ascent + descent come out in pixels. Example: 12 pt at 300
 				// dpi is 50 px per em.
