@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -58,6 +60,20 @@ namespace Tests
 			return (int)status;
 		}
 
+		// A form as a page from that origin posts it.
+		static int Post(string path, string form, string origin)
+		{
+			HttpWebRequest r = (HttpWebRequest)WebRequest.Create(Xmlprn.Url + path);
+			r.Method = "POST";
+			r.AllowAutoRedirect = false;
+			r.ContentType = "application/x-www-form-urlencoded";
+			r.Headers["Origin"] = origin;
+			byte[] body = Encoding.ASCII.GetBytes(form);
+			using (Stream s = r.GetRequestStream()) s.Write(body, 0, body.Length);
+			try { using (HttpWebResponse resp = (HttpWebResponse)r.GetResponse()) return (int)resp.StatusCode; }
+			catch (WebException e) when (e.Response != null) { using (e.Response) return (int)((HttpWebResponse)e.Response).StatusCode; }
+		}
+
 		[Fact]
 		public void DispatcherStoresSettingsStepsLogsAndPrintsUntilDie()
 		{
@@ -75,8 +91,12 @@ namespace Tests
 			Assert.Equal("secret", Util.Decrypt(stored));
 
 			DB.Singleton.RemoveAllSteps();
-			Assert.Equal(301, Status("addstep?action=execute&printer=(any)&execute=" + Esc("echo one")));
-			Assert.Equal(301, Status("addstep?action=post&printer=XMLPDF&post=" + Esc("http://127.0.0.1:9/up")));
+			string own = Xmlprn.Url.TrimEnd('/');
+			Assert.Equal(301, Post("addstep", "action=execute&printer=(any)&execute=" + Esc("echo one"), own));
+			Assert.Equal(301, Post("addstep", "action=post&printer=XMLPDF&post=" + Esc("http://127.0.0.1:9/up"), own));
+			// Another site's page adds none, neither by its form nor by a link.
+			Assert.Equal(403, Post("addstep", "action=execute&printer=(any)&execute=" + Esc("echo two"), "http://example.com"));
+			Assert.Equal(403, Status("addstep?action=execute&printer=(any)&execute=" + Esc("echo two")));
 			Func<string> steps = () => string.Join(",", Regex.Matches(Xmlprn.Get("settings"), "<td>([^<]*)</td><td><a href='removestep").Cast<Match>().Select(m => m.Groups[1].Value));
 			Assert.Equal("echo one,http://127.0.0.1:9/up", steps());
 			MatchCollection ids = Regex.Matches(Xmlprn.Get("settings"), "removestep\\?id=(\\d+)");
@@ -90,6 +110,10 @@ namespace Tests
 			string msg = "job test " + Guid.NewGuid();
 			Assert.Equal(200, Status("log?level=2&module=test&msg=" + Esc(msg)));
 			Assert.Contains("<img src=\"warning.png\" alt=\"warning\" title=\"warning\"/></td><td valign='top'>test</td><td>" + msg, Xmlprn.Get("logs"));
+			// Markup in a module name or a bug report's error shows as text.
+			Assert.Equal(200, Status("log?level=2&module=" + Esc("<i>") + "&msg=" + Esc(msg)));
+			Assert.Contains("<td valign='top'>&lt;i&gt;</td><td>" + msg, Xmlprn.Get("logs"));
+			Assert.Contains("<b>&lt;i&gt;down&lt;/i&gt;</b>", Xmlprn.Get("reportbug?error=" + Esc("<i>down</i>")));
 
 			long[] before = Stats();
 			Assert.Equal(200, Status("convert?file=" + Esc(MakeXps(Path.Combine(dir, "job.xps")))));
@@ -165,6 +189,12 @@ namespace Tests
 			Assert.Equal(400, Status("convert"));
 			Assert.Equal(404, Status("convert?file=" + Esc("/nonexistent/job.xps")));
 			Assert.Equal(404, Status("nosuchpage"));
+			// Files outside the data folder, where startdoc and scan name theirs, are neither taken nor deleted.
+			string dir = TempDir(), job = MakeXps(Path.Combine(dir, "job.xps")), png = Path.Combine(dir, "page.png");
+			using (Bitmap b = new Bitmap(4, 4)) b.Save(png, ImageFormat.Png);
+			Assert.Equal(400, Status("image?image=" + Esc(png)));
+			Assert.Equal(400, Status("enddoc?file=" + Esc(job) + "&name=job&printer=XMLPDF&from=me"));
+			Assert.True(File.Exists(png) && File.Exists(job));
 			int refused = Count("logs", "Another instance already running");
 			Assert.True(Xmlprn.Run(60, "/dispatch"));
 			Assert.Equal(refused + 1, Count("logs", "Another instance already running"));

@@ -67,7 +67,7 @@ namespace Tests
 			File.Copy(Path.Combine(Xmlprn.Dir, "data", "tiny.aff"), Path.Combine(Xmlprn.Dir, "languages", "tiny.aff"), true);
 			File.Copy(Path.Combine(Xmlprn.Dir, "data", "tiny.dic"), Path.Combine(Xmlprn.Dir, "languages", "tiny.dic"), true);
 			string file = Path.Combine(Xmlprn.Dir, "spelling.xml");
-			File.WriteAllText(file, "<printjob><page number=\"1\"><text>Hello printted world</text><text>2024 world</text></page></printjob>");
+			File.WriteAllText(file, "<printjob><page number=\"1\"><text>Hello printted world</text><text>2024 world</text><text>worl world</text></page></printjob>");
 
 			typeof(Dispatch).GetMethod("CheckSpelling", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(FormatterServices.GetUninitializedObject(typeof(Dispatch)), new object[] { file, "tiny" });
 
@@ -78,6 +78,7 @@ namespace Tests
 			Assert.Equal("Hello printted world", first.GetAttribute("original"));
 			Assert.Equal("2024 world", second.InnerText);
 			Assert.False(second.HasAttribute("original"));
+			Assert.Equal("world world", d.SelectSingleNode("printjob/page/text[3]").InnerText); // whole words only
 		}
 
 		[Fact]

@@ -98,11 +98,13 @@ namespace Valrania.XMLPrinter.Lib
 	{
 		private NameValueCollection parameters;
 		private string script;
+		private HttpListenerRequest request;
 		internal MemoryStream body = new MemoryStream();
 		internal Dictionary<string, string> headers = new Dictionary<string, string>();
 
 		internal HttpReqResp(HttpListenerRequest request)
 		{
+			this.request = request;
 			script = request.Url.AbsolutePath.TrimStart('/').Split('/')[0];
 			parameters = HttpUtility.ParseQueryString(request.Url.Query);
 			if (request.HasEntityBody && request.ContentType != null && request.ContentType.StartsWith("application/x-www-form-urlencoded"))
@@ -121,6 +123,14 @@ namespace Valrania.XMLPrinter.Lib
 		public string Script
 		{
 			get { return script; }
+		}
+
+		/// <summary>
+		/// The request itself: its method and headers.
+		/// </summary>
+		public HttpListenerRequest Request
+		{
+			get { return request; }
 		}
 
 		public Stream Response

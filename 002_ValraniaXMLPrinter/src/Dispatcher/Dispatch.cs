@@ -143,6 +143,10 @@ namespace Valrania.XMLPrinter.Dispatcher
 				if (reqResp["file"] == null || reqResp["name"] == null || reqResp["printer"] == null || reqResp["from"] == null)
 					return 400;
 
+				// The spool file is one that startdoc named in the data folder.
+				if (Path.GetDirectoryName(Path.GetFullPath(reqResp["file"])) != Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "XML Printer"))
+					return 400;
+
 				DB.Singleton.Log(DB.LOG_INFO, "dispatch", "Monitor finished writing into " + reqResp["file"]);
 
 				if (Util.Key == String.Empty)
@@ -329,8 +333,12 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 				OnSettings(reqResp);
 			}
-			catch 
-			{}
+			catch (Exception ex)
+			{
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
+				reqResp.Write("<div>" + SecurityElement.Escape(ex.Message) + "</div>");
+				OnSettings(reqResp);
+			}
 
 			return 200;
 		}
@@ -354,8 +362,11 @@ namespace Valrania.XMLPrinter.Dispatcher
 			{
 				Settings.ExportSettings(file);
 			}
-			catch 
-			{}
+			catch (Exception ex)
+			{
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
+				reqResp.Write("<div>" + SecurityElement.Escape(ex.Message) + "</div>");
+			}
 
 			return 200;
 		}
@@ -521,6 +532,11 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 		private int OnAddStep(HttpReqResp reqResp)
 		{
+			// Only the settings page's form adds a step: a POST from this server's own page, not one that another site sends.
+			string from = reqResp.Request.Headers["Origin"] ?? reqResp.Request.Headers["Referer"];
+			if (reqResp.Request.HttpMethod != "POST" || (from != null && !(from + "/").StartsWith("http://" + reqResp.Request.Url.Authority + "/")))
+				return 403;
+
 			try
 			{
 				if (reqResp["action"] == "execute")
@@ -622,6 +638,10 @@ namespace Valrania.XMLPrinter.Dispatcher
 		{
 			try
 			{
+				// The scanned image is one that scan wrote in the data folder.
+				if (Path.GetDirectoryName(Path.GetFullPath(reqResp["image"])) != Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "XML Printer"))
+					return 400;
+
 				Bitmap original = new Bitmap(reqResp["image"]);
 				int width = 500;
 				int height = (int)((original.Height / ((double)(original.Width / (double)width))));
@@ -648,9 +668,12 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 				return 200;
 			}
-			catch {}
+			catch (Exception ex)
+			{
+				DB.Singleton.Log(DB.LOG_ERROR, "dispatch", ex.ToString());
+			}
 
-			return 200;
+			return 500;
 		}
 
 		private int OnComposer(HttpReqResp reqResp)
@@ -677,7 +700,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 					while (r.Read())
 					{
 						level = r["severity"].ToString() == "1" ? "info" : (r["severity"].ToString() == "2" ? "warning" : "error");
-						w.Write("<tr><td nowrap='nowrap' valign='top' width='10%'>" + r["added2"] + "</td><td valign='top' width='1%'><img src=\"" + level + ".png\" alt=\"" + level + "\" title=\"" + level + "\"/></td><td valign='top'>" + r["module"] + "</td><td>" + ((string) r["message"]).Replace("<", "&lt;").Replace(">", "&gt;").Replace("\r\n", "<br/>") + "</td></tr>");
+						w.Write("<tr><td nowrap='nowrap' valign='top' width='10%'>" + r["added2"] + "</td><td valign='top' width='1%'><img src=\"" + level + ".png\" alt=\"" + level + "\" title=\"" + level + "\"/></td><td valign='top'>" + SecurityElement.Escape(r["module"].ToString()) + "</td><td>" + ((string) r["message"]).Replace("<", "&lt;").Replace(">", "&gt;").Replace("\r\n", "<br/>") + "</td></tr>");
 					}
 				}
 
@@ -698,9 +721,9 @@ namespace Valrania.XMLPrinter.Dispatcher
 				HttpRequestResponseWriter w = new HttpRequestResponseWriter(reqResp, "XML Printer Bugreport");
 
 				if (reqResp["token"] != null)
-					w.Write("<p>{dict:p_report_bug_text_1}<b>" + reqResp["token"] + "</b>.</p><p><a href='logs'>{dict:back}</a></p>");
+					w.Write("<p>{dict:p_report_bug_text_1}<b>" + SecurityElement.Escape(reqResp["token"]) + "</b>.</p><p><a href='logs'>{dict:back}</a></p>");
 				else if (reqResp["error"] != null)
-					w.Write("<p>{dict:p_report_bug_text_2}:<br/><b>" + reqResp["error"] + "</b></p><p><a href='reportbug'>{dict:try_again}</a><br/><a href='logs'>{dict:back}</a></p>");
+					w.Write("<p>{dict:p_report_bug_text_2}:<br/><b>" + SecurityElement.Escape(reqResp["error"]) + "</b></p><p><a href='reportbug'>{dict:try_again}</a><br/><a href='logs'>{dict:back}</a></p>");
 				else
 				{
 					w.Write("<p>{dict:p_report_bug_text_3}</p><form action='http://support.example/bugreport' method='post'><p><b>{dict:problem_description}:</b><br/><textarea name='description' style='width: 700px; height: 300px; font-family: Arial, sans-serif;'></textarea></p><p><b>{dict:your_email_address}:</b> <input type='text' name='email'/> <input type='submit' value='{dict:submit}'/> <a href='logs'>{dict:back}</a></p>");
@@ -709,7 +732,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 					using (IDataReader r = DB.Singleton.GetLogs("1"))
 					{
 						while (r.Read())
-							w.Write("<input type='hidden' name='added[]' value='" + r["added"] + "'/><input type='hidden' name='severity[]' value='" + r["severity"] + "'/><input type='hidden' name='module[]' value='" + r["module"] + "'/><input type='hidden' name='message[]' value='" + SecurityElement.Escape(r["message"].ToString()) + "'/>");
+							w.Write("<input type='hidden' name='added[]' value='" + r["added"] + "'/><input type='hidden' name='severity[]' value='" + r["severity"] + "'/><input type='hidden' name='module[]' value='" + SecurityElement.Escape(r["module"].ToString()) + "'/><input type='hidden' name='message[]' value='" + SecurityElement.Escape(r["message"].ToString()) + "'/>");
 					}
 
 					w.Write("</form>");
@@ -912,7 +935,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 						List<string> suggestes = h.Suggest(m.Groups[1].Value);
 						if (suggestes.Count > 0)
-							text.InnerText = text.InnerText.Replace(m.Groups[1].Value, suggestes[0]);
+							text.InnerText = Regex.Replace(text.InnerText, @"\b" + Regex.Escape(m.Groups[1].Value) + @"\b", suggestes[0].Replace("$", "$$"));
 					}
 
 					if (orig != text.InnerText)
