@@ -5,14 +5,18 @@ using System.Data;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.CSharp;
 using Valrania.XMLPrinter;
+using Valrania.XMLPrinter.Dispatcher;
+using Valrania.XMLPrinter.Lib.Custom;
 using Valrania.XMLPrinter.Utils;
 using Xunit;
 
@@ -169,6 +173,34 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ReprintDrawsTheImageOfA96DpiDocumentAtItsSize()
+		{
+			// The page that /reprint draws, here on a 72 DPI bitmap: a pixel a point.
+			string doc = Path.Combine(TempDir(), "doc.xml");
+			// 960 px at 96 DPI: 10 inches wide, 720 points.
+			File.WriteAllText(doc, "<printjob dpi='96'><page number='1' width-px='1000' height-px='100' orientation='portrait'><image left='0' top='0' width='960' height='20' src='doc_image.jpg'/></page></printjob>");
+			using (Bitmap b = new Bitmap(4, 4))
+			{
+				using (Graphics g = Graphics.FromImage(b)) g.Clear(Color.Black);
+				b.Save(doc.Replace(".xml", "_image.jpg"), ImageFormat.Jpeg);
+			}
+			if (Plugin.Current == null) Plugin.Current = new Plugin(Dict.Singleton, DB.Singleton);
+			Printer printer = new Printer();
+			typeof(Printer).GetField("fileName", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(printer, doc);
+			using (Bitmap page = new Bitmap(1000, 20))
+			{
+				page.SetResolution(72, 72);
+				using (Graphics g = Graphics.FromImage(page))
+				{
+					g.Clear(Color.White);
+					typeof(Printer).GetMethod("PrintXmlPage", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(printer, new object[] { null, new PrintPageEventArgs(g, Rectangle.Empty, Rectangle.Empty, null) });
+				}
+				Assert.Equal(Color.Black.ToArgb(), page.GetPixel(710, 10).ToArgb());
+				Assert.Equal(Color.White.ToArgb(), page.GetPixel(730, 10).ToArgb());
+			}
+		}
+
+		[Fact]
 		public void SaveAsCopiesDocumentImagesAndFontsOrLogsCancel()
 		{
 			string dir = TempDir();
@@ -236,6 +268,17 @@ namespace Tests
 				while (r.Read()) names.Add((string)r["name"]);
 			Assert.Contains("ImportedByMode", names);
 			Mode("/configure", "clearsteps");
+		}
+
+		[Fact]
+		public void ImportOfAMissingFileAnswersItsErrorAndKeepsTheSettingsPage()
+		{
+			string missing = Path.Combine(TempDir(), "missing.json");
+			Xmlprn.EnsureDispatcher();
+			Assert.Equal(0, Mode("/configure", "outputflags=100000"));
+			Assert.Equal(0, Mode("/import", missing));
+			Assert.StartsWith("<!DOCTYPE html>", Xmlprn.Get("settings"));
+			Assert.StartsWith("<div>Could not find file", Xmlprn.Get("import?file=" + Uri.EscapeDataString(missing)));
 		}
 
 		[Fact]

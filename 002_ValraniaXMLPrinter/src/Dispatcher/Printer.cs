@@ -45,10 +45,12 @@ namespace Valrania.XMLPrinter.Dispatcher
 		internal void PrintXml(string printerName, string fileName)
 			{
 			this.fileName=fileName;
-			PrintDocument printDocument=new PrintDocument();
-			printDocument.PrinterSettings.PrinterName=printerName;
-			printDocument.PrintPage+=PrintXmlPage;
-			printDocument.Print();
+			using (PrintDocument printDocument=new PrintDocument())
+				{
+				printDocument.PrinterSettings.PrinterName=printerName;
+				printDocument.PrintPage+=PrintXmlPage;
+				printDocument.Print();
+				}
 			}
 
 		#endregion
@@ -91,7 +93,9 @@ namespace Valrania.XMLPrinter.Dispatcher
 					RectangleF destRectf=new RectangleF(textElement.Left * (300f / doc.DPI), textElement.Top * (300f / doc.DPI), textElement.Width * (300f / doc.DPI), textElement.Height * (300f / doc.DPI));
 					// Points to pixels at document DPI, then to 1/300 inch: 12 pt at 96 DPI is 16
 					// px, or 50 units.
-					DrawText(gr, textElement, new Font(textElement.Family, (float)(textElement.FontSize * doc.DPI / 72.0) * (300f / doc.DPI), textElement.Style, System.Drawing.GraphicsUnit.Point), new SolidBrush(Color.FromArgb(a, r, g, b)), destRectf);
+					using (Font font=new Font(textElement.Family, (float)(textElement.FontSize * doc.DPI / 72.0) * (300f / doc.DPI), textElement.Style, System.Drawing.GraphicsUnit.Point))
+					using (SolidBrush brush=new SolidBrush(Color.FromArgb(a, r, g, b)))
+						DrawText(gr, textElement, font, brush, destRectf);
 					}
 				else if (elem is Document.ImageElement)
 					{
@@ -105,7 +109,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 							// The half-pixel offset aligns source pixel centres so edges are not
 							// blurred.
 							RectangleF src=new RectangleF(-0.5f, -0.5f, image.Width, image.Height);
-							RectangleF dst=new Rectangle(imageElement.Left * (int)(300f / doc.DPI), imageElement.Top * (int)(300f / doc.DPI), imageElement.Width * (int)(300f / doc.DPI), imageElement.Height * (int)(300f / doc.DPI));
+							RectangleF dst=new RectangleF(imageElement.Left * (300f / doc.DPI), imageElement.Top * (300f / doc.DPI), imageElement.Width * (300f / doc.DPI), imageElement.Height * (300f / doc.DPI));
 							gr.DrawImage(image, dst , src, System.Drawing.GraphicsUnit.Pixel);
 							}
 						}

@@ -220,7 +220,7 @@ namespace Valrania.XMLPrinter.Dispatcher {
             // Second, try the overriding print ticket from the XPS document
             if(printTicket != null) {
                 // The document ticket fills only values the page ticket left unset.
-                if(xmlPage["@type"] == null && printTicket.PageMediaSize != null)
+                if(xmlPage["@type"] == null && printTicket.PageMediaSize != null && printTicket.PageMediaSize.PageMediaSizeName != null)
                     xmlPage["@type"] = printTicket.PageMediaSize.PageMediaSizeName.Value.ToString();
                 // Width and height are taken only when neither size is set yet. The millimetre
                 // values here are truncated, while the page-ticket branch rounds them.
@@ -374,8 +374,7 @@ namespace Valrania.XMLPrinter.Dispatcher {
                             // same file. For example, out.xml with imageCount 3 and a .png source
                             // gives out_00003.png.
                             if(imageStream.CanRead && !imageNames.ContainsKey(imagePath)) {
-                                byte[] bytes = new byte[imageStream.Length];
-                                imageStream.Read(bytes, 0, (int)imageStream.Length);
+                                byte[] bytes = new BinaryReader(imageStream).ReadBytes((int)imageStream.Length);
                                 
                                 string ext = Path.GetExtension(imagePath).ToLower();
                                 string imageFile = String.Format("{0}_{1:00000}{2}", this.xmlFilename.Substring(0, this.xmlFilename.LastIndexOf('.')), imageCount, ext);
@@ -791,7 +790,7 @@ namespace Valrania.XMLPrinter.Dispatcher {
                 points[2] = new PointF((float)(origin.X + width), (float)(origin.Y + cellDescent));           // Bottomright
                 points[3] = new PointF(origin.X, (float)(origin.Y + cellDescent));           // Bottomleft
                 // Points 4 and 5 give the transformed unit X vector used for the angle, point 6
-                // the scaled em size, and point 7 the transformed width.
+                // the scaled em size, and point 7 the transformed width, each measured from point 4.
                 points[4] = new PointF(0, 0);                                               // [diverg] 0,0
                 points[5] = new PointF((float)diverg.X, (float)diverg.Y);                   // [diverg] 
                 points[6] = new PointF((float)emSizeInDU, 0);                               // [emsize] emSize,0
@@ -820,7 +819,7 @@ namespace Valrania.XMLPrinter.Dispatcher {
                 
                 // The em size is measured again after the transform, so scaling in the matrix
                 // changes the font size.
-                emSizeInDU = new Vector(points[6]).Length;
+                emSizeInDU = (new Vector(points[6]) - new Vector(points[4])).Length;
                 emSizeInPU = emSizeInDU / fontFamily.GetEmHeight(fontStyle);
                 cellDescent = fontFamily.GetCellDescent(fontStyle) * emSizeInPU;
                 cellAscent = fontFamily.GetCellAscent(fontStyle) * emSizeInPU;
@@ -830,7 +829,7 @@ namespace Valrania.XMLPrinter.Dispatcher {
                 emSizeIn72 = GetEmSizeIn72(emSizeInDU);
                 
                 if(angle == 0) {
-                    width = new Vector(points[7]).Length;
+                    width = (new Vector(points[7]) - new Vector(points[4])).Length;
                     newHeight = cellAscent + cellDescent;
                     newOrigin = points[0];
                 }
