@@ -60,6 +60,8 @@ namespace Valrania.XMLPrinter.Lib {
 				throw new Exception("XML contains no page elements");
 			}
 			this.document = doc;
+			// Reset with the document, so a failing image below leaves no page index past its end.
+			this.currentPage = 0;
 
 			// check for image paths
 			foreach(Document.Page p in doc) {
@@ -163,7 +165,7 @@ namespace Valrania.XMLPrinter.Lib {
 				// This requires a loaded document. The space reserved for the vertical scrollbar
 				// keeps the fitted page from causing horizontal scrolling.
 				return (double) (this.ClientSize.Width - 2*Margin - SystemInformation.VerticalScrollBarWidth)
-					/ (double) document[CurrentPage].Width;
+					/ (double) (document[CurrentPage].Orientation == "portrait" ? document[CurrentPage].Width : document[CurrentPage].Height);
 			}
 		}
 		
@@ -172,8 +174,9 @@ namespace Valrania.XMLPrinter.Lib {
 		/// </summary>
 		public double ZoomFitPage {
 			get { 
-				return (double) (this.ClientSize.Height - 2*Margin - SystemInformation.HorizontalScrollBarHeight)
-					/ (double) document[CurrentPage].Height;
+				// The smaller of the height fit and the width fit, so both sides are visible.
+				return Math.Min((double) (this.ClientSize.Height - 2*Margin - SystemInformation.HorizontalScrollBarHeight)
+					/ (double) (document[CurrentPage].Orientation == "portrait" ? document[CurrentPage].Height : document[CurrentPage].Width), ZoomFitWidth);
 			}
 		}
 		
@@ -836,7 +839,8 @@ namespace Valrania.XMLPrinter.Lib {
 			g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.AssumeLinear;
 			g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
 
-			g.SetClip(new Rectangle(0, 0, page.Width, page.Height));
+			// A landscape page swaps width and height, as on screen.
+			g.SetClip(new Rectangle(0, 0, page.Orientation == "portrait" ? page.Width : page.Height, page.Orientation == "portrait" ? page.Height : page.Width));
 			foreach(Document.Element elem in page.AllChilds) {
 				if(elem is Document.TextElement) {
 					// am text
@@ -877,15 +881,26 @@ namespace Valrania.XMLPrinter.Lib {
 					// path is here!
 					Document.PathElement pel = (Document.PathElement) elem;
 					System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath();
+					Point     beginning = new Point(-1, -1); // used for beginning of bezier curve calculation
 					foreach(Document.PathLine line in pel.Segments) {
 						if(line.Beginning) {
 							path.StartFigure();
 						}
 						if(line.Curved) {
-							path.AddBeziers(line.Points);
+							// Curve runs of 3n points start at the end point of the previous
+							// segment, as on screen.
+							Point[] points = line.Points;
+							if(points.Length % 3 == 0) {
+								points = new Point[line.Points.Length + 1];
+								points[0] = beginning;
+								line.Points.CopyTo(points, 1);
+							}
+							path.AddBeziers(points);
 						} else {
 							path.AddLines(line.Points);
 						}
+						if(line.Points.Length != 0)
+							beginning = line.Points[line.Points.Length-1];
 					}
 					// start clipping
 					Drawing2D.GraphicsState state = null;

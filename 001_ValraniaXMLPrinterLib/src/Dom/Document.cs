@@ -335,6 +335,7 @@ namespace Valrania.XMLPrinter.Lib.Dom {
 			printPage = 0;
 			printDocument.PrintPage += new PrintPageEventHandler(printDocument_PrintPage);
 			printDocument.Print();
+			printDocument.PrintPage -= new PrintPageEventHandler(printDocument_PrintPage);
 			
 		}
 		
@@ -554,7 +555,7 @@ namespace Valrania.XMLPrinter.Lib.Dom {
 						if(Angle != 0) {
 							GraphicsState state = e.Graphics.Save();
 							
-							e.Graphics.TranslateTransform(Left + (float)OffsetX, Top + (float)OffsetY);
+							e.Graphics.TranslateTransform(textLocation.X + (float)OffsetX * e.PageSettings.PrinterResolution.X / doc.DPI, textLocation.Y + (float)OffsetY * e.PageSettings.PrinterResolution.Y / doc.DPI);
 							e.Graphics.RotateTransform(-Angle);
 							e.Graphics.DrawString(textToDraw, font, fontBrush, PointF.Empty, stringFormat);
 						
@@ -856,7 +857,8 @@ namespace Valrania.XMLPrinter.Lib.Dom {
 					if(mostUsedSize == 0 || sizesUsage[text.FontSize] > sizesUsage[mostUsedSize])
 						mostUsedSize = text.FontSize;					
 				}
-				return(AddTextElement(content, location, new Font(mostUsedFont, (float)mostUsedSize)));
+				// A page without text has no size to copy, so 10 points is used.
+				return(AddTextElement(content, location, new Font(mostUsedFont, mostUsedSize == 0 ? 10f : (float)mostUsedSize)));
 			}
 				
 			public TextElement AddTextElement(string content, Point location, Font font) {
@@ -875,7 +877,7 @@ namespace Valrania.XMLPrinter.Lib.Dom {
 				// The font name is stored as font-face, so the new element resolves it as an
 				// installed family rather than a ".ttf" file.
 				newElement.SetAttribute("font-face", font.Name);
-				newElement.SetAttribute("font-size", font.SizeInPoints.ToString());
+				newElement.SetAttribute("font-size", font.SizeInPoints.ToString(NumberFormatInfo.InvariantInfo));
 				newElement.InnerText = content;
 				TextElement text = new TextElement(newElement, document);
 				texts.Add(text);

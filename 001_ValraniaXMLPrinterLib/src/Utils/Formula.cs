@@ -143,7 +143,7 @@ namespace Valrania.XMLPrinter.Lib.Utils {
 
         // check if this is a number
         if ((new Regex(@"^-?[0-9,]+(\.[0-9]*)?$")).IsMatch(formula))
-          return new NumberLiteral(Double.Parse(formula));
+          return new NumberLiteral(Double.Parse(formula, NumberFormatInfo.InvariantInfo));
       }
 
       // Reached by any text that no rule above accepts, such as a bare lower-case word.
@@ -152,9 +152,10 @@ namespace Valrania.XMLPrinter.Lib.Utils {
     /// <summary>
     /// Finds the operator to split at, skipping anything inside brackets, apostrophes and curly
     /// brackets. The first top-level &amp; is returned at once, so &amp; binds loosest. A
-    /// comparison replaces whatever was recorded, a + or - replaces only a pending * or /, and * or
-    /// / is taken only when nothing is recorded yet. So "2*3+4" splits at + into 2*3 and 4. Returns
-    /// -1 when there is no top-level operator.
+    /// comparison replaces whatever was recorded, a + or - replaces a pending +, -, * or /, and * or
+    /// / replaces nothing or a pending * or /. So "2*3+4" splits at + into 2*3 and 4, and the last
+    /// operator of a level splits it, so "5-3-1" is (5-3)-1. A + or - at the start or after another
+    /// operator is the sign of a number. Returns -1 when there is no top-level operator.
     /// </summary>
     private static int FindTopLevelOperator(String formula) {
       int index;
@@ -184,17 +185,17 @@ namespace Valrania.XMLPrinter.Lib.Utils {
                 return index;
 
               // check if this is one of the operators + or -
-              if (formula[index] == '+' || formula[index] == '-')
-                if (operatorIndex == -1 || formula[operatorIndex] == '*' || formula[operatorIndex] == '/') {
-                  // Once a + or - is recorded, later + or - signs leave it in place, so the
-                  // leftmost one splits the formula.
+              if ((formula[index] == '+' || formula[index] == '-') && !IsSign(formula, index))
+                if (operatorIndex == -1 || formula[operatorIndex] == '+' || formula[operatorIndex] == '-' || formula[operatorIndex] == '*' || formula[operatorIndex] == '/') {
+                  // A later + or - replaces a recorded one, so the rightmost one splits the
+                  // formula and the operators group from left to right.
                   operatorIndex = index;
                   continue;
                 }
 
               // check if this is one of the operators * or /
               if (formula[index] == '*' || formula[index] == '/')
-                if (operatorIndex == -1) {
+                if (operatorIndex == -1 || formula[operatorIndex] == '*' || formula[operatorIndex] == '/') {
                   // A * or / after a recorded + or - is ignored, which keeps it inside the right
                   // or left operand.
                   operatorIndex = index;
@@ -210,11 +211,22 @@ namespace Valrania.XMLPrinter.Lib.Utils {
       return operatorIndex;
     }
     /// <summary>
+    /// True when the + or - at index opens the formula or follows another operator, so it is the
+    /// sign of a number rather than an operator.
+    /// </summary>
+    private static bool IsSign(String formula, int index) {
+      String before = formula.Substring(0, index).TrimEnd();
+      return before.Length == 0 || "+-*/&=<>".IndexOf(before[before.Length - 1]) != -1;
+    }
+    /// <summary>
     /// Returns the index of the ')' matching the '(' at start. It counts nested brackets and
     /// ignores brackets inside apostrophes. A doubled apostrophe toggles the string state twice and
-    /// so leaves it unchanged. Throws FormatException when the formula ends first.
+    /// so leaves it unchanged. Throws FormatException when the formula ends first. An apostrophe at
+    /// start gives its closing apostrophe, so a string is skipped like a bracket.
     /// </summary>
     private static int FindClosingBracket(String formula, int start) {
+      if (formula[start] == '\'')
+        return FindClosingApostrophe(formula, start);
       int index = start;
       int brackets = 1;
       bool inString = false;
@@ -255,7 +267,7 @@ namespace Valrania.XMLPrinter.Lib.Utils {
     }
     /// <summary>
     /// Splits one argument off a function argument list and removes it, together with its
-    /// delimiter, from formula. Leading spaces, commas and opening brackets are skipped. The
+    /// delimiter, from formula. Leading spaces and commas are skipped. The
     /// argument ends at the first comma or closing bracket outside apostrophes and nested brackets.
     /// Example: "'a,b',{c}" returns "'a,b'" and leaves "{c}". A second call returns "{c}" and
     /// leaves the empty string, and any later call returns the empty string.
@@ -264,9 +276,9 @@ namespace Valrania.XMLPrinter.Lib.Utils {
       bool inString = false;
       int brackets = 0;
 
-      // remove spaces and commas and open brackets at start
+      // remove spaces and commas at start
       int beginning = 0;
-      while (beginning < formula.Length && (formula[beginning] == '(' || formula[beginning] == ',' || formula[beginning] == ' '))
+      while (beginning < formula.Length && (formula[beginning] == ',' || formula[beginning] == ' '))
         ++beginning;
 
       // find closing character for given formula
@@ -778,15 +790,15 @@ namespace Valrania.XMLPrinter.Lib.Utils {
         int index = str.IndexOf(',');
 
         // fix index if this is a formula
-        int bracket = str.IndexOf('(');
-        // Skips commas inside bracketed arguments. While an opening bracket comes before the
-        // candidate comma, the search jumps past its closing bracket and takes the next comma. In
-        // "SUBSTR({a},0,2),1" the first comma, at index 10, lies inside the brackets, so the split
-        // is at index 15 and digits is 1.
+        int bracket = str.IndexOfAny(new char[] { '(', '\'' });
+        // Skips commas inside bracketed arguments and strings. While an opening bracket or
+        // apostrophe comes before the candidate comma, the search jumps past its closing one and
+        // takes the next comma. In "SUBSTR({a},0,2),1" the first comma, at index 10, lies inside
+        // the brackets, so the split is at index 15 and digits is 1.
         while (bracket != -1 && bracket < index) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOf('(', bracketEnd);
+          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
         }
 
         // Without a comma the value is rounded to a whole number.
@@ -937,24 +949,24 @@ namespace Valrania.XMLPrinter.Lib.Utils {
         int index1 = str.IndexOf(',');
 
         // fix index1 if this is a formula
-        int bracket = str.IndexOf('(');
+        int bracket = str.IndexOfAny(new char[] { '(', '\'' });
         while (bracket != -1 && bracket < index1) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index1 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOf('(', bracketEnd);
+          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
         }
 
         // The second comma is searched only after the first one.
         int index2 = str.IndexOf(',', index1 + 1);
 
         // fix index2 if this is a formula
-        bracket = str.IndexOf('(', index1);
+        bracket = str.IndexOfAny(new char[] { '(', '\'' }, index1);
         // The bracket search restarts at the first comma so brackets in the first argument are not
         // counted again.
         while (bracket != -1 && bracket < index2) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index2 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOf('(', bracketEnd);
+          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
         }
 
         litWhat = ParseLiteral(str.Substring(0, index1));
@@ -1002,21 +1014,21 @@ namespace Valrania.XMLPrinter.Lib.Utils {
         int index1 = str.IndexOf(',');
 
         // fix index1 if this is a formula
-        int bracket = str.IndexOf('(');
+        int bracket = str.IndexOfAny(new char[] { '(', '\'' });
         while (bracket != -1 && bracket < index1) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index1 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOf('(', bracketEnd);
+          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
         }
 
         int index2 = str.IndexOf(',', index1 + 1);
 
         // fix index2 if this is a formula
-        bracket = str.IndexOf('(', index1);
+        bracket = str.IndexOfAny(new char[] { '(', '\'' }, index1);
         while (bracket != -1 && bracket < index2) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index2 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOf('(', bracketEnd);
+          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
         }
 
         lit = ParseLiteral(str.Substring(0, index1));
@@ -1070,21 +1082,21 @@ namespace Valrania.XMLPrinter.Lib.Utils {
         int index1 = str.IndexOf(',');
 
         // fix index1 if this is a formula
-        int bracket = str.IndexOf('(');
+        int bracket = str.IndexOfAny(new char[] { '(', '\'' });
         while (bracket != -1 && bracket < index1) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index1 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOf('(', bracketEnd);
+          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
         }
 
         int index2 = str.IndexOf(',', index1 + 1);
 
         // fix index2 if this is a formula
-        bracket = str.IndexOf('(', index1);
+        bracket = str.IndexOfAny(new char[] { '(', '\'' }, index1);
         while (bracket != -1 && bracket < index2) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index2 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOf('(', bracketEnd);
+          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
         }
 
         lit1 = ParseLiteral(str.Substring(0, index1));
@@ -1131,21 +1143,21 @@ namespace Valrania.XMLPrinter.Lib.Utils {
         int index1 = str.IndexOf(',');
 
         // fix index1 if this is a formula
-        int bracket = str.IndexOf('(');
+        int bracket = str.IndexOfAny(new char[] { '(', '\'' });
         while (bracket != -1 && bracket < index1) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index1 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOf('(', bracketEnd);
+          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
         }
 
         int index2 = str.IndexOf(',', index1 + 1);
 
         // fix index2 if this is a formula
-        bracket = str.IndexOf('(', index1);
+        bracket = str.IndexOfAny(new char[] { '(', '\'' }, index1);
         while (bracket != -1 && bracket < index2) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index2 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOf('(', bracketEnd);
+          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
         }
 
         lit = ParseLiteral(str.Substring(0, index1));
@@ -1289,11 +1301,15 @@ namespace Valrania.XMLPrinter.Lib.Utils {
         }
 
         // evaluate returned argument
-        String temp = lit3.Eval(element).ToString();
-
-        // delete temporary group node
-        foreach (XmlNode node in nodeArray)
-          node.ParentNode.RemoveChild(node);
+        String temp;
+        try {
+          temp = lit3.Eval(element).ToString();
+        }
+        finally {
+          // delete temporary group node
+          foreach (XmlNode node in nodeArray)
+            node.ParentNode.RemoveChild(node);
+        }
 
         // The text was captured before the temporary group elements were removed, so the document
         // holds no Regex nodes once this returns.

@@ -30,8 +30,8 @@ namespace Valrania.XMLPrinter.Lib.Utils
 		/// application/octet-stream.
 		/// </summary>
 		public string GetContentType(string ext) {
-			Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(ext);
-			if (key != null) return (string)key.GetValue("Content Type", "application/octet-stream");
+			using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(ext))
+				if (key != null) return (string)key.GetValue("Content Type", "application/octet-stream");
 			return "application/octet-stream";
 		}
 
@@ -48,12 +48,13 @@ namespace Valrania.XMLPrinter.Lib.Utils
 		/// throwing.
 		/// </summary>
 		public void AddFile(string filename, string filenameInHeader) {
+			FileStream fileReader = null;
 			try {					
-				FileStream fileReader = new FileStream(filename, FileMode.Open, FileAccess.Read);	
+				fileReader = new FileStream(filename, FileMode.Open, FileAccess.Read);	
 				Append("--" + m_boundary + "\r\n");
 				Append("Content-Disposition: form-data; name=\"" + filenameInHeader + "\"; filename=\"" 
 					+ filename.Substring(filename.LastIndexOfAny(new char[] { '\\', '/' })+1) + "\"\r\n");
-				Append("Content-Type: " + GetContentType(filename.Substring(filename.LastIndexOf('.'))) + "\r\n");
+				Append("Content-Type: " + GetContentType(Path.GetExtension(filename)) + "\r\n");
 				Append("Content-Transfer-Encoding: binary\r\n\r\n");
 				byte[] bytes = new byte[4096];
 				int len = 0;
@@ -63,6 +64,7 @@ namespace Valrania.XMLPrinter.Lib.Utils
 				fileReader.Close();
 				Append("\r\n");
 			} catch (Exception e) {
+				if (fileReader != null) fileReader.Close();
 				Plugin.Current.DB.Log(3, "post", "Could not add file " + filename + ": " + e.ToString()); 
 			}
 		}
@@ -77,6 +79,7 @@ namespace Valrania.XMLPrinter.Lib.Utils
 			// The closing boundary is appended on every call, so Send is meant to be called once.
 			Append("--" + m_boundary + "--\r\n");
 			HttpWebResponse response = null;
+			Stream s = null;
 			try	{
 				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(this.url);
 				request.Method = "POST";
@@ -89,7 +92,7 @@ namespace Valrania.XMLPrinter.Lib.Utils
 				request.Timeout = 60000;
 				AddClientCertificate(request);
 				AddProxy(request);
-				Stream s = request.GetRequestStream();
+				s = request.GetRequestStream();
 				m_stream.Seek(0, SeekOrigin.Begin); 
 				byte[] buffer = new byte[4096];
 				int len = 0;
@@ -101,8 +104,11 @@ namespace Valrania.XMLPrinter.Lib.Utils
 				if(response.StatusCode == HttpStatusCode.OK) {
 					string html = "";
 					s = response.GetResponseStream();
+					// One decoder for all reads keeps a character split between two reads whole.
+					Decoder decoder = Encoding.UTF8.GetDecoder();
+					char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 					while((len = s.Read(buffer, 0, buffer.Length)) != 0) {
-						html += Encoding.UTF8.GetString(buffer, 0, len);
+						html += new string(chars, 0, decoder.GetChars(buffer, 0, len, chars, 0));
 					}
 					s.Close();		
 					return html;
@@ -116,6 +122,7 @@ namespace Valrania.XMLPrinter.Lib.Utils
 				return "error:" + e.ToString(); 
 			}
 			finally {
+				if(s != null)s.Close();
 				if(response != null)response.Close();
 			}
 		}
