@@ -35,6 +35,7 @@ namespace Valrania.XMLPrinter.Composer
       {
          this.definition = definition;
          this.mapper = new DefinitionMapper(definition);
+         this.mapper.Progress = this.OnTrainingProgress;
          this.InitializeComponent();
          this.labelIntroText.Text = String.Format(this.labelIntroText.Text, definition.Name);
          this.startTick = Environment.TickCount;
@@ -136,9 +137,8 @@ namespace Valrania.XMLPrinter.Composer
       private void TrainForm_Shown(object sender, EventArgs e)
       {
          // Learn runs once the form is visible, so the dialog appears before any progress is
-         // reported. The mapper reports no progress of its own, so its end is reported here.
+         // reported.
          this.mapper.Learn();
-         this.OnTrainingProgress(null, 1, 1);
       }
 
       protected override void Dispose(bool disposing)

@@ -22,6 +22,11 @@ namespace Valrania.XMLPrinter.Dom
 		/// fit.
 		/// </summary>
 		private const double SCORE_MIN = 0.75;
+		/// <summary>
+		/// Told of Learn's progress: the field being learned, the share of the fields and of the
+		/// field done; (null, 1, 1) once learning has ended.
+		/// </summary>
+		internal Action<Definition.Field, double, double> Progress;
 		public DefinitionMapper(Definition definition)
 		{
 			this.definition = definition;
@@ -343,6 +348,8 @@ namespace Valrania.XMLPrinter.Dom
 			CalculateAlignment();//we need to establish alignment for all fileds first, before calculating elements numerical weights
 			//iteration through definition fields - from parent to child
 			CalculateWeights();
+			if(this.Progress != null)
+				this.Progress(null, 1, 1);
 		}
 		private void CalculateAlignment()
 		{
@@ -455,11 +462,18 @@ namespace Valrania.XMLPrinter.Dom
 		}
 		private void CalculateWeights()
 		{
+			int done = 0, count = 0;//element fields learned so far and in all, for Progress
 			Definition.Field field = this.definition.RootField;
+			while((field = field.GetNextField()) != null)
+				if(field.Type == Definition.FieldType.Element)
+					count++;
+			field = this.definition.RootField;
 			while((field = field.GetNextField()) != null)
 			{
 				if(field.Type == Definition.FieldType.Element)//only elements are mapped, hence plain text, links and hyperlinks are not mapped, thus not learned
 				{
+					if(this.Progress != null)
+						this.Progress(field, (double)done++ / count, 0);
 					FieldExt fieldExt = new FieldExt(field);
 					if(fieldExt.Alignment != String.Empty)//we mapped only elements that was learned before
 					{
