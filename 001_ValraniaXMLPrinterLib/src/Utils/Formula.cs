@@ -219,6 +219,10 @@ namespace Valrania.XMLPrinter.Lib.Utils {
       return before.Length == 0 || "+-*/&=<>".IndexOf(before[before.Length - 1]) != -1;
     }
     /// <summary>
+    /// What opens a bracket or a string in an argument list; FindClosingBracket finds its end.
+    /// </summary>
+    private static readonly char[] Openers = { '(', '\'' };
+    /// <summary>
     /// Returns the index of the ')' matching the '(' at start. It counts nested brackets and
     /// ignores brackets inside apostrophes. A doubled apostrophe toggles the string state twice and
     /// so leaves it unchanged. Throws FormatException when the formula ends first. An apostrophe at
@@ -790,7 +794,7 @@ namespace Valrania.XMLPrinter.Lib.Utils {
         int index = str.IndexOf(',');
 
         // fix index if this is a formula
-        int bracket = str.IndexOfAny(new char[] { '(', '\'' });
+        int bracket = str.IndexOfAny(Openers);
         // Skips commas inside bracketed arguments and strings. While an opening bracket or
         // apostrophe comes before the candidate comma, the search jumps past its closing one and
         // takes the next comma. In "SUBSTR({a},0,2),1" the first comma, at index 10, lies inside
@@ -798,7 +802,7 @@ namespace Valrania.XMLPrinter.Lib.Utils {
         while (bracket != -1 && bracket < index) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
+          bracket = str.IndexOfAny(Openers, bracketEnd + 1);
         }
 
         // Without a comma the value is rounded to a whole number.
@@ -949,24 +953,24 @@ namespace Valrania.XMLPrinter.Lib.Utils {
         int index1 = str.IndexOf(',');
 
         // fix index1 if this is a formula
-        int bracket = str.IndexOfAny(new char[] { '(', '\'' });
+        int bracket = str.IndexOfAny(Openers);
         while (bracket != -1 && bracket < index1) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index1 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
+          bracket = str.IndexOfAny(Openers, bracketEnd + 1);
         }
 
         // The second comma is searched only after the first one.
         int index2 = str.IndexOf(',', index1 + 1);
 
         // fix index2 if this is a formula
-        bracket = str.IndexOfAny(new char[] { '(', '\'' }, index1);
+        bracket = str.IndexOfAny(Openers, index1);
         // The bracket search restarts at the first comma so brackets in the first argument are not
         // counted again.
         while (bracket != -1 && bracket < index2) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index2 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
+          bracket = str.IndexOfAny(Openers, bracketEnd + 1);
         }
 
         litWhat = ParseLiteral(str.Substring(0, index1));
@@ -1014,21 +1018,21 @@ namespace Valrania.XMLPrinter.Lib.Utils {
         int index1 = str.IndexOf(',');
 
         // fix index1 if this is a formula
-        int bracket = str.IndexOfAny(new char[] { '(', '\'' });
+        int bracket = str.IndexOfAny(Openers);
         while (bracket != -1 && bracket < index1) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index1 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
+          bracket = str.IndexOfAny(Openers, bracketEnd + 1);
         }
 
         int index2 = str.IndexOf(',', index1 + 1);
 
         // fix index2 if this is a formula
-        bracket = str.IndexOfAny(new char[] { '(', '\'' }, index1);
+        bracket = str.IndexOfAny(Openers, index1);
         while (bracket != -1 && bracket < index2) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index2 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
+          bracket = str.IndexOfAny(Openers, bracketEnd + 1);
         }
 
         lit = ParseLiteral(str.Substring(0, index1));
@@ -1082,21 +1086,21 @@ namespace Valrania.XMLPrinter.Lib.Utils {
         int index1 = str.IndexOf(',');
 
         // fix index1 if this is a formula
-        int bracket = str.IndexOfAny(new char[] { '(', '\'' });
+        int bracket = str.IndexOfAny(Openers);
         while (bracket != -1 && bracket < index1) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index1 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
+          bracket = str.IndexOfAny(Openers, bracketEnd + 1);
         }
 
         int index2 = str.IndexOf(',', index1 + 1);
 
         // fix index2 if this is a formula
-        bracket = str.IndexOfAny(new char[] { '(', '\'' }, index1);
+        bracket = str.IndexOfAny(Openers, index1);
         while (bracket != -1 && bracket < index2) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index2 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
+          bracket = str.IndexOfAny(Openers, bracketEnd + 1);
         }
 
         lit1 = ParseLiteral(str.Substring(0, index1));
@@ -1143,21 +1147,21 @@ namespace Valrania.XMLPrinter.Lib.Utils {
         int index1 = str.IndexOf(',');
 
         // fix index1 if this is a formula
-        int bracket = str.IndexOfAny(new char[] { '(', '\'' });
+        int bracket = str.IndexOfAny(Openers);
         while (bracket != -1 && bracket < index1) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index1 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
+          bracket = str.IndexOfAny(Openers, bracketEnd + 1);
         }
 
         int index2 = str.IndexOf(',', index1 + 1);
 
         // fix index2 if this is a formula
-        bracket = str.IndexOfAny(new char[] { '(', '\'' }, index1);
+        bracket = str.IndexOfAny(Openers, index1);
         while (bracket != -1 && bracket < index2) {
           int bracketEnd = FindClosingBracket(str, bracket);
           index2 = str.IndexOf(',', bracketEnd);
-          bracket = str.IndexOfAny(new char[] { '(', '\'' }, bracketEnd + 1);
+          bracket = str.IndexOfAny(Openers, bracketEnd + 1);
         }
 
         lit = ParseLiteral(str.Substring(0, index1));
