@@ -34,7 +34,7 @@ namespace Valrania.XMLPrinter.Lib {
 		/// <summary>
 		/// How wide is the margin around the page display
 		/// </summary>
-		private static readonly int       Margin = 10;
+		private static readonly int       PageMargin = 10;
 		private static readonly double[]  defaultZoomSteps = new double[] { 0.1, 0.2, 0.25, 0.33, 0.5, 0.75, 1, 1.25, 1.5, 2, 3, 5 };
 
 		public DocumentCtrl() {
@@ -164,7 +164,7 @@ namespace Valrania.XMLPrinter.Lib {
 			get { 
 				// This requires a loaded document. The space reserved for the vertical scrollbar
 				// keeps the fitted page from causing horizontal scrolling.
-				return (double) (this.ClientSize.Width - 2*Margin - SystemInformation.VerticalScrollBarWidth)
+				return (double) (this.ClientSize.Width - 2*PageMargin - SystemInformation.VerticalScrollBarWidth)
 					/ (double) (document[CurrentPage].Orientation == "portrait" ? document[CurrentPage].Width : document[CurrentPage].Height);
 			}
 		}
@@ -175,7 +175,7 @@ namespace Valrania.XMLPrinter.Lib {
 		public double ZoomFitPage {
 			get { 
 				// The smaller of the height fit and the width fit, so both sides are visible.
-				return Math.Min((double) (this.ClientSize.Height - 2*Margin - SystemInformation.HorizontalScrollBarHeight)
+				return Math.Min((double) (this.ClientSize.Height - 2*PageMargin - SystemInformation.HorizontalScrollBarHeight)
 					/ (double) (document[CurrentPage].Orientation == "portrait" ? document[CurrentPage].Height : document[CurrentPage].Width), ZoomFitWidth);
 			}
 		}
@@ -218,7 +218,7 @@ namespace Valrania.XMLPrinter.Lib {
 			set { 
 				// From MSDN:
 				// "The scroll value might be less than the Minimum value (typically 0) if the
-				// AutoScroll!Microsoft.WindowsForms.ScrollableControl!AutoScrollMinSize property
+				// ScrollableControl.AutoScrollMinSize property
 				// has been set.
 				int v = Math.Max(this.HorizontalScroll.Minimum, Math.Min(this.HorizontalScroll.Visible ? this.HorizontalScroll.Maximum : 0, value));
 	
@@ -235,7 +235,7 @@ namespace Valrania.XMLPrinter.Lib {
 			set { 
 				// From MSDN:
 				// "The scroll value might be less than the Minimum value (typically 0) if the
-				// AutoScroll!Microsoft.WindowsForms.ScrollableControl!AutoScrollMinSize property
+				// ScrollableControl.AutoScrollMinSize property
 				// has been set.
 				int v = Math.Max(this.VerticalScroll.Minimum, Math.Min(this.VerticalScroll.Visible ? this.VerticalScroll.Maximum : 0, value));
 				// Value must be set twice for the underlying ScrollBar object to update
@@ -259,8 +259,8 @@ namespace Valrania.XMLPrinter.Lib {
 			Document.Page page   = document[currentPage];
 			int          pageW   = page.Orientation == "portrait" ? page.Width : page.Height;
 			int          pageH   = page.Orientation == "portrait" ? page.Height : page.Width;
-			Point ret = new Point((int)((clientPoint.X - Margin + this.HorizontalScroll.Value) / this.zoom), 
-				(int)((clientPoint.Y - Margin + this.VerticalScroll.Value) / this.zoom));
+			Point ret = new Point((int)((clientPoint.X - PageMargin + this.HorizontalScroll.Value) / this.zoom), 
+				(int)((clientPoint.Y - PageMargin + this.VerticalScroll.Value) / this.zoom));
 			// Points outside the page give (-1, -1), the same value returned when no document is
 			// loaded.
 			if(ret.X > pageW || ret.X < 0 || ret.Y > pageH || ret.Y < 0) {
@@ -279,20 +279,20 @@ namespace Valrania.XMLPrinter.Lib {
 				return Rectangle.Empty;
 			}
 			Document.Page  page = document[currentPage];
-			int           pageX = page.Orientation == "portrait" ? page.Width : page.Height;
-			int           pageY = page.Orientation == "portrait" ? page.Height : page.Width;
+			int           pageW = page.Orientation == "portrait" ? page.Width : page.Height;
+			int           pageH = page.Orientation == "portrait" ? page.Height : page.Width;
 			Rectangle ret = new Rectangle(
-				(int)Math.Max((clientRect.X - Margin + this.HorizontalScroll.Value) / this.zoom, 0), 
-				(int)Math.Max((clientRect.Y - Margin + this.VerticalScroll.Value) / this.zoom, 0), 
+				(int)Math.Max((clientRect.X - PageMargin + this.HorizontalScroll.Value) / this.zoom, 0), 
+				(int)Math.Max((clientRect.Y - PageMargin + this.VerticalScroll.Value) / this.zoom, 0), 
 				(int)((clientRect.Width) / this.zoom), 
 				(int)((clientRect.Height) / this.zoom));
 			// The width and height are cut so the rectangle ends at the page edge. The origin has
 			// already been clamped to zero above.
-			if(ret.X + ret.Width > pageX) {
-				ret.Width = pageX - ret.X;
+			if(ret.X + ret.Width > pageW) {
+				ret.Width = pageW - ret.X;
 			}
-			if(ret.Y + ret.Height > pageY) {
-				ret.Height = pageY - ret.Y;
+			if(ret.Y + ret.Height > pageH) {
+				ret.Height = pageH - ret.Y;
 			}
 			return ret;
 		}
@@ -303,13 +303,7 @@ namespace Valrania.XMLPrinter.Lib {
 		/// <param name="point">In client coordinates</param>
 		public Document.Element GetElementAtPoint(Point point) {
 			Point docLocation = this.PointToDocument(point);
-			Document.Element ret = document.SelectElement(CurrentPage, docLocation.X, docLocation.Y);
-			
-			if(ret == null) {
-				return null;
-			}
-
-			return ret;
+			return document.SelectElement(CurrentPage, docLocation.X, docLocation.Y);
 		}
 		
 		#endregion
@@ -362,8 +356,8 @@ namespace Valrania.XMLPrinter.Lib {
 				// scroll is subtracted because child locations are in scrolled client coordinates.
 				// Example: a page 850 wide at zoom 0.5 gives 425 + 20 = 445, minus HScroll.
 				buttonScroll.Location = new Point(
-					(int) Math.Ceiling(pageW*this.zoom) + Margin*2 - this.HScroll, 
-					(int) Math.Ceiling(pageH*this.zoom) + Margin*2 - this.VScroll);
+					(int) Math.Ceiling(pageW*this.zoom) + PageMargin*2 - this.HScroll, 
+					(int) Math.Ceiling(pageH*this.zoom) + PageMargin*2 - this.VScroll);
 			}
 			this.Invalidate();
 		}
@@ -373,10 +367,10 @@ namespace Valrania.XMLPrinter.Lib {
 		/// This assumes the necessary transformations have already been made to the clipping coordinate system
 		/// to map the path out of the clip element.
 		/// </summary>
-		private void SetClip(Graphics g, Document.ClipElement e) {
+		private void SetClip(Graphics g, Document.ClipElement clip) {
 			System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath();
 			Point     beginning = new Point(-1, -1); // used for beginning of bezier curve calculation
-			foreach(Document.PathLine line in e.Segments) {
+			foreach(Document.PathLine line in clip.Segments) {
 				if(line.Beginning) {
 					path.StartFigure();
 				}
@@ -461,14 +455,14 @@ namespace Valrania.XMLPrinter.Lib {
 										// text 120 wide and 10 characters gives -2 after each
 										// character.
 										float v = (clipRect.Width - w)/text.Length;
-					SizeF               sR    = gr.MeasureString("A A", font, 0, format);
+					SizeF               spacedSize = gr.MeasureString("A A", font, 0, format);
 					// The advance of a space is taken as the width difference between "A A" and
 					// "AA". The typographic format would not give a usable width for a lone space.
-					float               sW    = sR.Width - gr.MeasureString("AA", font, 0, format).Width;
+					float               spaceWidth = spacedSize.Width - gr.MeasureString("AA", font, 0, format).Width;
 					foreach(char ch in text) {
 						string          s = ch.ToString();
 							gr.DrawString(s, font, brush, new PointF(clipRect.X+x, clipRect.Y), format);
-							x += (ch == ' ' ? sW : gr.MeasureString(s, font, 0, format).Width) + v;
+							x += (ch == ' ' ? spaceWidth : gr.MeasureString(s, font, 0, format).Width) + v;
 						}
 					} else { // apply space equally
 										// This counts runs of consecutive spaces, not single
@@ -526,7 +520,7 @@ namespace Valrania.XMLPrinter.Lib {
 			// (a transform: Mono's libgdiplus ignores PageScale in pixel units).
 			g.ScaleTransform((float) zoom, (float) zoom);
 			// create Zoom and scroll transformations
-			g.TranslateTransform((Margin - HScroll) / (float) zoom, (Margin - VScroll) / (float) zoom);
+			g.TranslateTransform((PageMargin - HScroll) / (float) zoom, (PageMargin - VScroll) / (float) zoom);
 
 			// draw backing
 			int w = page.Orientation == "portrait" ? page.Width : page.Height;
@@ -546,8 +540,8 @@ namespace Valrania.XMLPrinter.Lib {
 						id += " (" + elem.Group + ")";
 					}
 					SizeF size = g.MeasureString(id, IDFont);
-					RectangleF txt = new RectangleF(elem.Left + elem.Width-size.Width-1, elem.Top - size.Height, size.Width, size.Height);
-					rects.Add(txt, id);
+					RectangleF labelRect = new RectangleF(elem.Left + elem.Width-size.Width-1, elem.Top - size.Height, size.Width, size.Height);
+					rects.Add(labelRect, id);
 					idArea.AddRectangle(new Rectangle(elem.Left+1, elem.Top+1, elem.Width-2, elem.Height-2));
 				}
 				// highlight if needed
@@ -559,16 +553,16 @@ namespace Valrania.XMLPrinter.Lib {
 					Document.TextElement txt = (Document.TextElement) elem;
 					// Colors are packed as 0xAARRGGBB, so the highest byte is alpha. This matches
 					// the argument order of Color.FromArgb.
-					int      c1  = (int) ((txt.Color >> 24) & 0xFF);
-					int      c2  = (int) ((txt.Color >> 16) & 0xFF);
-					int      c3  = (int) ((txt.Color >>  8) & 0xFF);
-					int      c4  = (int) ((txt.Color >>  0) & 0xFF);
+					int      alpha = (int) ((txt.Color >> 24) & 0xFF);
+					int      red   = (int) ((txt.Color >> 16) & 0xFF);
+					int      green = (int) ((txt.Color >>  8) & 0xFF);
+					int      blue  = (int) ((txt.Color >>  0) & 0xFF);
 					RectangleF area = new RectangleF(txt.Left, txt.Top, txt.Width, txt.Height);
 					this.DrawText(
 						g,
 						txt, 
 						new Font(txt.Family, (float) (txt.FontSize * document.DPI / 72), txt.Style, GraphicsUnit.Pixel), 
-						new SolidBrush(Color.FromArgb(c1, c2, c3, c4)),
+						new SolidBrush(Color.FromArgb(alpha, red, green, blue)),
 						area);
 				} else if (elem is Document.PathElement) {
 					// path is here!
@@ -615,20 +609,20 @@ namespace Valrania.XMLPrinter.Lib {
 						this.SetClip(g, pel.Clip);
 					}
 					if(pel.IsFilled) { // fill
-						int c1 = (int) ((pel.FillColor >> 24) & 0xFF);
-						int c2 = (int) ((pel.FillColor >> 16) & 0xFF);
-						int c3 = (int) ((pel.FillColor >>  8) & 0xFF);
-						int c4 = (int) ((pel.FillColor >>  0) & 0xFF);
-						g.FillPath(new SolidBrush(Color.FromArgb(c1, c2, c3, c4)), path);
+						int alpha = (int) ((pel.FillColor >> 24) & 0xFF);
+						int red = (int) ((pel.FillColor >> 16) & 0xFF);
+						int green = (int) ((pel.FillColor >>  8) & 0xFF);
+						int blue = (int) ((pel.FillColor >>  0) & 0xFF);
+						g.FillPath(new SolidBrush(Color.FromArgb(alpha, red, green, blue)), path);
 					}
 					if(pel.IsStroked) { // stroke
-						int c1 = (int) ((pel.StrokeColor >> 24) & 0xFF);
-						int c2 = (int) ((pel.StrokeColor >> 16) & 0xFF);
-						int c3 = (int) ((pel.StrokeColor >>  8) & 0xFF);
-						int c4 = (int) ((pel.StrokeColor >>  0) & 0xFF);
+						int alpha = (int) ((pel.StrokeColor >> 24) & 0xFF);
+						int red = (int) ((pel.StrokeColor >> 16) & 0xFF);
+						int green = (int) ((pel.StrokeColor >>  8) & 0xFF);
+						int blue = (int) ((pel.StrokeColor >>  0) & 0xFF);
 						// Line width is given in points and converted to pixels at the document
 						// DPI. The round caps and joins affect only on-screen drawing.
-						Pen pen = new Pen(Color.FromArgb(c1, c2, c3, c4), (float) (pel.LineWidth)*document.DPI/72);
+						Pen pen = new Pen(Color.FromArgb(alpha, red, green, blue), (float) (pel.LineWidth)*document.DPI/72);
 						pen.SetLineCap(Drawing2D.LineCap.Round, Drawing2D.LineCap.Round, Drawing2D.DashCap.Round);
 						pen.LineJoin = Drawing2D.LineJoin.Round;
 						g.DrawPath(pen, path);
@@ -845,10 +839,10 @@ namespace Valrania.XMLPrinter.Lib {
 				if(elem is Document.TextElement) {
 					// am text
 					Document.TextElement txt = (Document.TextElement) elem;
-					int      c1  = (int) ((txt.Color >> 24) & 0xFF);
-					int      c2  = (int) ((txt.Color >> 16) & 0xFF);
-					int      c3  = (int) ((txt.Color >>  8) & 0xFF);
-					int      c4  = (int) ((txt.Color >>  0) & 0xFF);
+					int      alpha = (int) ((txt.Color >> 24) & 0xFF);
+					int      red   = (int) ((txt.Color >> 16) & 0xFF);
+					int      green = (int) ((txt.Color >>  8) & 0xFF);
+					int      blue  = (int) ((txt.Color >>  0) & 0xFF);
 					RectangleF area = new RectangleF(txt.Left, txt.Top, txt.Width, txt.Height);
 					StringFormat format = StringFormat.GenericTypographic;
 					// NoClip is cleared as well, so printed text is cut to its element rectangle.
@@ -861,7 +855,7 @@ namespace Valrania.XMLPrinter.Lib {
 						g.DrawString(text, 
 							new Font(txt.Family, (float) (txt.FontSize * document.DPI / 72), 
 							txt.Style, System.Drawing.GraphicsUnit.Point), 
-							new SolidBrush(Color.FromArgb(c1, c2, c3, c4)),
+							new SolidBrush(Color.FromArgb(alpha, red, green, blue)),
 							area,
 							format);
 					} else {
@@ -871,7 +865,7 @@ namespace Valrania.XMLPrinter.Lib {
 						g.DrawString(text, 
 							new Font(txt.Family, (float) (txt.FontSize * document.DPI / 72), 
 							txt.Style, System.Drawing.GraphicsUnit.Point), 
-							new SolidBrush(Color.FromArgb(c1, c2, c3, c4)),
+							new SolidBrush(Color.FromArgb(alpha, red, green, blue)),
 							new RectangleF(PointF.Empty, area.Size),
 							format);
 						g.Restore(state);
@@ -909,19 +903,19 @@ namespace Valrania.XMLPrinter.Lib {
 						this.SetClip(g, pel.Clip);
 					}
 					if(pel.IsFilled) { // fill
-						int c1 = (int) ((pel.FillColor >> 24) & 0xFF);
-						int c2 = (int) ((pel.FillColor >> 16) & 0xFF);
-						int c3 = (int) ((pel.FillColor >>  8) & 0xFF);
-						int c4 = (int) ((pel.FillColor >>  0) & 0xFF);
-						g.FillPath(new SolidBrush(Color.FromArgb(c1, c2, c3, c4)), path);
+						int alpha = (int) ((pel.FillColor >> 24) & 0xFF);
+						int red = (int) ((pel.FillColor >> 16) & 0xFF);
+						int green = (int) ((pel.FillColor >>  8) & 0xFF);
+						int blue = (int) ((pel.FillColor >>  0) & 0xFF);
+						g.FillPath(new SolidBrush(Color.FromArgb(alpha, red, green, blue)), path);
 					}
 					if(pel.IsStroked) { // stroke
-						int c1 = (int) ((pel.StrokeColor >> 24) & 0xFF);
-						int c2 = (int) ((pel.StrokeColor >> 16) & 0xFF);
-						int c3 = (int) ((pel.StrokeColor >>  8) & 0xFF);
-						int c4 = (int) ((pel.StrokeColor >>  0) & 0xFF);
+						int alpha = (int) ((pel.StrokeColor >> 24) & 0xFF);
+						int red = (int) ((pel.StrokeColor >> 16) & 0xFF);
+						int green = (int) ((pel.StrokeColor >>  8) & 0xFF);
+						int blue = (int) ((pel.StrokeColor >>  0) & 0xFF);
 						// The printed stroke width is used as given, without DPI scaling.
-						Pen pen = new Pen(Color.FromArgb(c1, c2, c3, c4), (float) (pel.LineWidth));
+						Pen pen = new Pen(Color.FromArgb(alpha, red, green, blue), (float) (pel.LineWidth));
 						g.DrawPath(pen, path);
 					}
 					// end clipping

@@ -105,7 +105,7 @@ namespace Valrania.XMLPrinter.Lib.Custom
 	 		// only certificates with no policy errors.
 	 		ServicePointManager.ServerCertificateValidationCallback =
 		          new System.Net.Security.RemoteCertificateValidationCallback(ValidateServerCertificate);
-			Multipart mpq = new Multipart();
+			Multipart multipart = new Multipart();
 			// The fragment is removed before the URL is used.
 			if (url.IndexOf('#')!=-1)
 				url = url.Substring(0,url.IndexOf('#'));
@@ -118,13 +118,13 @@ namespace Valrania.XMLPrinter.Lib.Custom
 			int j = 0;
 			foreach(FileInfo fi in files){
 				// Field names are file0, file1, and so on, counting only the files actually added.
-				if (File.Exists(fi.FullName)) mpq.AddFile(fi.FullName, "file" + j++);
+				if (File.Exists(fi.FullName)) multipart.AddFile(fi.FullName, "file" + j++);
 			}
 			if (proxyUser!=string.Empty) 
-				mpq.SetProxy(proxyServer, proxyUser, proxyPassword);
-			mpq.SetUrl(url);
+				multipart.SetProxy(proxyServer, proxyUser, proxyPassword);
+			multipart.SetUrl(url);
 			// The server response, or an "error:" text, is logged at severity 1.
-			DB.Log(1, "post", mpq.Send());
+			DB.Log(1, "post", multipart.Send());
 		}
 		
 		public virtual void DispatchPostParse(string filename, Definition definition, double score)

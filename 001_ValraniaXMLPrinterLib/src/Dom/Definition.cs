@@ -12,15 +12,8 @@ namespace Valrania.XMLPrinter.Lib.Dom {
 	/// structure apart.
 	/// </summary>
 	public class Definition {
-		/// <summary>
-		/// One kind has one value; the other names are the aliases the callers use for it.
-		/// </summary>
 		public enum FieldType {
-			Root, Element, Structure, Function, StructureSequence,
-			ROOT = Root, All = Root,
-			FIELD = Element, Single = Element,
-			STRUCTURE = Structure, Multiple = Structure,
-			FUNCTION = Function, Delete = Function
+			Root, Element, Structure, Function, StructureSequence
 		}
 
 		private string name;

@@ -484,7 +484,7 @@ namespace Valrania.XMLPrinter.Lib.Dom {
 			public long Color {
 				get {
 					if(!xmlElement.HasAttribute("color"))
-						return (long)0xFF000000;
+						return 0xFF000000;
 
 					return(long.Parse(xmlElement.GetAttribute("color").Replace("#", ""), NumberStyles.AllowHexSpecifier));
 				}
@@ -862,7 +862,7 @@ namespace Valrania.XMLPrinter.Lib.Dom {
 			}
 				
 			public TextElement AddTextElement(string content, Point location, Font font) {
-				XmlElement newElement = (XmlElement)xmlElement.AppendChild((XmlElement)xmlElement.OwnerDocument.CreateElement("text"));
+				XmlElement newElement = (XmlElement)xmlElement.AppendChild(xmlElement.OwnerDocument.CreateElement("text"));
 				newElement.SetAttribute("left", location.X.ToString());
 				newElement.SetAttribute("top", location.Y.ToString());
 				// The measured size is treated as 96-dpi pixels and rescaled to document DPI. 48

@@ -42,19 +42,19 @@ namespace Valrania.XMLPrinter.Lib.Utils
 
             // The weights are kept as flat lists, row-major by the source neuron. With 3 inputs
             // and 4 hidden neurons the list has 12 entries.
-            ArrayList hidden = new ArrayList();
+            ArrayList weights = new ArrayList();
             for (int i = 0; i < inputNeurons * hiddenNeurons; i++)
             {
-                hidden.Add(0.0);
+                weights.Add(0.0);
             }
-            data["hiddenWeights"] = hidden;
+            data["hiddenWeights"] = weights;
 
-            hidden = new ArrayList();
+            weights = new ArrayList();
             for (int i = 0; i < hiddenNeurons * outputNeurons; i++)
             {
-                hidden.Add(0.0);
+                weights.Add(0.0);
             }
-            data["outputWeights"] = hidden;
+            data["outputWeights"] = weights;
         }
 
         /// <summary>
@@ -238,12 +238,12 @@ namespace Valrania.XMLPrinter.Lib.Utils
                 indices[i] = i;
             }
             // These start values are what the handler sees on its first call, at cycle 0.
-            double totalError = 1.0;
+            double maxError = 1.0;
             double avgError = 1.0;
             double[] desiredOutput = new double[this.OutputNeurons];
             // The handler is the only stop condition. It is called before every cycle, including
             // the first.
-            while (progressHandler(this, totalError, avgError, this.learnCycles, obj))
+            while (progressHandler(this, maxError, avgError, this.learnCycles, obj))
             {
                 // Random order 
                 for (int i = 0; i < indices.Length; i++)
@@ -272,7 +272,7 @@ namespace Valrania.XMLPrinter.Lib.Utils
                 }
 
                 // Compute error.
-                totalError = 0.0;
+                maxError = 0.0;
                 avgError = 0.0;
                 for (int idi = 0; idi < trainData.Count; idi++)
                 {
@@ -285,9 +285,9 @@ namespace Valrania.XMLPrinter.Lib.Utils
                     // The per-sample error is the mean absolute error over the outputs. Outputs
                     // 0.9 and 0.2 with targets 1 and 0 give (0.1+0.2)/2 = 0.15.
                     error /= o.Length;
-                    if (error > totalError)
+                    if (error > maxError)
                     {
-                        totalError = error;
+                        maxError = error;
                     }
                     avgError += error;
                 }
@@ -314,7 +314,7 @@ namespace Valrania.XMLPrinter.Lib.Utils
                 {
                     hiddenOutput[j] += input[i] * this.GetHiddenWeight(i, j);
                 }
-                hiddenOutput[j] = f(hiddenOutput[j]);
+                hiddenOutput[j] = Sigmoid(hiddenOutput[j]);
             }
 
             double[] output = new double[this.OutputNeurons];
@@ -325,7 +325,7 @@ namespace Valrania.XMLPrinter.Lib.Utils
                 {
                     output[k] += hiddenOutput[j] * this.GetOutputWeight(j, k);
                 }
-                output[k] = f(output[k]);
+                output[k] = Sigmoid(output[k]);
             }
 
             double[] d2i = new double[this.OutputNeurons];
@@ -369,9 +369,9 @@ namespace Valrania.XMLPrinter.Lib.Utils
         /// <summary>
         /// Logistic sigmoid function.
         /// </summary>
-        private double f(double x)
+        private double Sigmoid(double x)
         {
-            // Output lies in (0, 1). For example, f(0) = 0.5.
+            // Output lies in (0, 1). For example, Sigmoid(0) = 0.5.
             return 1.0 / (1.0 + Math.Exp(-x));
         }
 
@@ -388,7 +388,7 @@ namespace Valrania.XMLPrinter.Lib.Utils
                 {
                     hiddenOutput[j] += input[i] * this.GetHiddenWeight(i, j);
                 }
-                hiddenOutput[j] = f(hiddenOutput[j]);
+                hiddenOutput[j] = Sigmoid(hiddenOutput[j]);
             }
 
             double[] output = new double[this.OutputNeurons];
@@ -399,7 +399,7 @@ namespace Valrania.XMLPrinter.Lib.Utils
                 {
                     output[k] += hiddenOutput[j] * this.GetOutputWeight(j, k);
                 }
-                output[k] = f(output[k]);
+                output[k] = Sigmoid(output[k]);
             }
             return output;
         }

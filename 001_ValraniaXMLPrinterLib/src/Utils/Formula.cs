@@ -821,16 +821,16 @@ namespace Valrania.XMLPrinter.Lib.Utils {
 
       // public operations
       internal override object Eval(XmlElement element) {
-        Double str;
+        Double value;
         object result = lit.Eval(element);
         // Current-culture parsing is tried only after invariant parsing fails. Text that parses
         // neither way returns an Int32 0, not a Double. IF treats that as false, and the
         // arithmetic operators treat it as non-numeric.
         if (result is Double)
-          str = (Double)result;
+          value = (Double)result;
         else
-          if (!Double.TryParse(result.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.NumberFormatInfo.InvariantInfo, out str))
-            if (!Double.TryParse(result.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.NumberFormatInfo.CurrentInfo, out str))
+          if (!Double.TryParse(result.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.NumberFormatInfo.InvariantInfo, out value))
+            if (!Double.TryParse(result.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.NumberFormatInfo.CurrentInfo, out value))
               return 0;
 
         // round value
@@ -838,7 +838,7 @@ namespace Valrania.XMLPrinter.Lib.Utils {
         // Negative digits round to tens, hundreds and so on. With digits -2, p is 100 and 1234
         // becomes Math.Round(12.34)*100 = 1200. Math.Round rounds midpoints to even by default, so
         // 2.5 gives 2 and 3.5 gives 4.
-        return digits < 0 ? Math.Round(str / p) * p : Math.Round(str, digits);
+        return digits < 0 ? Math.Round(value / p) * p : Math.Round(value, digits);
       }
       internal override bool IsReferencingOther() {
         return lit.IsReferencingOther();
@@ -1176,10 +1176,10 @@ namespace Valrania.XMLPrinter.Lib.Utils {
 
       // public operations
       internal override object Eval(XmlElement element) {
-        String str = delimiters.Eval(element).ToString();
+        String separators = delimiters.Eval(element).ToString();
         // Every character of the second argument is a separator. SPLIT('a;b,c',';,',2) gives "c".
         // An index past the last part throws.
-        return lit.Eval(element).ToString().Split(str.ToCharArray())[index];
+        return lit.Eval(element).ToString().Split(separators.ToCharArray())[index];
       }
       internal override bool IsReferencingOther() {
         return lit.IsReferencingOther() || delimiters.IsReferencingOther();

@@ -47,12 +47,12 @@ namespace Valrania.XMLPrinter.Lib.Utils
 		/// On failure the error is logged through Plugin.Current and the method returns without
 		/// throwing.
 		/// </summary>
-		public void AddFile(string filename, string filenameInHeader) {
+		public void AddFile(string filename, string fieldName) {
 			FileStream fileReader = null;
 			try {					
 				fileReader = new FileStream(filename, FileMode.Open, FileAccess.Read);	
 				Append("--" + m_boundary + "\r\n");
-				Append("Content-Disposition: form-data; name=\"" + filenameInHeader + "\"; filename=\"" 
+				Append("Content-Disposition: form-data; name=\"" + fieldName + "\"; filename=\"" 
 					+ filename.Substring(filename.LastIndexOfAny(new char[] { '\\', '/' })+1) + "\"\r\n");
 				Append("Content-Type: " + GetContentType(Path.GetExtension(filename)) + "\r\n");
 				Append("Content-Transfer-Encoding: binary\r\n\r\n");

@@ -81,11 +81,11 @@ namespace Valrania.XMLPrinter.Composer
 				field = value;
 				textBoxFieldName.Text = field.Name;
 
-				if(field.Type == Definition.FieldType.FIELD)
+				if(field.Type == Definition.FieldType.Element)
 					radioField.Checked = true;
-				else if(field.Type == Definition.FieldType.STRUCTURE)
+				else if(field.Type == Definition.FieldType.Structure)
 					radioStruct.Checked = true;
-				else if(field.Type == Definition.FieldType.FUNCTION)
+				else if(field.Type == Definition.FieldType.Function)
 					radioFunction.Checked = true;
 				// The Field setter reads field.Owner.RootField, so the field must already belong
 				// to a definition; assign it only after construction so the type radios can fire
@@ -111,17 +111,17 @@ namespace Valrania.XMLPrinter.Composer
 		}
 
 		/// <summary>
-		/// Walks the tree from f depth-first, descending through ROOT and STRUCTURE nodes and
-		/// listing only non-optional FIELD entries other than the edited field. Fields already
+		/// Walks the tree from f depth-first, descending through root and structure nodes and
+		/// listing only non-optional element entries other than the edited field. Fields already
 		/// relative to the edited one are skipped, so picking one cannot form a cycle.
 		/// </summary>
 		private void FillRelativeCombo(Definition.Field f)
 		{
-			if(f.Type == Definition.FieldType.STRUCTURE || f.Type == Definition.FieldType.ROOT) {
+			if(f.Type == Definition.FieldType.Structure || f.Type == Definition.FieldType.Root) {
 				foreach(Definition.Field chl in f.ChildFields)
 					FillRelativeCombo(chl);
 			}
-			else if(f.Type == Definition.FieldType.FIELD && f != field && !f.Optional) {
+			else if(f.Type == Definition.FieldType.Element && f != field && !f.Optional) {
 				// In new-field mode field is still null here, so IsRelativeTo receives null.
 				if(new Utils.FieldExt(f).IsRelativeTo(field) == false) {
 					int i = comboRelativeTo.Items.Add(f.LocalName);
@@ -159,11 +159,11 @@ namespace Valrania.XMLPrinter.Composer
 					if(definition.GetField(((structure != null) ? structure.LocalName + "/" : "") + textBoxFieldName.Text) != null)
 						throw new Exception("Field named " + textBoxFieldName.Text + " already exists, please choose another.");
 
-					Definition.FieldType ft = Definition.FieldType.FIELD;
+					Definition.FieldType ft = Definition.FieldType.Element;
 					if(radioStruct.Checked)
-						ft = Definition.FieldType.STRUCTURE;
+						ft = Definition.FieldType.Structure;
 					else if(radioFunction.Checked)
-						ft = Definition.FieldType.FUNCTION;
+						ft = Definition.FieldType.Function;
 
 					// The formula is parsed before AddField so that an invalid formula leaves the
 					// definition unchanged.
@@ -299,7 +299,7 @@ namespace Valrania.XMLPrinter.Composer
 			}
 			try {
 				Lib.Utils.Formula f = new Lib.Utils.Formula(textBoxFunction.Text);
-				// Only FIELD entries are limited to self references; formula entries may reference
+				// Only element entries are limited to self references; formula entries may reference
 				// other fields.
 				if(radioField.Checked && f.IsReferencingOther())
 					throw new Exception("A field formula can only reference itself (use \"{_self}\" reference).");

@@ -319,21 +319,21 @@ namespace Valrania.XMLPrinter.Composer
 
             foreach (Definition.Field subField in field.ChildFields)
             {
-                if (subField.Type == Definition.FieldType.Single)
+                if (subField.Type == Definition.FieldType.Element)
                 {
                     // The image index picks the icon from the list built in the constructor: 1 for
-                    // Single, 2 for Multiple, 3 for Delete; 0 is the blank image.
+                    // an element, 2 for a structure, 3 for a function; 0 is the blank image.
                     node.Nodes.Add(subField.LocalName, subField.Name + (subField.Optional ? " (" + Dict.Singleton["composer_optional"] + ")" : string.Empty), 1, 1);
                     node.LastNode.Tag = subField;
                 }
-                else if (subField.Type == Definition.FieldType.Multiple)
+                else if (subField.Type == Definition.FieldType.Structure)
                 {
                     node.Nodes.Add(subField.LocalName, subField.Name + (subField.Optional ? " (" + Dict.Singleton["composer_optional"] + ")" : string.Empty), 2, 2);
                     node.LastNode.Tag = subField;
 
                     RefreshDefinitionChildFields(node.LastNode);
                 }
-                else if (subField.Type == Definition.FieldType.Delete)
+                else if (subField.Type == Definition.FieldType.Function)
                 {
                     node.Nodes.Add(subField.LocalName, subField.Name + (subField.Optional ? " (" + Dict.Singleton["composer_optional"] + ")" : string.Empty), 3, 3);
                     node.LastNode.Tag = subField;
@@ -407,8 +407,8 @@ namespace Valrania.XMLPrinter.Composer
         }
 
         /// <summary>
-        /// Walks the field tree and removes the ids of Single fields from the document, going down
-        /// into Multiple fields; Delete fields are skipped. A start index of -1 is passed when a
+        /// Walks the field tree and removes the ids of element fields from the document, going down
+        /// into structures; functions are skipped. A start index of -1 is passed when a
         /// field was added or removed.
         /// </summary>
         private void RemoveIdsAndGroupsFromDocument(TreeNode parent, int startGroupIndex)
@@ -420,13 +420,13 @@ namespace Valrania.XMLPrinter.Composer
             {
                 Definition.Field field = (Definition.Field)node.Tag;
 
-                if (field.Type == Definition.FieldType.Single)
+                if (field.Type == Definition.FieldType.Element)
                 {
                     // startGroupIndex restricts the removal to groups from that index on, so
                     // earlier repetitions stay bound.
                     document.RemoveId(field.LocalName, startGroupIndex);
                 }
-                else if (field.Type == Definition.FieldType.Multiple)
+                else if (field.Type == Definition.FieldType.Structure)
                 {
                     RemoveIdsAndGroupsFromDocument(node, startGroupIndex);
                 }
@@ -902,12 +902,12 @@ namespace Valrania.XMLPrinter.Composer
                 return;
 
             // startStructGIndex is kept so Cancel can remove every id and group added from this
-            // index onwards; a Multiple base is bumped one further so its first repetition gets a
+            // index onwards; a structure base is bumped one further so its first repetition gets a
             // group of its own.
             startStructGIndex = document.GetNextGroupIndex(treeView1.SelectedNode.Name);
             structGroupIndex = startStructGIndex;
 
-            if (((Definition.Field)treeView1.SelectedNode.Tag).Type == Definition.FieldType.Multiple)
+            if (((Definition.Field)treeView1.SelectedNode.Tag).Type == Definition.FieldType.Structure)
                 structGroupIndex++;
 
             if (treeView1.SelectedNode.Nodes.Count == 0)
@@ -965,9 +965,9 @@ namespace Valrania.XMLPrinter.Composer
 
         private void menuItemDefinitionProperties_Click(object sender, EventArgs e)
         {
-            // The root and Multiple fields have no property form; double-click also arrives here,
+            // The root and structures have no property form; double-click also arrives here,
             // so this guard covers it as well.
-            if (treeView1.SelectedNode == null || treeView1.SelectedNode == definitionNode || ((Definition.Field)treeView1.SelectedNode.Tag).Type == Definition.FieldType.Multiple)
+            if (treeView1.SelectedNode == null || treeView1.SelectedNode == definitionNode || ((Definition.Field)treeView1.SelectedNode.Tag).Type == Definition.FieldType.Structure)
                 return;
 
             FieldForm fieldDlg = new FieldForm(false);
@@ -994,7 +994,7 @@ namespace Valrania.XMLPrinter.Composer
 
             Definition.Field field = (Definition.Field)treeView1.SelectedNode.Tag;
 
-            if (field.Type == Definition.FieldType.All)
+            if (field.Type == Definition.FieldType.Root)
             {
                 menuItemDefinitionSelectItem.Visible = false;
                 menuItemDefinitionSelectElements.Visible = true;
@@ -1002,9 +1002,9 @@ namespace Valrania.XMLPrinter.Composer
                 menuItemDefinitionProperties.Visible = false;
                 menuItemDefinitionRemoveField.Visible = false;
             }
-            else if (field.Type == Definition.FieldType.Single)
+            else if (field.Type == Definition.FieldType.Element)
             {
-                // Single fields can only be bound one at a time at the root level; nested ones are
+                // Element fields can only be bound one at a time at the root level; nested ones are
                 // bound through their structure.
                 menuItemDefinitionSelectItem.Visible = (treeView1.SelectedNode.Parent == definitionNode);
                 menuItemDefinitionSelectElements.Visible = false;
@@ -1012,7 +1012,7 @@ namespace Valrania.XMLPrinter.Composer
                 menuItemDefinitionProperties.Visible = true;
                 menuItemDefinitionRemoveField.Visible = true;
             }
-            else if (field.Type == Definition.FieldType.Multiple)
+            else if (field.Type == Definition.FieldType.Structure)
             {
                 menuItemDefinitionSelectItem.Visible = false;
                 menuItemDefinitionSelectElements.Visible = (treeView1.SelectedNode.Parent == definitionNode);
@@ -1020,7 +1020,7 @@ namespace Valrania.XMLPrinter.Composer
                 menuItemDefinitionProperties.Visible = false;
                 menuItemDefinitionRemoveField.Visible = true;
             }
-            else if (field.Type == Definition.FieldType.Delete)
+            else if (field.Type == Definition.FieldType.Function)
             {
                 menuItemDefinitionSelectItem.Visible = false;
                 menuItemDefinitionSelectElements.Visible = false;
@@ -1119,9 +1119,9 @@ namespace Valrania.XMLPrinter.Composer
                 selectedField = node.Name;
                 Definition.Field field = (Definition.Field)node.Tag;
 
-                // A Multiple with children is entered recursively with a new group index, so its
+                // A structure with children is entered recursively with a new group index, so its
                 // elements are grouped apart from the parent's elements.
-                if (field.Type == Definition.FieldType.Multiple)
+                if (field.Type == Definition.FieldType.Structure)
                 {
                     if (node.Nodes.Count > 0)
                     {
@@ -1132,12 +1132,12 @@ namespace Valrania.XMLPrinter.Composer
                         return;
                     }
                 }
-                else if (field.Type == Definition.FieldType.Delete)
+                else if (field.Type == Definition.FieldType.Function)
                 {
                     NextFieldOnStruct();
                     return;
                 }
-                else if (field.Type == Definition.FieldType.Single && field.Optional)
+                else if (field.Type == Definition.FieldType.Element && field.Optional)
                 {
                     buttonStructSkip.Enabled = true;
                     note = Dict.Singleton["or_press_skip"];
@@ -1147,9 +1147,9 @@ namespace Valrania.XMLPrinter.Composer
                     buttonStructSkip.Enabled = false;
                 }
 
-                // The root (All) needs no structure name in the prompt; a nested structure names
+                // The root needs no structure name in the prompt; a nested structure names
                 // both the field and the structure.
-                if (((Definition.Field)selectedStruct.Tag).Type == Definition.FieldType.All)
+                if (((Definition.Field)selectedStruct.Tag).Type == Definition.FieldType.Root)
                     SetInfoText(string.Format(Dict.Singleton["click_on_element"], ((Definition.Field)node.Tag).Name) + " " + note);
                 else
                     SetInfoText(string.Format(Dict.Singleton["click_on_element_on_structure"], ((Definition.Field)node.Tag).Name, ((Definition.Field)selectedStruct.Tag).Name) + " " + note);
@@ -1189,7 +1189,7 @@ namespace Valrania.XMLPrinter.Composer
 
                 // buttonStructCancel.Tag was set to "done" just above, so this call ends the
                 // selection instead of cancelling it.
-                if (((Definition.Field)selectedStruct.Tag).Type == Definition.FieldType.All || ((Definition.Field)selectedStruct.Tag).Single)
+                if (((Definition.Field)selectedStruct.Tag).Type == Definition.FieldType.Root || ((Definition.Field)selectedStruct.Tag).Single)
                     buttonStructCancel_Click(null, EventArgs.Empty);
             }
         }
@@ -1262,9 +1262,9 @@ namespace Valrania.XMLPrinter.Composer
 
                 if (selectedStruct != null)
                 {
-                    // Only elements inside a Multiple structure get a group number; the number
+                    // Only elements inside a structure get a group number; the number
                     // tells one repetition from the next.
-                    if (((Definition.Field)selectedStruct.Tag).Type == Definition.FieldType.Multiple)
+                    if (((Definition.Field)selectedStruct.Tag).Type == Definition.FieldType.Structure)
                         element.Group = structGroupIndex.ToString();
 
                     NextFieldOnStruct();
