@@ -1,6 +1,6 @@
 // Stands in for MODI (Microsoft Office Document Imaging, the COM type library of an Office part that
 // isn't rebuilt): the types and members OCR/Modi.cs names. As where Office is absent, creating a
-// DocumentClass throws a COMException (class not registered), so ModiOcr.IsModiAvailabled() is false.
+// DocumentClass throws a COMException (class not registered), so ModiOcr.IsModiAvailable() is false.
 using System.Collections;
 using System.Runtime.InteropServices;
 

@@ -35,10 +35,10 @@ namespace Valrania.XMLPrinter {
 
       // Only files named like "de-DE.xml" count, and the root id attribute must match the file
       // name or the file is skipped.
-      Regex supportedPatter = new Regex("[\\\\/]([a-z]{2}-[A-Z]{2})\\.xml$");
+      Regex languageFilePattern = new Regex("[\\\\/]([a-z]{2}-[A-Z]{2})\\.xml$");
       string path = Path.Combine(Application.StartupPath, "languages");
       foreach (string file in Directory.GetFiles(path, "*.*")) {
-        Match found = supportedPatter.Match(file);
+        Match found = languageFilePattern.Match(file);
         if (found.Success) {
           XmlDocument langDok = new XmlDocument();
           langDok.Load(file);

@@ -163,7 +163,7 @@ namespace Valrania.XMLPrinter
 			finally
 				{
 				// Logged whether the dispatcher ended normally or failed.
-				DB.Singleton.Log(1, "dispatch","Terminating");
+				DB.Singleton.Log(DB.LOG_INFO, "dispatch","Terminating");
 				}
 			return true;
 			}
@@ -186,13 +186,13 @@ namespace Valrania.XMLPrinter
 				string printjobname=(args.Length>7) ? args[7] : "command line";
 				XpsToXmlConverter converter = new XpsToXmlConverter(args[1], args[2], outputflags);
 				converter.Convert(relative_directory, serverdata, clientversion, printjobname);
-				DB.Singleton.Log(1, "convert", converter.GetStats());
+				DB.Singleton.Log(DB.LOG_INFO, "convert", converter.GetStats());
 				// The converted file is rewritten without a byte-order mark.
 				Util.RemoveBOM(args[2]);
 				}
 			catch (Exception e)
 				{
-				DB.Singleton.Log(3, "convert", e.ToString());
+				DB.Singleton.Log(DB.LOG_ERROR, "convert", e.ToString());
 				}
 			finally
 				{
@@ -240,7 +240,7 @@ namespace Valrania.XMLPrinter
 				}
 
 			if (bestDefinition==null)
-				DB.Singleton.Log(2, "parse", "Definition \"" + args[2] + "\" not found");
+				DB.Singleton.Log(DB.LOG_WARNING, "parse", "Definition \"" + args[2] + "\" not found");
 			else
 				{
 				// Without a fourth argument the result overwrites the input file.
@@ -258,7 +258,7 @@ namespace Valrania.XMLPrinter
 				xmldoc.Save(destfile);
 				Util.RemoveBOM(destfile);
 				// Score is a fraction; 0.8734 logs as 87.34%.
-				DB.Singleton.Log(1, "parse", "Definition \"" + bestDefinition.Name + "\" scored " + Math.Round(bestMatch * 100, 2) + "%");
+				DB.Singleton.Log(DB.LOG_INFO, "parse", "Definition \"" + bestDefinition.Name + "\" scored " + Math.Round(bestMatch * 100, 2) + "%");
 
 				Plugin.Current.DispatchPostParse(destfile, bestDefinition, bestMatch);
 				}
@@ -575,7 +575,7 @@ namespace Valrania.XMLPrinter
 		{
 		try
 			{
-			DB.Singleton.Log(3,"main",e.Exception.ToString());
+			DB.Singleton.Log(DB.LOG_ERROR,"main",e.Exception.ToString());
 			}
 		catch {}
 		}
@@ -584,7 +584,7 @@ namespace Valrania.XMLPrinter
 		{
 		try
 			{
-			DB.Singleton.Log(3,"main",e.ExceptionObject.ToString());
+			DB.Singleton.Log(DB.LOG_ERROR,"main",e.ExceptionObject.ToString());
 			}
 		catch {}
 		}

@@ -523,7 +523,7 @@ namespace Valrania.XMLPrinter.Composer
             DefinitionForm df = new DefinitionForm(document != null && definition == null);
             df.ShowDialog();
 
-            if (df.Result == Valrania.XMLPrinter.Composer.DefinitionFormResult.AddDefinition)
+            if (df.Result == DefinitionFormResult.AddDefinition)
             {
                 try
                 {
@@ -555,7 +555,7 @@ namespace Valrania.XMLPrinter.Composer
                     MessageBox.Show(ex.Message);
                 }
             }
-            else if (df.Result == Valrania.XMLPrinter.Composer.DefinitionFormResult.ApplyDefinition)
+            else if (df.Result == DefinitionFormResult.ApplyDefinition)
             {
                 definition = DefinitionManager.Singleton[df.SelectedDefinition];
                 mapper = new DefinitionMapper(definition);
@@ -571,7 +571,7 @@ namespace Valrania.XMLPrinter.Composer
                     RefreshDefinitionFields();
                 }
             }
-            else if (df.Result == Valrania.XMLPrinter.Composer.DefinitionFormResult.BrowseDefinition)
+            else if (df.Result == DefinitionFormResult.BrowseDefinition)
             {
                 definition = DefinitionManager.Singleton[df.SelectedDefinition];
                 mapper = new DefinitionMapper(definition);
@@ -588,7 +588,7 @@ namespace Valrania.XMLPrinter.Composer
                 ShowDefinitionToolbar(true);
                 RefreshDefinitionFields();
             }
-            else if (df.Result == Valrania.XMLPrinter.Composer.DefinitionFormResult.DeleteDefinition)
+            else if (df.Result == DefinitionFormResult.DeleteDefinition)
             {
                 // The open document is closed only when the removed type is the one in use; its samples
                 // went with the type, so the sample is not saved back (a later type would inherit it).
@@ -598,7 +598,7 @@ namespace Valrania.XMLPrinter.Composer
                     CloseDocument();
                 }
             }
-            else if (df.Result == Valrania.XMLPrinter.Composer.DefinitionFormResult.TestDefinition)
+            else if (df.Result == DefinitionFormResult.TestDefinition)
             {
                 if (document == null)
                 {

@@ -114,12 +114,12 @@ namespace Valrania.XMLPrinter.Composer
          // shows as "60s".
          if (seconds > 3600)
          {
-            result = result + ((int)(seconds / 3600)).ToString() + "h ";
+            result = result + (seconds / 3600).ToString() + "h ";
             seconds %= 3600;
          }
          if (seconds > 60)
          {
-            result = result + ((int)(seconds / 60)).ToString() + "m ";
+            result = result + (seconds / 60).ToString() + "m ";
             seconds %= 60;
          }
          result = result + seconds.ToString() + "s";

@@ -321,15 +321,15 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 			try
 			{
-				Hashtable o = file.EndsWith(".json") ? Lib.Utils.JSON.JsonDecode(File.ReadAllText(file, Encoding.UTF8)) as Hashtable : (Hashtable) Util.LoadJsonDataFile(file);
+				Hashtable data = file.EndsWith(".json") ? Lib.Utils.JSON.JsonDecode(File.ReadAllText(file, Encoding.UTF8)) as Hashtable : Util.LoadJsonDataFile(file);
 
-				if (! o.Contains("type"))
+				if (! data.Contains("type"))
 					throw new Exception("Unexpected format (missing type attribute)");
 
-				if ((string) o["type"] == "definition")
-					DefinitionManager.Singleton.ImportDefinition(o);
-				else if ((string) o["type"] == "settings")
-					Settings.ImportSettings(o);
+				if ((string) data["type"] == "definition")
+					DefinitionManager.Singleton.ImportDefinition(data);
+				else if ((string) data["type"] == "settings")
+					Settings.ImportSettings(data);
 
 				OnSettings(reqResp);
 			}
@@ -417,7 +417,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 					while (r.Read())
 					{
 						string action = Dict.Singleton[((Step) (long) r["type"]).ToString()];
-						string command = (long) r["type"] == 3 && (string) r["command"] == "autoselect" ? Dict.Singleton["autoselect"] : (string) r["command"];
+						string command = (Step) (long) r["type"] == Step.Parse && (string) r["command"] == "autoselect" ? Dict.Singleton["autoselect"] : (string) r["command"];
 						strSteps += "<tr><td>" + r["ord"] + "</td><td>" + (r["printer"] != DBNull.Value ? Dict.Singleton[(string) r["printer"]] : "(" + Dict.Singleton["any"] + ")") + "</td><td>" + action + "</td><td>" + command + "</td><td><a href='removestep?id=" + r["id"] + "'>{dict:remove}</a> <a href='movestep?id=" + r["id"] + "&dir=up'>{dict:move_up}</a> <a href='movestep?id=" + r["id"] + "&dir=down'>{dict:move_down}</a></td></tr>";
 					}
 
@@ -644,7 +644,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 
 				Bitmap original = new Bitmap(reqResp["image"]);
 				int width = 500;
-				int height = (int)((original.Height / ((double)(original.Width / (double)width))));
+				int height = (int)(original.Height / (original.Width / (double)width));
 				Bitmap resized = new Bitmap(width, height);
 				using (Graphics g = Graphics.FromImage(resized)) 
 				{
@@ -891,7 +891,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			if (dir == null)
 				dir = Directory.GetDirectoryRoot(output);
 
-			for (string filesname = Path.GetFileName(output); Directory.GetFiles(dir, String.Format("{0}{1:0000}.*", filesname, i)).Length != 0; i++)
+			for (string baseName = Path.GetFileName(output); Directory.GetFiles(dir, String.Format("{0}{1:0000}.*", baseName, i)).Length != 0; i++)
 			{
 				if (i >= 9999)
 					break;
@@ -933,9 +933,9 @@ namespace Valrania.XMLPrinter.Dispatcher
 						if (h.Spell(m.Groups[1].Value))
 							continue;
 
-						List<string> suggestes = h.Suggest(m.Groups[1].Value);
-						if (suggestes.Count > 0)
-							text.InnerText = Regex.Replace(text.InnerText, @"\b" + Regex.Escape(m.Groups[1].Value) + @"\b", suggestes[0].Replace("$", "$$"));
+						List<string> suggestions = h.Suggest(m.Groups[1].Value);
+						if (suggestions.Count > 0)
+							text.InnerText = Regex.Replace(text.InnerText, @"\b" + Regex.Escape(m.Groups[1].Value) + @"\b", suggestions[0].Replace("$", "$$"));
 					}
 
 					if (orig != text.InnerText)

@@ -61,8 +61,8 @@ namespace Valrania.XMLPrinter.Dispatcher {
         }
         private String ReplaceHtml(String content) {
             // Each "{dict:Name}" token is swapped for the Dict.Singleton entry under Name.
-            System.Text.RegularExpressions.Regex ready = new System.Text.RegularExpressions.Regex(@"\{dict:([A-Za-z0-9_]+)\}");
-            foreach (System.Text.RegularExpressions.Match m in ready.Matches(content)) {
+            System.Text.RegularExpressions.Regex dictToken = new System.Text.RegularExpressions.Regex(@"\{dict:([A-Za-z0-9_]+)\}");
+            foreach (System.Text.RegularExpressions.Match m in dictToken.Matches(content)) {
                 content = content.Replace(m.Groups[0].Value, Dict.Singleton[m.Groups[1].Value]);
             }
             return content;

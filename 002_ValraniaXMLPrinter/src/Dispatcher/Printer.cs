@@ -35,7 +35,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 				}
 			catch (System.Exception e)
 				{
-				DB.Singleton.Log(3, "reprint", e.ToString());
+				DB.Singleton.Log(DB.LOG_ERROR, "reprint", e.ToString());
 				}
 			}
 

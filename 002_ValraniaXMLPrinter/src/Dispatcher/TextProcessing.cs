@@ -37,7 +37,7 @@ namespace Valrania.XMLPrinter.Dispatcher {
 
 
 		readonly IntPtr hDC;
-		readonly double emSizeInDU;
+		readonly double emSizeIn96;
 		readonly double fontRatio;
 		string inner;
 		readonly string[] glyphs;
@@ -52,13 +52,13 @@ namespace Valrania.XMLPrinter.Dispatcher {
 		readonly double clipMaxX;
 
 		public TextProcessing(
-			IntPtr hDC, double fontRatio, double emSizeInDU,
+			IntPtr hDC, double fontRatio, double emSizeIn96,
 			string inner, string indices, string clip,
 			Matrix matrix
 			) {
 
 			this.hDC = hDC;
-			this.emSizeInDU = emSizeInDU;
+			this.emSizeIn96 = emSizeIn96;
 			this.fontRatio = fontRatio;
 			this.inner = inner;
 			this.glyphs = indices == null ? null : indices.Split( ';' );
@@ -66,10 +66,10 @@ namespace Valrania.XMLPrinter.Dispatcher {
 			invertMatrix = null;
 			// Widths within a tenth of the em size count as equal, so an em of 50 gives a
 			// tolerance of 5.
-			CcaEqualsLimit = emSizeInDU / CCA_EQUALS_SIZE_RATIO;
+			CcaEqualsLimit = emSizeIn96 / CCA_EQUALS_SIZE_RATIO;
 			// Glyph spec widths are in hundredths of an em, so a spec of 60 with an em of 50 gives
 			// 30.
-			glyphWidthRatio = emSizeInDU / 100.0;
+			glyphWidthRatio = emSizeIn96 / 100.0;
 			spaceWidth = GetCharWidthByCharacter( hDC, ' ' ) / fontRatio;
 			justify = GetJustifyAndSpacing( out spaceSpacing );
 			GetClipBounds( clip, out clipMinX, out clipMaxX );
@@ -262,7 +262,7 @@ namespace Valrania.XMLPrinter.Dispatcher {
 				return size;
 			// The inverse is built once and reused on later calls.
 			if ( invertMatrix == null ) {
-				invertMatrix = ( Matrix )matrix.Clone();
+				invertMatrix = matrix.Clone();
 				invertMatrix.Invert();
 			}
 			PointF[] pts = { new PointF( ( float )size, 0 ) };

@@ -92,7 +92,7 @@ namespace Valrania.XMLPrinter.Dispatcher {
             this.processingImageTime = 0;
             this.processingImageCount = 0;
             
-            DB.Singleton.Log(1, "convert", "Converting " + this.xpsFilename + " to XML including" + (this.outputDtd ? " DTD" : "") + (this.outputText ? " text" : "") + (this.outputImage ? " image" : "") + (this.outputPath ? " path" : "") + (this.outputUnicode ? " in UTF-16" : " in UTF-8"));
+            DB.Singleton.Log(DB.LOG_INFO, "convert", "Converting " + this.xpsFilename + " to XML including" + (this.outputDtd ? " DTD" : "") + (this.outputText ? " text" : "") + (this.outputImage ? " image" : "") + (this.outputPath ? " path" : "") + (this.outputUnicode ? " in UTF-16" : " in UTF-8"));
         }
         
         internal bool Convert(string document, string origin, string version, string printer) {
@@ -127,8 +127,8 @@ namespace Valrania.XMLPrinter.Dispatcher {
                                 throw new Win32Exception(Marshal.GetLastWin32Error());
 
                             // Process the document
-                            foreach (IXpsFixedDocumentReader xpsDocumentPage in xpsDocument.FixedDocumentSequenceReader.FixedDocuments) {
-                                ReadOnlyCollection<IXpsFixedPageReader> xpsPages = xpsDocumentPage.FixedPages;
+                            foreach (IXpsFixedDocumentReader fixedDocument in xpsDocument.FixedDocumentSequenceReader.FixedDocuments) {
+                                ReadOnlyCollection<IXpsFixedPageReader> xpsPages = fixedDocument.FixedPages;
                                 pageCount += xpsPages.Count;
                             
                                 foreach (IXpsFixedPageReader xpsPage in xpsPages) {
@@ -187,7 +187,7 @@ namespace Valrania.XMLPrinter.Dispatcher {
                 dpi = xpsPage.PrintTicket.PageResolution.X.GetValueOrDefault();
 
             // Create the XML page instance
-            XmlElementWrapper xmlPage = xmlPrintjob.AddAndAppendChild("page");
+            XmlElementWrapper xmlPage = xmlPrintjob.AddChild("page");
 
             // Set the page metadata
             xmlPage["@number"] = xpsPage.PageNumber.ToString();
@@ -289,8 +289,8 @@ namespace Valrania.XMLPrinter.Dispatcher {
             int startTick = Environment.TickCount;
             
             // Create XML path and image instances
-            XmlElementWrapper xmlPath = xmlPage.AddChild("path");
-            XmlElementWrapper xmlImage = xmlPage.AddChild("image");
+            XmlElementWrapper xmlPath = xmlPage.CreateChild("path");
+            XmlElementWrapper xmlImage = xmlPage.CreateChild("image");
             
             // Stroke color
             if(xmlReader.GetAttribute("Stroke") != null)
@@ -340,7 +340,7 @@ namespace Valrania.XMLPrinter.Dispatcher {
             
             // Set to 2 inside Path.Fill and 1 inside Path.Stroke. This decides which colour a
             // GradientStop fills in.
-            int matchImagePath = 0;
+            int brushTarget = 0;
             if (!xmlReader.IsEmptyElement) {
                 do {
                     xmlReader.Read();
@@ -391,15 +391,15 @@ namespace Valrania.XMLPrinter.Dispatcher {
                             
                             imageStream.Close();
                         } else if(xmlReader.Name == "Path.Fill") {
-                            matchImagePath = 2;
+                            brushTarget = 2;
                         } else if(xmlReader.Name == "Path.Stroke") {
-                            matchImagePath = 1;
-                        } else if(this.outputPath && matchImagePath == 2 && xmlReader.Name == "LinearGradientBrush" && CheckXmlPathForSimpleRectangle(xmlPath)) {
-                            string[] astr = xmlReader.GetAttribute("StartPoint").Split(',');
-                            string[] aend = xmlReader.GetAttribute("EndPoint").Split(',');
+                            brushTarget = 1;
+                        } else if(this.outputPath && brushTarget == 2 && xmlReader.Name == "LinearGradientBrush" && CheckXmlPathForSimpleRectangle(xmlPath)) {
+                            string[] startCoords = xmlReader.GetAttribute("StartPoint").Split(',');
+                            string[] endCoords = xmlReader.GetAttribute("EndPoint").Split(',');
                             
-                            Point start = new Point((int)Math.Round(Conversion.XpsMetrics2XmlMetricsDouble(astr[0], this.dpi)), (int)Math.Round(Conversion.XpsMetrics2XmlMetricsDouble(astr[1], this.dpi)));
-                            Point end = new Point((int)Math.Round(Conversion.XpsMetrics2XmlMetricsDouble(aend[0], this.dpi)), (int)Math.Round(Conversion.XpsMetrics2XmlMetricsDouble(aend[1], this.dpi)));
+                            Point start = new Point((int)Math.Round(Conversion.XpsMetrics2XmlMetricsDouble(startCoords[0], this.dpi)), (int)Math.Round(Conversion.XpsMetrics2XmlMetricsDouble(startCoords[1], this.dpi)));
+                            Point end = new Point((int)Math.Round(Conversion.XpsMetrics2XmlMetricsDouble(endCoords[0], this.dpi)), (int)Math.Round(Conversion.XpsMetrics2XmlMetricsDouble(endCoords[1], this.dpi)));
                             
                             // A value of 1 means start and end share X, so colours change along Y.
                             // A value of 2 means they change along X. A value of 0 (diagonal)
@@ -426,14 +426,14 @@ namespace Valrania.XMLPrinter.Dispatcher {
 
                                         int ofStart = (vertical == 1) ? start.Y : start.X;
                                         int ofEnd = (vertical == 1) ? end.Y : end.X;
-                                        int f1 = (vertical == 1) ? rect.Top : rect.Left;
-                                        int f2 = (vertical == 1) ? rect.Bottom : rect.Right;
+                                        int rectStart = (vertical == 1) ? rect.Top : rect.Left;
+                                        int rectEnd = (vertical == 1) ? rect.Bottom : rect.Right;
                                         Point currpoint = new Point();
                                         // A stop's position is clamped to the rectangle. For
                                         // example, start 100, end 300 and offset 0.5 gives 200.
                                         // The Y field carries the stop colour as an integer, not a
                                         // coordinate.
-                                        currpoint.X = (int)Math.Min(Math.Max(Math.Round(ofStart + (ofEnd - ofStart) * offset), f1), f2);
+                                        currpoint.X = (int)Math.Min(Math.Max(Math.Round(ofStart + (ofEnd - ofStart) * offset), rectStart), rectEnd);
                                         currpoint.Y = Int32.Parse(xmlReader.GetAttribute("Color").TrimStart('#'), NumberStyles.HexNumber);
                                         
                                         // A stop at the same position as the previous one only
@@ -467,8 +467,8 @@ namespace Valrania.XMLPrinter.Dispatcher {
                         } else if(xmlReader.Name == "GradientStop") {
                             // Outside the rectangle rewrite, the first gradient stop becomes the
                             // flat fill or stroke colour, unless one is already set.
-                            if((matchImagePath == 2 && xmlPath["@fillcolor"] == null) || (matchImagePath == 1 && xmlPath["@strokecolor"] == null))
-                                xmlPath[(matchImagePath == 1) ? "@strokecolor" : "@fillcolor"] = xmlReader.GetAttribute("Color");
+                            if((brushTarget == 2 && xmlPath["@fillcolor"] == null) || (brushTarget == 1 && xmlPath["@strokecolor"] == null))
+                                xmlPath[(brushTarget == 1) ? "@strokecolor" : "@fillcolor"] = xmlReader.GetAttribute("Color");
                         }
                     }
                 } while (xmlReader.Name != "Path" || !xmlReader.NodeType.Equals(XmlNodeType.EndElement));
@@ -598,7 +598,7 @@ namespace Valrania.XMLPrinter.Dispatcher {
             }
             finally {
                 if(readStream != null)
-                    ((IDisposable)readStream).Dispose();
+                    readStream.Dispose();
             }
             
             // Get the font properties
@@ -647,8 +647,8 @@ namespace Valrania.XMLPrinter.Dispatcher {
                     
                     // Process text indices
                     TextProcessing tp = new TextProcessing(hDC, emSizeInPU, emsize, content, xmlReader.GetAttribute("Indices"), xmlReader.GetAttribute("Clip"), matrix);
-                    foreach(TextProcessing.OutputInfo tpOi in tp.GetProcessedText(origin))
-                        XpsGlyphsPart2XmlText(tpOi.text, tpOi.point, origin, matrix, emsize, fontInfo.Family, fontInfo.Style, brush, tpOi.width, fontInfo.FontFilename, xmlPage, tpOi.forcedBreak);
+                    foreach(TextProcessing.OutputInfo piece in tp.GetProcessedText(origin))
+                        XpsGlyphsPart2XmlText(piece.text, piece.point, origin, matrix, emsize, fontInfo.Family, fontInfo.Style, brush, piece.width, fontInfo.FontFilename, xmlPage, piece.forcedBreak);
                 }
                 finally {
                     // Delete the GDI object and restore the old one
@@ -770,7 +770,7 @@ namespace Valrania.XMLPrinter.Dispatcher {
         /// once. Unrotated text is merged with the pending run when position, metrics, font and
         /// colour allow it.
         /// </summary>
-        private void XpsGlyphsPart2XmlText(string content, PointF origin, PointF baseOrigin, Matrix matrix, double emSizeInDU, FontFamily fontFamily, FontStyle fontStyle, string color, double width, string fontFile, XmlElementWrapper xmlPage, bool forcedBreak) {
+        private void XpsGlyphsPart2XmlText(string content, PointF origin, PointF baseOrigin, Matrix matrix, double emSizeIn96, FontFamily fontFamily, FontStyle fontStyle, string color, double width, string fontFile, XmlElementWrapper xmlPage, bool forcedBreak) {
             // Convert attributes into XMLinteger numbers
             PointF newOrigin = PointF.Empty;
 
@@ -778,11 +778,11 @@ namespace Valrania.XMLPrinter.Dispatcher {
             Vector diff = Vector.Zero;
             if(matrix != null) {
                 // Calculate the new text coordinates
-                double emSizeInPU = emSizeInDU / fontFamily.GetEmHeight(fontStyle);
+                double emSizeInPU = emSizeIn96 / fontFamily.GetEmHeight(fontStyle);
                 double cellDescent = fontFamily.GetCellDescent(fontStyle) * emSizeInPU;
                 double cellAscent = fontFamily.GetCellAscent(fontStyle) * emSizeInPU;
 
-                Vector diverg = new Vector(1.0, 0.0);
+                Vector unitX = new Vector(1.0, 0.0);
 
                 PointF[] points = new PointF[8];
                 points[0] = new PointF(origin.X, (float)(origin.Y - cellAscent));           // Topleft
@@ -791,16 +791,16 @@ namespace Valrania.XMLPrinter.Dispatcher {
                 points[3] = new PointF(origin.X, (float)(origin.Y + cellDescent));           // Bottomleft
                 // Points 4 and 5 give the transformed unit X vector used for the angle, point 6
                 // the scaled em size, and point 7 the transformed width, each measured from point 4.
-                points[4] = new PointF(0, 0);                                               // [diverg] 0,0
-                points[5] = new PointF((float)diverg.X, (float)diverg.Y);                   // [diverg] 
-                points[6] = new PointF((float)emSizeInDU, 0);                               // [emsize] emSize,0
+                points[4] = new PointF(0, 0);                                               // [unitX] 0,0
+                points[5] = new PointF((float)unitX.X, (float)unitX.Y);                     // [unitX] 
+                points[6] = new PointF((float)emSizeIn96, 0);                               // [emsize] emSize,0
                 points[7] = new PointF((float)width, 0);                                    // [length] width,0
                 matrix.TransformPoints(points);
 
                 origin = points[0];
 
                 Vector relative = new Vector(points[5].X - points[4].X, points[5].Y - points[4].Y);
-                angle = diverg.Angle(relative);
+                angle = unitX.Angle(relative);
                 if(angle != 0) {
                     // The Elements[2] sign picks which way the unsigned angle turns, mapping it
                     // onto the full circle.
@@ -819,14 +819,14 @@ namespace Valrania.XMLPrinter.Dispatcher {
                 
                 // The em size is measured again after the transform, so scaling in the matrix
                 // changes the font size.
-                emSizeInDU = (new Vector(points[6]) - new Vector(points[4])).Length;
-                emSizeInPU = emSizeInDU / fontFamily.GetEmHeight(fontStyle);
+                emSizeIn96 = (new Vector(points[6]) - new Vector(points[4])).Length;
+                emSizeInPU = emSizeIn96 / fontFamily.GetEmHeight(fontStyle);
                 cellDescent = fontFamily.GetCellDescent(fontStyle) * emSizeInPU;
                 cellAscent = fontFamily.GetCellAscent(fontStyle) * emSizeInPU;
 
                 
                 // Recalculate the font size
-                emSizeIn72 = GetEmSizeIn72(emSizeInDU);
+                emSizeIn72 = GetEmSizeIn72(emSizeIn96);
                 
                 if(angle == 0) {
                     width = (new Vector(points[7]) - new Vector(points[4])).Length;
@@ -835,10 +835,10 @@ namespace Valrania.XMLPrinter.Dispatcher {
                 }
             }
             else {
-                double emSizeInPU = emSizeInDU / fontFamily.GetEmHeight(fontStyle);
+                double emSizeInPU = emSizeIn96 / fontFamily.GetEmHeight(fontStyle);
                 double cellDescent = fontFamily.GetCellDescent(fontStyle) * emSizeInPU;
                 double cellAscent = fontFamily.GetCellAscent(fontStyle) * emSizeInPU;
-                emSizeIn72 = GetEmSizeIn72(emSizeInDU);
+                emSizeIn72 = GetEmSizeIn72(emSizeIn96);
                 newHeight = cellAscent + cellDescent;
                 newOrigin = new PointF(origin.X, (float)(origin.Y - cellAscent));
             }
@@ -965,9 +965,7 @@ namespace Valrania.XMLPrinter.Dispatcher {
             else
                 decimals = 0.0;
 
-            emSizeIn72 = (int)emSizeIn72 + decimals;
-
-            return emSizeIn72;
+            return (int)emSizeIn72 + decimals;
         }
     }
     

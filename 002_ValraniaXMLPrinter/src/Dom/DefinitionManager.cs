@@ -229,7 +229,7 @@ namespace Valrania.XMLPrinter.Dom
       }
 
       /// <summary>
-      /// Imports a definition and all belonging fields from an ExML structure
+      /// Imports a definition and all belonging fields from a JSON structure
       /// </summary>
       /// <param name="data">The definition data with its fields and documents</param>
       internal void ImportDefinition(Hashtable data)
@@ -305,7 +305,7 @@ namespace Valrania.XMLPrinter.Dom
       }
 
       /// <summary>
-      /// Embed the given definition in a Hashtable to prepare the serialization of it to ExML
+      /// Embed the given definition in a Hashtable to prepare the serialization of it to JSON
       /// </summary>
       /// <param name="def">The definition to embed</param>
       /// <returns>The embedding Hashtable</returns>

@@ -235,14 +235,14 @@ namespace Valrania.XMLPrinter.Dom
 				refFieldExt = new FieldExt(refField);
 			double bestScore = 0.0d;
 			Document.TextElement element = null;
-			foreach(Document.TextElement element1 in page.TextElements)
+			foreach(Document.TextElement candidate in page.TextElements)
 			{
-				int left = element1.Left;
+				int left = candidate.Left;
 				if(fieldExt.Alignment == "center")
-					left += element1.Width / 2;
+					left += candidate.Width / 2;
 				else if(fieldExt.Alignment == "right")
-					left += element1.Width;
-				int top = element1.Top;
+					left += candidate.Width;
+				int top = candidate.Top;
 				if(refElement != null)//it's a relative field
 				{
 					if(refFieldExt.Alignment == "left")
@@ -260,19 +260,19 @@ namespace Valrania.XMLPrinter.Dom
 				// FindBestMatchEx uses 4-7.
 				score += Math.Max(0.0d, 100.0d - Math.Abs((double)(fieldExt.References[0]) - left)) / 100.0d * (double)(fieldExt.Weights[0]);
 				score += Math.Max(0.0d, 100.0d - Math.Abs((double)(fieldExt.References[1]) - top)) / 100.0d * (double)(fieldExt.Weights[1]);
-				score += Math.Max(0.0d, 50.0d - Math.Abs((double)(fieldExt.References[2]) - element1.Width)) / 50.0d * (double)(fieldExt.Weights[2]);
-				score += Math.Max(0.0d, 50.0d - Math.Abs((double)(fieldExt.References[3]) - element1.Height)) / 50.0d * (double)(fieldExt.Weights[3]);
+				score += Math.Max(0.0d, 50.0d - Math.Abs((double)(fieldExt.References[2]) - candidate.Width)) / 50.0d * (double)(fieldExt.Weights[2]);
+				score += Math.Max(0.0d, 50.0d - Math.Abs((double)(fieldExt.References[3]) - candidate.Height)) / 50.0d * (double)(fieldExt.Weights[3]);
 
 				double oldScore = 0.0d;
-				if(element1.XmlElement.HasAttribute("score"))
-					oldScore = Convert.ToDouble(element1.XmlElement.GetAttribute("score"), NumberFormatInfo.InvariantInfo);
+				if(candidate.XmlElement.HasAttribute("score"))
+					oldScore = Convert.ToDouble(candidate.XmlElement.GetAttribute("score"), NumberFormatInfo.InvariantInfo);
 				// The candidate must also beat any score already stored on the element. A later
 				// field can take over an element only by fitting it better than the field that
 				// tagged it before.
 				if(score > SCORE_MIN && score > bestScore && score > oldScore)
 				{
 					bestScore = score;
-					element = element1;
+					element = candidate;
 				}
 			}
 			if(element != null)
@@ -289,29 +289,29 @@ namespace Valrania.XMLPrinter.Dom
 			FieldExt fieldExt = new FieldExt(field);
 			double bestScore = 0.0d;
 			Document.TextElement element = null;
-			foreach(Document.TextElement element1 in page.TextElements)
+			foreach(Document.TextElement candidate in page.TextElements)
 			{
 				// Offsets are taken between the two elements' left, right or center edges,
 				// following this field's own alignment.
-				int left = element1.Left - refElement.Left;
-				int top = element1.Top - refElement.Top;
+				int left = candidate.Left - refElement.Left;
+				int top = candidate.Top - refElement.Top;
 				if(fieldExt.Alignment == "right")
-					left += element1.Width - refElement.Width;
+					left += candidate.Width - refElement.Width;
 				else if(fieldExt.Alignment == "center")
-					left += element1.Width / 2 - refElement.Width / 2;
+					left += candidate.Width / 2 - refElement.Width / 2;
 				double score = 0.0d;
 				score += Math.Max(0.0d, 100.0d - Math.Abs((double)(fieldExt.References[4]) - left)) / 100.0d * (double)(fieldExt.Weights[4]);
 				score += Math.Max(0.0d, 100.0d - Math.Abs((double)(fieldExt.References[5]) - top)) / 100.0d * (double)(fieldExt.Weights[5]);
-				score += Math.Max(0.0d, 50.0d - Math.Abs((double)(fieldExt.References[6]) - element1.Width)) / 50.0d * (double)(fieldExt.Weights[6]);
-				score += Math.Max(0.0d, 50.0d - Math.Abs((double)(fieldExt.References[7]) - element1.Height)) / 50.0d * (double)(fieldExt.Weights[7]);
+				score += Math.Max(0.0d, 50.0d - Math.Abs((double)(fieldExt.References[6]) - candidate.Width)) / 50.0d * (double)(fieldExt.Weights[6]);
+				score += Math.Max(0.0d, 50.0d - Math.Abs((double)(fieldExt.References[7]) - candidate.Height)) / 50.0d * (double)(fieldExt.Weights[7]);
 
 				double oldScore = 0.0d;
-				if(element1.XmlElement.HasAttribute("score"))
-					oldScore = Convert.ToDouble(element1.XmlElement.GetAttribute("score"), NumberFormatInfo.InvariantInfo);
+				if(candidate.XmlElement.HasAttribute("score"))
+					oldScore = Convert.ToDouble(candidate.XmlElement.GetAttribute("score"), NumberFormatInfo.InvariantInfo);
 				if(score > SCORE_MIN && score > bestScore && score > oldScore)
 				{
 					bestScore = score;
-					element = element1;
+					element = candidate;
 				}
 			}
 			if(element != null)
@@ -593,7 +593,7 @@ namespace Valrania.XMLPrinter.Dom
 				});
 		}
 
-		private void UpdateWeightParamsForSingleElement(Definition.Field field, Document document, Document.TextElement element, WeightSourceParams weight)
+		private void UpdateWeightParamsForSingleElement(Definition.Field field, Document document, Document.TextElement element, WeightSourceParams wsParam)
 		{
 			FieldExt fieldExt = new FieldExt(field);
 			Definition.Field refField = null;//reference field
@@ -631,22 +631,22 @@ namespace Valrania.XMLPrinter.Dom
 			}
 			int width = element.Width;
 			int height = element.Height;
-			weight.minx = Math.Min(weight.minx, left);
+			wsParam.minx = Math.Min(wsParam.minx, left);
 			// The maximum is stored one above the value so every range is at least 1. That keeps
 			// diff positive once one element is counted, even when all samples sit at the same
 			// spot.
-			weight.maxx = Math.Max(weight.maxx, left + 1);
-			weight.sumx += left;
-			weight.miny = Math.Min(weight.miny, top);
-			weight.maxy = Math.Max(weight.maxy, top + 1);
-			weight.sumy += top;
-			weight.minw = Math.Min(weight.minw, width);
-			weight.maxw = Math.Max(weight.maxw, width + 1);
-			weight.sumw += width;
-			weight.minh = Math.Min(weight.minh, height);
-			weight.maxh = Math.Max(weight.maxh, height + 1);
-			weight.sumh += height;
-			weight.count++;
+			wsParam.maxx = Math.Max(wsParam.maxx, left + 1);
+			wsParam.sumx += left;
+			wsParam.miny = Math.Min(wsParam.miny, top);
+			wsParam.maxy = Math.Max(wsParam.maxy, top + 1);
+			wsParam.sumy += top;
+			wsParam.minw = Math.Min(wsParam.minw, width);
+			wsParam.maxw = Math.Max(wsParam.maxw, width + 1);
+			wsParam.sumw += width;
+			wsParam.minh = Math.Min(wsParam.minh, height);
+			wsParam.maxh = Math.Max(wsParam.maxh, height + 1);
+			wsParam.sumh += height;
+			wsParam.count++;
 		}
 
 		private void CalculateWeightsEx(Definition.Field field)

@@ -127,9 +127,7 @@ namespace Valrania.XMLPrinter.OCR
                     Color c = ((Bitmap)im).GetPixel(col, row);
                     // Weighted luminance: weights sum to 1.0, so the result stays within 0..255;
                     // pure red (255,0,0) gives 76.
-                    int columnN = (int)(c.R * 0.3 + c.G * 0.59 + c.B * 0.11);
-                    byte col1 = (byte)columnN;
-                    fs.WriteByte(col1);
+                    fs.WriteByte((byte)(c.R * 0.3 + c.G * 0.59 + c.B * 0.11));
                 }
             }
             fs.Close();
@@ -155,80 +153,67 @@ namespace Valrania.XMLPrinter.OCR
             int wordHeight = 0;
             int dy = 0;
 
-            System.Collections.IEnumerator iEnum = fileXml.SelectNodes("page/block/line").GetEnumerator();
-            try
+            //loop through each line and collect the texts
+            foreach (XmlNode node in fileXml.SelectNodes("page/block/line"))
             {
-                //loop through each line and collect the texts
-                while (iEnum.MoveNext())
+                int dx = 0;
+                moveNext = true;
+                foreach (XmlNode word in node.ChildNodes)
                 {
-                    XmlNode node = (XmlNode)iEnum.Current;
-                    int dx = 0;
-                    moveNext = true;
-                    foreach (XmlNode word in node.ChildNodes)
+                    if (word.Name == "space")
                     {
-                        if (word.Name == "space")
+                        // With dx = 8, a space of dx 13 exceeds 12 and splits the run, while a
+                        // space of dx 12 joins it. A space before any character on the line
+                        // (dx == 0) always splits.
+                        if (dx == 0 || dx * 1.5 < int.Parse(word.Attributes["dx"].Value))
                         {
-                            // With dx = 8, a space of dx 13 exceeds 12 and splits the run, while a
-                            // space of dx 12 joins it. A space before any character on the line
-                            // (dx == 0) always splits.
-                            if (dx == 0 || dx * 1.5 < int.Parse(word.Attributes["dx"].Value))
-                            {
-                                moveNext = true;
-                                continue;
-                            }
-                        }
-
-                        if (moveNext && word.Name != "space" && word.Attributes["value"].Value != "(PICTURE)")
-                        {
-                            // A new run's top is pushed down to the bottom of the previous run, so
-                            // vertically overlapping runs do not start above it.
-                            wordTop = (int.Parse(word.Attributes["y"].Value) < dy) ? dy : int.Parse(word.Attributes["y"].Value);
-                            wordLeft = int.Parse(word.Attributes["x"].Value);
-                            wordHeight = int.Parse(word.Attributes["dy"].Value);
-                            dx = int.Parse(word.Attributes["dx"].Value);
-                            
-                            texts.Add(new GOcrText());
-                            texts[texts.Count - 1].value = word.Attributes["value"].Value;
-                            texts[texts.Count - 1].left = int.Parse(word.Attributes["x"].Value);
-                            texts[texts.Count - 1].top = wordTop;
-                            texts[texts.Count - 1].width = int.Parse(word.Attributes["dx"].Value);
-                            texts[texts.Count - 1].height = wordHeight;
-                            moveNext = false;
-                        }
-                        else if (texts.Count != 0)
-                        {
-                            if (word.Name == "space" || word.Attributes["value"].Value != "(PICTURE)")
-                            {
-                                if (word.Name == "space")
-                                {
-                                    texts[texts.Count - 1].value += " ";
-                                    // Width spans from the run's left edge to the right edge of
-                                    // the latest element, so gaps between characters are included.
-                                    texts[texts.Count - 1].width = int.Parse(word.Attributes["x"].Value) + int.Parse(word.Attributes["dx"].Value) - wordLeft;
-                                }
-                                else
-                                {
-                                    texts[texts.Count - 1].value += word.Attributes["value"].Value;
-                                    texts[texts.Count - 1].width = int.Parse(word.Attributes["x"].Value) + int.Parse(word.Attributes["dx"].Value) - wordLeft;
-                                    int yy = int.Parse(word.Attributes["y"].Value);
-                                    int dyy = int.Parse(word.Attributes["dy"].Value);
-                                }
-                                
-                                // dx tracks the widest element in the current run and sets the
-                                // split threshold for the next space.
-                                dx = (dx < int.Parse(word.Attributes["dx"].Value)) ? int.Parse(word.Attributes["dx"].Value) : dx;
-                                dy = texts[texts.Count - 1].top + texts[texts.Count - 1].height;
-                            }
+                            moveNext = true;
+                            continue;
                         }
                     }
-                }
-            }
-            finally
-            {
-                IDisposable disposable = iEnum as IDisposable;
-                if (disposable != null)
-                {
-                    disposable.Dispose();
+
+                    if (moveNext && word.Name != "space" && word.Attributes["value"].Value != "(PICTURE)")
+                    {
+                        // A new run's top is pushed down to the bottom of the previous run, so
+                        // vertically overlapping runs do not start above it.
+                        wordTop = (int.Parse(word.Attributes["y"].Value) < dy) ? dy : int.Parse(word.Attributes["y"].Value);
+                        wordLeft = int.Parse(word.Attributes["x"].Value);
+                        wordHeight = int.Parse(word.Attributes["dy"].Value);
+                        dx = int.Parse(word.Attributes["dx"].Value);
+                        
+                        texts.Add(new GOcrText());
+                        texts[texts.Count - 1].value = word.Attributes["value"].Value;
+                        texts[texts.Count - 1].left = int.Parse(word.Attributes["x"].Value);
+                        texts[texts.Count - 1].top = wordTop;
+                        texts[texts.Count - 1].width = int.Parse(word.Attributes["dx"].Value);
+                        texts[texts.Count - 1].height = wordHeight;
+                        moveNext = false;
+                    }
+                    else if (texts.Count != 0)
+                    {
+                        if (word.Name == "space" || word.Attributes["value"].Value != "(PICTURE)")
+                        {
+                            if (word.Name == "space")
+                            {
+                                texts[texts.Count - 1].value += " ";
+                                // Width spans from the run's left edge to the right edge of
+                                // the latest element, so gaps between characters are included.
+                                texts[texts.Count - 1].width = int.Parse(word.Attributes["x"].Value) + int.Parse(word.Attributes["dx"].Value) - wordLeft;
+                            }
+                            else
+                            {
+                                texts[texts.Count - 1].value += word.Attributes["value"].Value;
+                                texts[texts.Count - 1].width = int.Parse(word.Attributes["x"].Value) + int.Parse(word.Attributes["dx"].Value) - wordLeft;
+                                int yy = int.Parse(word.Attributes["y"].Value);
+                                int dyy = int.Parse(word.Attributes["dy"].Value);
+                            }
+                            
+                            // dx tracks the widest element in the current run and sets the
+                            // split threshold for the next space.
+                            dx = (dx < int.Parse(word.Attributes["dx"].Value)) ? int.Parse(word.Attributes["dx"].Value) : dx;
+                            dy = texts[texts.Count - 1].top + texts[texts.Count - 1].height;
+                        }
+                    }
                 }
             }
 
@@ -263,17 +248,17 @@ namespace Valrania.XMLPrinter.OCR
             {
                 for (int style = 0; style < 3; style++)
                 {
-                    FontStyle tStyle2 = (style == 0) ? FontStyle.Regular : ((style == 1) ? FontStyle.Bold : FontStyle.Italic);
+                    FontStyle candidateStyle = (style == 0) ? FontStyle.Regular : ((style == 1) ? FontStyle.Bold : FontStyle.Italic);
 
-                    Size size2 = g.MeasureString(text.value, new Font(FontFamily.GenericSansSerif, currSize, tStyle2, GraphicsUnit.Point)).ToSize();
+                    Size candidateSize = g.MeasureString(text.value, new Font(FontFamily.GenericSansSerif, currSize, candidateStyle, GraphicsUnit.Point)).ToSize();
 
                     // A candidate replaces the current best only if it is at least as close in
                     // height and in width. A closer height alone is not enough.
-                    if ((Math.Abs(size.Height - (text.height / 4)) >= Math.Abs(size2.Height - (text.height / 4))) && Math.Abs(size.Width - (text.width / 4)) >= Math.Abs(size2.Width - (text.width / 4)))
+                    if ((Math.Abs(size.Height - (text.height / 4)) >= Math.Abs(candidateSize.Height - (text.height / 4))) && Math.Abs(size.Width - (text.width / 4)) >= Math.Abs(candidateSize.Width - (text.width / 4)))
                     {
-                        size = size2;
+                        size = candidateSize;
                         tSize = currSize;
-                        tStyle = tStyle2;
+                        tStyle = candidateStyle;
                     }
                 }
             }
@@ -290,8 +275,7 @@ namespace Valrania.XMLPrinter.OCR
             XmlDocument fileXml = new XmlDocument();
             fileXml.Load(xmlFile);
 
-            XmlDocument printjobXml;
-            printjobXml = new XmlDocument();
+            XmlDocument printjobXml = new XmlDocument();
             printjobXml.AppendChild(printjobXml.CreateXmlDeclaration("1.0", "utf-8", null));
             XmlElement nodePrintjob = printjobXml.CreateElement("printjob");
             nodePrintjob.SetAttribute("document", "Scanned document");
@@ -318,98 +302,85 @@ namespace Valrania.XMLPrinter.OCR
             int wordTop = 0;
             int wordHeight = 0;
 
-            System.Collections.IEnumerator iEnum = fileXml.SelectNodes("page/block/line").GetEnumerator();
-            try
+            //loop through each Word and write in the new XML
+            foreach (XmlNode node in fileXml.SelectNodes("page/block/line"))
             {
-                //loop through each Word and write in the new XML
-                while (iEnum.MoveNext())
+                int dx = 0;
+                moveNext = true;
+                
+                foreach (XmlNode word in node.ChildNodes)
                 {
-                    XmlNode node = (XmlNode)iEnum.Current;
-                    int dx = 0;
-                    moveNext = true;
-                    
-                    foreach (XmlNode word in node.ChildNodes)
+                    if (word.Name == "space")
                     {
-                        if (word.Name == "space")
+                        if (dx == 0 || dx * 1.5 < int.Parse(word.Attributes["dx"].Value))
                         {
-                            if (dx == 0 || dx * 1.5 < int.Parse(word.Attributes["dx"].Value))
-                            {
-                                moveNext = true;
-                                continue;
-                            }
-                        }
-
-                        if (moveNext && word.Name != "space" && word.Attributes["value"].Value != "(PICTURE)")
-                        {
-                            wordTop = int.Parse(word.Attributes["y"].Value);
-                            wordLeft = int.Parse(word.Attributes["x"].Value);
-                            wordHeight = int.Parse(word.Attributes["dy"].Value);
-                            dx = int.Parse(word.Attributes["dx"].Value);
-                            nodeText = nodePage.AppendChild(printjobXml.CreateElement("text")) as XmlElement;
-                            nodeText.InnerText = word.Attributes["value"].Value;
-                            nodeText.Attributes.Append(printjobXml.CreateAttribute("left")).Value = word.Attributes["x"].Value;
-                            nodeText.Attributes.Append(printjobXml.CreateAttribute("top")).Value = word.Attributes["y"].Value;
-                            nodeText.Attributes.Append(printjobXml.CreateAttribute("width")).Value = word.Attributes["dx"].Value;
-                            nodeText.Attributes.Append(printjobXml.CreateAttribute("height")).Value = word.Attributes["dy"].Value;
-                            nodeText.Attributes.Append(printjobXml.CreateAttribute("font-face")).Value = string.Empty;
-                            nodeText.Attributes.Append(printjobXml.CreateAttribute("font-size")).Value = "10";
-                            moveNext = false;
-                        }
-                        else if (nodeText != null)
-                        {
-                            if (word.Name == "space" || word.Attributes["value"].Value != "(PICTURE)")
-                            {
-                                if (word.Name == "space")
-                                {
-                                    nodeText.InnerText += " ";
-                                    int width = int.Parse(word.Attributes["x"].Value) + int.Parse(word.Attributes["dx"].Value) - wordLeft;
-                                    nodeText.Attributes["width"].Value = width.ToString();
-                                }
-                                else
-                                {
-                                    nodeText.InnerText += word.Attributes["value"].Value;
-                                    int width = int.Parse(word.Attributes["x"].Value) + int.Parse(word.Attributes["dx"].Value) - wordLeft;
-                                    nodeText.Attributes["width"].Value = width.ToString();
-                                    int yy = int.Parse(word.Attributes["y"].Value);
-                                    int dyy = int.Parse(word.Attributes["dy"].Value);
-
-                                    // A character higher than the run's top moves the top up to
-                                    // its own and grows the height by the same amount. Below the
-                                    // top, dyy is rebased to the run's top so it can be compared
-                                    // with wordHeight.
-                                    if (yy < wordTop)
-                                    {
-                                        wordHeight += (wordTop - yy);
-                                        wordTop = yy;
-                                        nodeText.Attributes["top"].Value = yy.ToString();
-                                        nodeText.Attributes["height"].Value = wordHeight.ToString();
-                                    }
-                                    else if (yy > wordTop)
-                                    {
-                                        dyy += (yy - wordTop);
-                                    }
-
-                                    if (dyy > wordHeight)
-                                    {
-                                        wordHeight = dyy;
-                                        nodeText.Attributes["height"].Value = dyy.ToString();
-                                    }
-                                }
-                                // This runs for every appended element and writes the height
-                                // computed above.
-                                nodeText.Attributes["height"].Value = wordHeight.ToString();
-                                dx = (dx < int.Parse(word.Attributes["dx"].Value)) ? int.Parse(word.Attributes["dx"].Value) : dx;
-                            }
+                            moveNext = true;
+                            continue;
                         }
                     }
-                }
-            }
-            finally
-            {
-                IDisposable disposable = iEnum as IDisposable;
-                if (disposable != null)
-                {
-                    disposable.Dispose();
+
+                    if (moveNext && word.Name != "space" && word.Attributes["value"].Value != "(PICTURE)")
+                    {
+                        wordTop = int.Parse(word.Attributes["y"].Value);
+                        wordLeft = int.Parse(word.Attributes["x"].Value);
+                        wordHeight = int.Parse(word.Attributes["dy"].Value);
+                        dx = int.Parse(word.Attributes["dx"].Value);
+                        nodeText = nodePage.AppendChild(printjobXml.CreateElement("text")) as XmlElement;
+                        nodeText.InnerText = word.Attributes["value"].Value;
+                        nodeText.Attributes.Append(printjobXml.CreateAttribute("left")).Value = word.Attributes["x"].Value;
+                        nodeText.Attributes.Append(printjobXml.CreateAttribute("top")).Value = word.Attributes["y"].Value;
+                        nodeText.Attributes.Append(printjobXml.CreateAttribute("width")).Value = word.Attributes["dx"].Value;
+                        nodeText.Attributes.Append(printjobXml.CreateAttribute("height")).Value = word.Attributes["dy"].Value;
+                        nodeText.Attributes.Append(printjobXml.CreateAttribute("font-face")).Value = string.Empty;
+                        nodeText.Attributes.Append(printjobXml.CreateAttribute("font-size")).Value = "10";
+                        moveNext = false;
+                    }
+                    else if (nodeText != null)
+                    {
+                        if (word.Name == "space" || word.Attributes["value"].Value != "(PICTURE)")
+                        {
+                            if (word.Name == "space")
+                            {
+                                nodeText.InnerText += " ";
+                                int width = int.Parse(word.Attributes["x"].Value) + int.Parse(word.Attributes["dx"].Value) - wordLeft;
+                                nodeText.Attributes["width"].Value = width.ToString();
+                            }
+                            else
+                            {
+                                nodeText.InnerText += word.Attributes["value"].Value;
+                                int width = int.Parse(word.Attributes["x"].Value) + int.Parse(word.Attributes["dx"].Value) - wordLeft;
+                                nodeText.Attributes["width"].Value = width.ToString();
+                                int yy = int.Parse(word.Attributes["y"].Value);
+                                int dyy = int.Parse(word.Attributes["dy"].Value);
+
+                                // A character higher than the run's top moves the top up to
+                                // its own and grows the height by the same amount. Below the
+                                // top, dyy is rebased to the run's top so it can be compared
+                                // with wordHeight.
+                                if (yy < wordTop)
+                                {
+                                    wordHeight += (wordTop - yy);
+                                    wordTop = yy;
+                                    nodeText.Attributes["top"].Value = yy.ToString();
+                                    nodeText.Attributes["height"].Value = wordHeight.ToString();
+                                }
+                                else if (yy > wordTop)
+                                {
+                                    dyy += (yy - wordTop);
+                                }
+
+                                if (dyy > wordHeight)
+                                {
+                                    wordHeight = dyy;
+                                    nodeText.Attributes["height"].Value = dyy.ToString();
+                                }
+                            }
+                            // This runs for every appended element and writes the height
+                            // computed above.
+                            nodeText.Attributes["height"].Value = wordHeight.ToString();
+                            dx = (dx < int.Parse(word.Attributes["dx"].Value)) ? int.Parse(word.Attributes["dx"].Value) : dx;
+                        }
+                    }
                 }
             }
 

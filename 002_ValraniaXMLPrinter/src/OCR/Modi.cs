@@ -21,7 +21,7 @@ namespace Valrania.XMLPrinter.OCR
 		/// provera da li je Mdi dostupan
 		/// </summary>
 		/// <returns></returns>
-		public static bool IsModiAvailabled()
+		public static bool IsModiAvailable()
 		{
 			DocumentClass doc = null;
 			try
@@ -48,7 +48,7 @@ namespace Valrania.XMLPrinter.OCR
 			{
 				// A new dictionary is built on every access. Keys are the names callers pass to
 				// Process as language.
-				Dictionary<string, MiLANGUAGES> _Languages = new Dictionary<string, MiLANGUAGES>()
+				return new Dictionary<string, MiLANGUAGES>()
 				{ { "Czech",              MiLANGUAGES.miLANG_CZECH },
 				  { "Danish",             MiLANGUAGES.miLANG_DANISH },
 				  { "Dutch",              MiLANGUAGES.miLANG_DUTCH },
@@ -72,7 +72,6 @@ namespace Valrania.XMLPrinter.OCR
 				  { "System default",     MiLANGUAGES.miLANG_SYSTEM_DEFAULT },
 				  { "Turkish",            MiLANGUAGES.miLANG_TURKISH }
 				  };
-				return _Languages;
 			}
 		}
 
@@ -106,7 +105,7 @@ namespace Valrania.XMLPrinter.OCR
 			{
 				doc = new DocumentClass();
 			}
-			catch (System.Runtime.InteropServices.COMException ce)
+			catch (System.Runtime.InteropServices.COMException)
 			{
 				File.Delete(tiffFile);
 				return false;
@@ -221,11 +220,11 @@ namespace Valrania.XMLPrinter.OCR
 			using System.Windows.Forms.Form frm = new Form();
 			using Graphics graph = frm.CreateGraphics();
 			graph.PageUnit = GraphicsUnit.Document;
-			using System.Drawing.Font font = new Font(text.fontFamily, text.fontSize, (FontStyle)(text.fontStyle == string.Empty ? FontStyle.Regular : text.fontStyle == "bold" ? FontStyle.Bold : text.fontStyle == "italic" ? FontStyle.Italic : text.fontStyle == "bold,italic" ? FontStyle.Bold | FontStyle.Italic : FontStyle.Regular), GraphicsUnit.Point);
+			using System.Drawing.Font font = new Font(text.fontFamily, text.fontSize, text.fontStyle == string.Empty ? FontStyle.Regular : text.fontStyle == "bold" ? FontStyle.Bold : text.fontStyle == "italic" ? FontStyle.Italic : text.fontStyle == "bold,italic" ? FontStyle.Bold | FontStyle.Italic : FontStyle.Regular, GraphicsUnit.Point);
 
 			// In GraphicsUnit.Document one unit is 1/300 inch, so scaling by dpi / 300 converts
 			// the measured width to image pixels. Example: 25 units at 150 dpi give 12 px.
-			return (int)(graph.MeasureString(c.ToString(), font).Width * ((int)dpi / 300.0d));
+			return (int)(graph.MeasureString(c, font).Width * (dpi / 300.0d));
 		}
 
 		/// <summary>
@@ -350,7 +349,7 @@ namespace Valrania.XMLPrinter.OCR
 				top = text.top;
 			if (text.bottom > bottom)
 				bottom = text.bottom;
-			using Font font = new Font(text.fontFamily, text.fontSize, (FontStyle)(text.fontStyle == string.Empty ? FontStyle.Regular : text.fontStyle == "bold" ? FontStyle.Bold : text.fontStyle == "italic" ? FontStyle.Italic : text.fontStyle == "bold,italic" ? FontStyle.Bold | FontStyle.Italic : FontStyle.Regular), GraphicsUnit.Point);
+			using Font font = new Font(text.fontFamily, text.fontSize, text.fontStyle == string.Empty ? FontStyle.Regular : text.fontStyle == "bold" ? FontStyle.Bold : text.fontStyle == "italic" ? FontStyle.Italic : text.fontStyle == "bold,italic" ? FontStyle.Bold | FontStyle.Italic : FontStyle.Regular, GraphicsUnit.Point);
 			return this;
 		}
 
@@ -361,7 +360,7 @@ namespace Valrania.XMLPrinter.OCR
 		{
 			get
 			{
-				FontStyle style = (FontStyle)(fontStyle == string.Empty ? FontStyle.Regular : fontStyle == "bold" ? FontStyle.Bold : fontStyle == "italic" ? FontStyle.Italic : fontStyle == "bold,italic" ? FontStyle.Bold | FontStyle.Italic : FontStyle.Regular);
+				FontStyle style = fontStyle == string.Empty ? FontStyle.Regular : fontStyle == "bold" ? FontStyle.Bold : fontStyle == "italic" ? FontStyle.Italic : fontStyle == "bold,italic" ? FontStyle.Bold | FontStyle.Italic : FontStyle.Regular;
 				using System.Drawing.Font font = new System.Drawing.Font(fontFamily, fontSize, style, GraphicsUnit.Point);
 				FontFamily family = font.FontFamily;
 				// Converts points to pixels (size * dpi / 72), then divides by the em height in
@@ -370,8 +369,7 @@ namespace Valrania.XMLPrinter.OCR
 				double emSize = (fontSize * dpi / 72.0d) / family.GetEmHeight(style);
 				double cellAscent = family.GetCellAscent(style) * emSize;
 				double cellDescent = family.GetCellDescent(style) * emSize;
-				double cellHeight = (cellAscent + cellDescent);
-				return (int)(cellHeight);
+				return (int)(cellAscent + cellDescent);
 			}
 		}
 	}

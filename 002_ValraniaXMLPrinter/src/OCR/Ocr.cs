@@ -7,14 +7,14 @@ namespace Valrania.XMLPrinter.OCR {
   /// </summary>
   class Ocr {
     public void Process(string imageFile, string fileName, int dpi, int width, int height, string language) {
-      if (ISModiAvailabled())
+      if (IsModiAvailable())
         new ModiOcr().Process(imageFile, fileName, dpi, width, height, language);
       else
         new GOcr().Process(imageFile, fileName, dpi, width, height);
     }
 
-    public static bool ISModiAvailabled() {
-      return ModiOcr.IsModiAvailabled();
+    public static bool IsModiAvailable() {
+      return ModiOcr.IsModiAvailable();
     }
 
     /// <summary>
@@ -22,7 +22,7 @@ namespace Valrania.XMLPrinter.OCR {
     /// listing languages.
     /// </summary>
     public static string[] GetLanguages() {
-      if (!ModiOcr.IsModiAvailabled())
+      if (!ModiOcr.IsModiAvailable())
         return null;
 
       string[] languages = new string[ModiOcr.Languages.Keys.Count];

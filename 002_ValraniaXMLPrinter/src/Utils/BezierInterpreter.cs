@@ -26,14 +26,14 @@ namespace Valrania.XMLPrinter.Utils {
     /// <param name="points">Punkte der Bezierkurve.</param>
     public System.Drawing.Point[] GetLinePoints(System.Nullable<System.Drawing.Point> first, System.Drawing.Point[] points) {
       result.Clear();
-      List<System.Drawing.Point> o = new List<System.Drawing.Point>(points);
+      List<System.Drawing.Point> controlPoints = new List<System.Drawing.Point>(points);
       if (first.HasValue)
-        o.Insert(0, first.Value);
+        controlPoints.Insert(0, first.Value);
       // Needs at least four control points (the cubic case); fewer give an empty result.
-      if (o.Count > 3) {
+      if (controlPoints.Count > 3) {
         progress = 0;
         while (true) {
-          result.Add(ComputePoint(o));
+          result.Add(ComputePoint(controlPoints));
           if (progress == 1.0)
             break;
           progress += step;

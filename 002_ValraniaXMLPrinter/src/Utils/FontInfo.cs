@@ -25,7 +25,7 @@ namespace Valrania.XMLPrinter.Utils
 		// If font is a temp file, don't load it
 		if (fontFamily.ToLowerInvariant().EndsWith(".tmp"))
 			{
-			DB.Singleton.Log(1, "convert", "Temporary font: " + fontFamily);
+			DB.Singleton.Log(DB.LOG_INFO, "convert", "Temporary font: " + fontFamily);
 			}
 		else
 			{
@@ -44,7 +44,7 @@ namespace Valrania.XMLPrinter.Utils
 				try { this.fontFamily=new FontFamily(fontFamily); }
 				catch (ArgumentException)
 					{
-					DB.Singleton.Log(2, "convert", "Missing font: " + fontFamily);
+					DB.Singleton.Log(DB.LOG_WARNING, "convert", "Missing font: " + fontFamily);
 					}
 				}
 			}
@@ -104,7 +104,7 @@ namespace Valrania.XMLPrinter.Utils
 			return charMap[glyphIndex];
 			}
 
-		DB.Singleton.Log(2, "convert", "Unmapped glyph index: " + glyphIndex);
+		DB.Singleton.Log(DB.LOG_WARNING, "convert", "Unmapped glyph index: " + glyphIndex);
 
 		return ' ';
 		}
@@ -133,7 +133,7 @@ namespace Valrania.XMLPrinter.Utils
 			}
 		catch (FileNotFoundException)
 			{
-			DB.Singleton.Log(2, "convert", "File (" + filename + ") uses unsupported format");
+			DB.Singleton.Log(DB.LOG_WARNING, "convert", "File (" + filename + ") uses unsupported format");
 			// On an unreadable file the generic sans-serif family is used and FontFilename stays
 			// unchanged.
 			fontFamily=FontFamily.GenericSansSerif;

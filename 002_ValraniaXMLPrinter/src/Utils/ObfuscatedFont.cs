@@ -8,7 +8,7 @@ namespace Valrania.XMLPrinter.Utils
    /// Simple reader for TrueType fonts which are able to use a cmap table
    /// for mapping character codes to glyph indexes.
    /// 
-   /// The TrutpeType spec. can be found at the Microsoft Typography pages:
+   /// The TrueType spec. can be found at the Microsoft Typography pages:
    /// http://www.microsoft.com/typography/developers/specs.htm
    ///
    /// The following tables are interpreted:
@@ -18,8 +18,8 @@ namespace Valrania.XMLPrinter.Utils
    internal class ObfuscatedFont
    {
       private BinaryReader reader = null;
-      private byte[] guid;
-      private int guidIndex;
+      private byte[] key;
+      private int keyIndex;
       private string familyName;
       private string subfamilyName;
       private string allFamilyNames;
@@ -57,18 +57,18 @@ namespace Valrania.XMLPrinter.Utils
          if (guid != null)
          {
             guid = guid.Replace("-", "");
-            this.guid = new byte[32];
+            this.key = new byte[32];
             // Byte c of the key is parsed from hex digits 2g and 2g+1, so the last byte of the
             // guid string becomes key byte 0.
-            for (int c = 0, g = 15; c < 16 && g >= 0; c++, g--) this.guid[c] = this.GetByte(guid, g);
+            for (int c = 0, g = 15; c < 16 && g >= 0; c++, g--) this.key[c] = this.GetByte(guid, g);
             // The second half of the key repeats the first, so the 32 stream bytes read while
-            // guidIndex runs from 0 to 31 use each guid byte twice.
-            for (int c = 0; c < 16; c++) this.guid[16 + c] = this.guid[c];
-            // Only the first 32 bytes read from the stream are XORed; ReadByte sets guidIndex to
+            // keyIndex runs from 0 to 31 use each guid byte twice.
+            for (int c = 0; c < 16; c++) this.key[16 + c] = this.key[c];
+            // Only the first 32 bytes read from the stream are XORed; ReadByte sets keyIndex to
             // -1 after the 32nd.
-            this.guidIndex = 0;
+            this.keyIndex = 0;
          }
-         else this.guidIndex = -1;
+         else this.keyIndex = -1;
          this.familyName = string.Empty;
          this.subfamilyName = string.Empty;
          this.allFamilyNames = string.Empty;
@@ -82,7 +82,7 @@ namespace Valrania.XMLPrinter.Utils
       /// <returns>True, if all tables needed are found. False otherwise.</returns>
       public bool Process()
       {
-         // Process starts at offset 0 but does not reset guidIndex, so the key is applied
+         // Process starts at offset 0 but does not reset keyIndex, so the key is applied
          // correctly only if Process runs first on a new instance.
          reader.BaseStream.Seek(0, SeekOrigin.Begin);
          int found = 0;
@@ -151,7 +151,7 @@ namespace Valrania.XMLPrinter.Utils
                reader.BaseStream.Seek((long)(offset + suboff), SeekOrigin.Begin);
                ushort format = this.ReadUShort();
 
-               DB.Singleton.Log(1, "convert", "Font table format: " + format);
+               DB.Singleton.Log(DB.LOG_INFO, "convert", "Font table format: " + format);
                if (format == 4) // use segmentdelta format
                {
                   ushort length = this.ReadUShort(); // table length
@@ -211,7 +211,7 @@ namespace Valrania.XMLPrinter.Utils
             }
          }
 
-         DB.Singleton.Log(2, "convert", "Unsupported font table format");
+         DB.Singleton.Log(DB.LOG_WARNING, "convert", "Unsupported font table format");
          return false;
       }
 
@@ -317,10 +317,10 @@ namespace Valrania.XMLPrinter.Utils
       private byte ReadByte()
       {
          byte val = this.reader.ReadByte();
-         if (this.guidIndex != -1)
+         if (this.keyIndex != -1)
          {
-            val = (byte)(val ^ this.guid[this.guidIndex++]);
-            if (this.guidIndex >= 32) this.guidIndex = -1;
+            val = (byte)(val ^ this.key[this.keyIndex++]);
+            if (this.keyIndex >= 32) this.keyIndex = -1;
          }
          return val;
       }
@@ -370,14 +370,14 @@ namespace Valrania.XMLPrinter.Utils
       public void SaveToFile(string file)
       {
          reader.BaseStream.Seek(0, SeekOrigin.Begin);
-         this.guidIndex = this.guid != null ? 0 : -1;
+         this.keyIndex = this.key != null ? 0 : -1;
          FileStream fs = System.IO.File.Create(file);
          try
          {
             do
             {
                fs.WriteByte(this.ReadByte());
-            } while (this.guidIndex >= 0);
+            } while (this.keyIndex >= 0);
             int len = (int)(reader.BaseStream.Length - reader.BaseStream.Position);
             byte[] b = reader.ReadBytes(len);
             fs.Write(b, 0, b.Length);

@@ -26,11 +26,11 @@ namespace Valrania.XMLPrinter.Utils {
     /// throws.
     /// </summary>
     public XmlElementWrapper AddElement(string name, string inner) {
-      XmlElement parent = xmlDoc.CreateElement(name);
+      XmlElement elem = xmlDoc.CreateElement(name);
       if (inner != null)
-        parent.InnerText = inner;
-      xmlDoc.AppendChild(parent);
-      return new XmlElementWrapper(parent);
+        elem.InnerText = inner;
+      xmlDoc.AppendChild(elem);
+      return new XmlElementWrapper(elem);
     }
 
     public void Save(string filename) {

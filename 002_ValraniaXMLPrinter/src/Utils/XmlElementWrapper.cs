@@ -69,14 +69,11 @@ namespace Valrania.XMLPrinter.Utils {
     /// Creates the element without attaching it; the caller must pass it to AddChild(wrapper) or it
     /// is lost.
     /// </summary>
-    public XmlElementWrapper AddChild(string name) {
+    public XmlElementWrapper CreateChild(string name) {
       return new XmlElementWrapper(this.xmlElem.OwnerDocument.CreateElement(name));
     }
 
-    /// <summary>
-    /// Despite the pair of names, this is the overload that attaches the new child.
-    /// </summary>
-    public XmlElementWrapper AddAndAppendChild(string name) {
+    public XmlElementWrapper AddChild(string name) {
       return AddChild(name, null);
     }
 
@@ -152,7 +149,7 @@ namespace Valrania.XMLPrinter.Utils {
           // Consecutive segments of the same type share one element; a type change starts a new
           // one.
           if (currentLine == null || currentLine.xmlElem.Name != lineType)
-            currentLine = resultPath.AddAndAppendChild(lineType);
+            currentLine = resultPath.AddChild(lineType);
           if (firstPoint != null && first == false) {
             currentLine["@style"] = "beginning";
             currentLine.AddChild(firstPoint);
@@ -162,8 +159,8 @@ namespace Valrania.XMLPrinter.Utils {
           // Closing always uses a straight line, so after a curve a fresh line element is opened
           // for the return point.
           if (wasCurve)
-            currentLine = resultPath.AddAndAppendChild("line");
-          XmlElementWrapper p1 = currentLine.AddAndAppendChild("point");
+            currentLine = resultPath.AddChild("line");
+          XmlElementWrapper p1 = currentLine.AddChild("point");
           // Copies already transformed and converted values, so the closing point is not
           // transformed twice.
           p1["@x"] = firstPoint["@x"];
@@ -172,7 +169,7 @@ namespace Valrania.XMLPrinter.Utils {
         } else if (instruct.IndexOf(',') > -1) {
           string[] p = instruct.Split(',');
           // Throws if coordinates appear before any l or c, since currentLine is then null.
-          XmlElementWrapper p1 = currentLine.AddAndAppendChild("point");
+          XmlElementWrapper p1 = currentLine.AddChild("point");
           double x = double.Parse(p[0], System.Globalization.NumberFormatInfo.InvariantInfo);
           double y = double.Parse(p[1], System.Globalization.NumberFormatInfo.InvariantInfo);
           Transform(renderTransform, ref x, ref y);
@@ -218,25 +215,25 @@ namespace Valrania.XMLPrinter.Utils {
     }
 
     internal XmlElementWrapper AppendFilledRect(System.Drawing.Rectangle rect, int color) {
-      XmlElementWrapper path = this.AddAndAppendChild("path");
+      XmlElementWrapper path = this.AddChild("path");
       // Colour as lower-case hex with no padding, e.g. 255 gives "#ff".
       path["@fillcolor"] = "#" + color.ToString("x");
-      XmlElementWrapper line = path.AddAndAppendChild("line");
+      XmlElementWrapper line = path.AddChild("line");
       line["@style"] = "beginning";
-      XmlElementWrapper pos = line.AddAndAppendChild("point");
+      XmlElementWrapper pos = line.AddChild("point");
       pos["@x"] = rect.Left.ToString();
       pos["@y"] = rect.Top.ToString();
-      pos = line.AddAndAppendChild("point");
+      pos = line.AddChild("point");
       pos["@x"] = rect.Right.ToString();
       pos["@y"] = rect.Top.ToString();
-      pos = line.AddAndAppendChild("point");
+      pos = line.AddChild("point");
       pos["@x"] = rect.Right.ToString();
       pos["@y"] = rect.Bottom.ToString();
-      pos = line.AddAndAppendChild("point");
+      pos = line.AddChild("point");
       pos["@x"] = rect.Left.ToString();
       pos["@y"] = rect.Bottom.ToString();
       // The fifth point repeats the first to close the outline.
-      pos = line.AddAndAppendChild("point");
+      pos = line.AddChild("point");
       pos["@x"] = rect.Left.ToString();
       pos["@y"] = rect.Top.ToString();
       return path;
