@@ -10,6 +10,6 @@ if [ -n "$missing" ]; then
 fi
 # The installer's data folder: CommonApplicationData is /usr/share under Mono.
 mkdir -p "/usr/share/XML Printer"
-for p in Valrania.XMLPrinter.Lib/Valrania.XMLPrinter.Lib.csproj $(ls 002_ValraniaXMLPrinter/xmlprn.csproj 2>/dev/null) tests/Tests.csproj; do
+for p in Valrania.XMLPrinter.Lib/Valrania.XMLPrinter.Lib.csproj $(ls Valrania.XMLPrinter/xmlprn.csproj 2>/dev/null) tests/Tests.csproj; do
   dotnet build -nologo -v q -c Release "$p"
 done
