@@ -108,10 +108,15 @@ namespace Tests
 		/// <summary>Copies the message box's text (Ctrl+C), then closes it.</summary>
 		static string ReadMessage()
 		{
+			string before = Clipboard.GetText(), text = before;
 			Xdo("windowfocus", "--sync", Window("XML Printer"));
 			Xdo("key", "ctrl+c");
-			Thread.Sleep(300);
-			string text = Clipboard.GetText();
+			// On a busy machine the copy reaches the clipboard a while later.
+			for (int i = 0; i < 40 && text == before; i++)
+			{
+				Thread.Sleep(250);
+				text = Clipboard.GetText();
+			}
 			Xdo("key", "Return");
 			return text;
 		}
