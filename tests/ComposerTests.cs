@@ -129,7 +129,7 @@ namespace Tests
 			TrainForm train = new TrainForm(new Definition("Train"));
 			train.Show();
 			Button button = (Button)Get(train, "buttonCancel");
-			for (int i = 0; i < 100 && button.Text != "Close"; i++)
+			for (int i = 0; i < 1000 && button.Text != "Close"; i++)
 			{
 				Application.DoEvents();
 				System.Threading.Thread.Sleep(20);

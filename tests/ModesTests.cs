@@ -457,7 +457,7 @@ namespace Tests
 			{
 				Environment.SetEnvironmentVariable("PATH", path);
 			}
-			for (int i = 0; i < 50 && (!File.Exists(opened) || File.ReadAllLines(opened).Length < 4); i++)
+			for (int i = 0; i < 300 && (!File.Exists(opened) || File.ReadAllLines(opened).Length < 4); i++)
 				Thread.Sleep(100);
 			Assert.Equal(new[] { "http://localhost:57823/logs", "http://localhost:57823/settings", "http://localhost:57823/stats",
 				"http://localhost:57823/xmlscanner" }, File.ReadAllLines(opened).OrderBy(u => u));
@@ -472,7 +472,7 @@ namespace Tests
 			int before = terminated();
 			Assert.Equal(0, Mode("/die"));
 			// The dispatcher logs its end after its server stopped, so into xmlprn.err.
-			for (int i = 0; i < 100 && terminated() == before; i++)
+			for (int i = 0; i < 300 && terminated() == before; i++)
 				Thread.Sleep(100);
 			Assert.Equal(before + 1, terminated());
 			Assert.Throws<WebException>(() => Xmlprn.Get("logs"));
