@@ -385,7 +385,7 @@ namespace Valrania.XMLPrinter.Lib.Dom {
 				get { return((int)size.Y); }
 			}
 
-			internal int Page {
+			public int Page {
 				get { return(int.Parse(((XmlElement)(xmlElement.ParentNode)).GetAttribute("number"))); }
 			}
 			

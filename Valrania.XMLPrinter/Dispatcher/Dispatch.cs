@@ -136,6 +136,11 @@ namespace Valrania.XMLPrinter.Dispatcher
 			return 200;
 		}
 
+		private static bool InDataFolder(string file) // whether the file lies in the data folder, where startdoc and scan name theirs
+		{
+			return Path.GetDirectoryName(Path.GetFullPath(file)) == Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "XML Printer");
+		}
+
 		private int OnEndDoc(HttpReqResp reqResp)
 		{
 			try
@@ -144,7 +149,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 					return 400;
 
 				// The spool file is one that startdoc named in the data folder.
-				if (Path.GetDirectoryName(Path.GetFullPath(reqResp["file"])) != Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "XML Printer"))
+				if (! InDataFolder(reqResp["file"]))
 					return 400;
 
 				DB.Singleton.Log(DB.LOG_INFO, "dispatch", "Monitor finished writing into " + reqResp["file"]);
@@ -639,7 +644,7 @@ namespace Valrania.XMLPrinter.Dispatcher
 			try
 			{
 				// The scanned image is one that scan wrote in the data folder.
-				if (Path.GetDirectoryName(Path.GetFullPath(reqResp["image"])) != Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "XML Printer"))
+				if (! InDataFolder(reqResp["image"]))
 					return 400;
 
 				Bitmap original = new Bitmap(reqResp["image"]);

@@ -403,15 +403,9 @@ namespace Valrania.XMLPrinter.Dom
 							{
 								foreach(Document.TextElement textElement in document.GetElements(-1, field.LocalName, null))
 								{
-									Document.TextElement refElement = null;
-									if(refField != null)
-									{
-										// The last element of the reference field on the element's page
-										// is the anchor, as mapping picks it.
-										List<Document.TextElement> referenceElements = document.GetElements(int.Parse(((XmlElement)textElement.XmlElement.ParentNode).GetAttribute("number")), refField.LocalName, null);
-										if(referenceElements.Count > 0)
-											refElement = referenceElements[referenceElements.Count-1];
-									}
+									// The last element of the reference field on the element's page
+									// is the anchor, as mapping picks it.
+									Document.Element refElement = refField != null ? GetLastRefElementOnPage(document, textElement.Page, refField) : null;
 									int left = textElement.Left;
 									int right = textElement.Left + textElement.Width;
 									if(refElement != null)
@@ -609,7 +603,7 @@ namespace Valrania.XMLPrinter.Dom
 				// The reference is the last one on the element's page, as mapping takes it. Within a
 				// sequence whose reference shares the parent, it is looked up in the same group as
 				// the element.
-				List<Document.TextElement> refElements = document.GetElements(int.Parse(((XmlElement)element.XmlElement.ParentNode).GetAttribute("number")), refField.LocalName, !field.Parent.Single && field.Parent == refField.Parent ? element.Group : null);
+				List<Document.TextElement> refElements = document.GetElements(element.Page, refField.LocalName, !field.Parent.Single && field.Parent == refField.Parent ? element.Group : null);
 				if(refElements.Count > 0)
 					refElement = refElements[refElements.Count-1];
 			}
